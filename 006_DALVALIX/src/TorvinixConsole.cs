@@ -1,0 +1,37 @@
+using System;
+using System.Text;
+
+namespace DALVALIX;
+
+internal static class TorvinixConsole
+{
+    internal static void WriteLine(string message = null)
+    {
+        if (message == null) { Console.WriteLine(); return; }
+        Console.WriteLine(ToAsciiLog(message));
+    }
+
+    internal static string ToAsciiLog(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return text;
+        StringBuilder semantic = new StringBuilder(text.Length);
+        foreach (char ch in text)
+        {
+            semantic.Append(ch switch
+            {
+                'Ă' or 'ă' => 'a', 'Â' or 'â' => 'a', 'Î' or 'î' => 'i',
+                'Ș' or 'ș' => 's', 'Ț' or 'ț' => 't',
+                '–' or '—' => '-', '«' or '»' or '“' or '”' or '„' => '"',
+                '…' => '.', '°' => ' ', '’' => '\'', _ => ch
+            });
+        }
+        string normalized = semantic.ToString().Normalize(NormalizationForm.FormD);
+        StringBuilder sb = new StringBuilder(normalized.Length);
+        foreach (char ch in normalized)
+        {
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch)
+                != System.Globalization.UnicodeCategory.NonSpacingMark) sb.Append(ch);
+        }
+        return sb.ToString();
+    }
+}
