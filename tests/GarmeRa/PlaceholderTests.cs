@@ -1,0 +1,2 @@
+namespace Tests.GarmeRa;
+public class PlaceholderTests { [Xunit.Fact] public void Runs() { } }
