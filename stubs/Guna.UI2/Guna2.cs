@@ -12,20 +12,15 @@ using Guna.UI2.WinForms.Suite;
 
 namespace Guna.UI2.WinForms.Enums
 {
-	public enum ShadowMode { Rectangle, Circle, ForwardDiagonal, Dropped }
+	public enum ShadowMode { Rectangle, Circle }
 
 	public enum TextBoxStyle { Default, Material }
 }
 
 namespace Guna.UI2.WinForms.Suite
 {
-	public class CustomizableEdges
-	{
-		public bool TopLeft { get; set; } = true;
-		public bool TopRight { get; set; } = true;
-		public bool BottomLeft { get; set; } = true;
-		public bool BottomRight { get; set; } = true;
-	}
+	// Which corners are rounded; the forms only create and assign it.
+	public class CustomizableEdges { }
 
 	public class ShadowDecoration
 	{

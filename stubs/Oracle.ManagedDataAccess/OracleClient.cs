@@ -21,8 +21,6 @@ namespace Oracle.ManagedDataAccess.Client
 
 		public void Open() => throw new OracleException(NotAvailable + ".");
 
-		public void Close() { }
-
 		public void Dispose() { }
 	}
 
