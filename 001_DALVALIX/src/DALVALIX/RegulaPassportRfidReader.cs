@@ -9,10 +9,11 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
+using nint = System.IntPtr;
 
 namespace DALVALIX;
 
-internal static class RegulaPassportRfidReader
+internal static partial class RegulaPassportRfidReader
 {
     private const uint Ok = 1;
     private const uint Already = 2;
@@ -1650,7 +1651,7 @@ internal static class RegulaPassportRfidReader
 
     private static uint SessionSetProcedure(Execute execute, uint apt, nint session)
     {
-        return execute(CmdSessionSetProcedure, new nint((nint)apt), session);
+        return execute(CmdSessionSetProcedure, new nint(apt), session);
     }
 
     private static uint SessionSetTerminal(Execute execute, RfidTerminalNative term, List<nint> heap, nint session)
@@ -2059,7 +2060,7 @@ internal static class RegulaPassportRfidReader
             }
         }
 
-        var jpg = dg2[start..end];
+        var jpg = dg2.AsSpan(start, end - start).ToArray();
         diagnostic = $"RAW_DG2_JPEG_BYTES={jpg.Length}";
         return jpg;
     }
@@ -2110,7 +2111,7 @@ internal static class RegulaPassportRfidReader
             foreach (var type in new[] { 101u, 102u, RfidDecodedGraphicsType, 104u, RfidOriginalGraphicsType })
             {
                 var pointer = checkResult(type, 0, nint.Zero);
-                if (pointer > 0)
+                if (pointer.ToInt64() > 0)
                 {
                     found.Add(pointer);
                 }
@@ -2127,7 +2128,7 @@ internal static class RegulaPassportRfidReader
             var listPtr = Marshal.AllocHGlobal(Marshal.SizeOf<ResultList>());
             heap.Add(listPtr);
             Marshal.StructureToPtr(new ResultList { Count = (uint)found.Count, Items = reportPtr }, listPtr, false);
-            var parsed = new Dictionary<int, string>(ReadSdkTextDg1(listPtr, PassportDg1, out var diagnostic));
+            var parsed = ReadSdkTextDg1(listPtr, PassportDg1, out var diagnostic).ToDictionary(p => p.Key, p => p.Value);
             if (!parsed.ContainsKey(8) || (!parsed.ContainsKey(2) && !parsed.ContainsKey(7)))
             {
                 foreach (var item in ReadSdkTextDg1(listPtr, IdDg1Origin, out _))
@@ -2160,7 +2161,7 @@ internal static class RegulaPassportRfidReader
                     }
                     finally
                     {
-                        Array.Clear(rawDg1);
+                        Array.Clear(rawDg1, 0, rawDg1.Length);
                     }
                 }
             }
@@ -2288,7 +2289,7 @@ internal static class RegulaPassportRfidReader
                 }
                 finally
                 {
-                    Array.Clear(raw);
+                    Array.Clear(raw, 0, raw.Length);
                 }
             }
         }
@@ -2374,7 +2375,7 @@ internal static class RegulaPassportRfidReader
                 }
                 finally
                 {
-                    Array.Clear(raw);
+                    Array.Clear(raw, 0, raw.Length);
                 }
             }
         }

@@ -152,7 +152,7 @@ internal static class DalviViaHostSession
 
     private static string Sign(string payload)
     {
-        var bytes = HMACSHA256.HashData(HmacKey, Encoding.UTF8.GetBytes(payload));
+        var bytes = new HMACSHA256(HmacKey).ComputeHash(Encoding.UTF8.GetBytes(payload));
         return Convert.ToHexString(bytes);
     }
 
