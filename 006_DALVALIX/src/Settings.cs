@@ -980,7 +980,7 @@ namespace DALVALIX
             int port = 587;  // Portul SMTP
             string smtpServer = "mail.clinic.example";  // Serverul SMTP
             string password = "YOUR_SMTP_PASSWORD";  // Parola
-            string excelFilePath = $"{Raportare.Path}\\{Raportare.xlsxDoze}"; // Calea catre fisierul Excel
+            string excelFilePath = $"{Raportare.Path}\\Final\\Raport-{trimestruSelectat}.xlsx"; // Calea catre raportul completat (nu sablonul)
 
             try
             {
