@@ -18,7 +18,7 @@ internal static class DalviViaProcessConsole
 
         if (wantsConsole)
         {
-            AllocConsole();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) AllocConsole(); // elsewhere (Mono) the console is there already
             try
             {
                 var stdout = new StreamWriter(Console.OpenStandardOutput(), Encoding.UTF8) { AutoFlush = true };

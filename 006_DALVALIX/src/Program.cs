@@ -2,7 +2,6 @@ using DALVALIX.Protection;
 using IniParser;
 using IniParser.Model;
 using GarmeRa;
-using MedLineUtils;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

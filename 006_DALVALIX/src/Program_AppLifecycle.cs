@@ -1,7 +1,6 @@
 using DALVALIX.Protection;
 using IniParser.Model;
 using GarmeRa;
-using MedLineUtils;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -287,7 +286,6 @@ namespace DALVALIX
                 }
                 cfgScan = new Config();
                 country = new Dictionary<string, string>();
-                Utilitare utilitare = new Utilitare();
                 DalviViaComponentGuard.MarkLicensedApplicationHost();
                 ReadIniFile("settings.ini");
                 ReadCountryCodes("countrycodes.dat");

@@ -1,6 +1,5 @@
 using DALVALIX.Protection;
 using GarmeRa;
-using MedLineUtils;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -198,7 +197,7 @@ namespace DALVALIX
         {
             if (File.Exists(filename))
             {
-                IniData data = parser.ReadFile("settings.ini");
+                IniData data = parser.ReadFile(filename);
                 try
                 {
                     cfgScan.SaveScann = IniBool(data, "EXPORT", "SaveScann");

@@ -147,7 +147,7 @@ public sealed class RegulaNativeScanner : IDisposable
                 var slot = Marshal.AllocHGlobal(nint.Size);
                 try
                 {
-                    Marshal.WriteIntPtr(slot, nint.Zero); Check(ExecuteNative(DeviceFeaturesCommand, new nint(i), slot), $"Device_Features({i})");
+                    Marshal.WriteIntPtr(slot, nint.Zero); Check(ExecuteNative(DeviceFeaturesCommand, new IntPtr(i), slot), $"Device_Features({i})");
                     var features = Marshal.ReadIntPtr(slot); if (features == nint.Zero) throw new InvalidOperationException("Device_Features returned NULL.");
                     devices.Add(new Device
                     {
@@ -171,7 +171,7 @@ public sealed class RegulaNativeScanner : IDisposable
         if (!_initialized) throw new InvalidOperationException("Call Initialize first.");
         if (_connected) return;
         if (index < -1) throw new ArgumentOutOfRangeException(nameof(index));
-        var code = ExecuteNative(DeviceConnectCommand, new nint(index), nint.Zero);
+        var code = ExecuteNative(DeviceConnectCommand, new IntPtr(index), nint.Zero);
         Check(code, $"Device_Connect({index})"); _connected = true;
     }
     public bool SuspendOpticalForRfid()
@@ -230,11 +230,11 @@ public sealed class RegulaNativeScanner : IDisposable
         string dir = Path.GetDirectoryName(fullPath)!;
         Directory.CreateDirectory(dir);
         int bmp = FindBmpFormatIndex();
-        Check(ExecuteNative(GraphicFormatSelectCommand, new nint(bmp), nint.Zero), "GraphicFormat_Select(BMP)");
+        Check(ExecuteNative(GraphicFormatSelectCommand, new IntPtr(bmp), nint.Zero), "GraphicFormat_Select(BMP)");
         Check(ExecuteNative(SetCheckResultHeightCommand, nint.Zero, nint.Zero), "Options_Set_CheckResultHeight(0)");
         Check(ExecuteNative(LightScanClearCommand, nint.Zero, nint.Zero), "Device_Light_ScanList_Clear");
-        Check(ExecuteNative(LightScanAddCommand, new nint(VisLight), nint.Zero), "Device_Light_ScanList_AddTo(WhiteFull)");
-        Check(ExecuteNative(ProcessCommand, new nint(GetImages), nint.Zero), "Process(GetImages)");
+        Check(ExecuteNative(LightScanAddCommand, new IntPtr(VisLight), nint.Zero), "Device_Light_ScanList_AddTo(WhiteFull)");
+        Check(ExecuteNative(ProcessCommand, new IntPtr(GetImages), nint.Zero), "Process(GetImages)");
         uint visCount = ResultTypeAvailableNative(RawImage);
         if (visCount == 0) throw new InvalidOperationException("SDK-ul nu a returnat nicio imagine RawImage.");
         if (visCount > 64) throw new InvalidOperationException($"Numar de imagini invalid: {visCount}.");
@@ -260,16 +260,16 @@ public sealed class RegulaNativeScanner : IDisposable
         if (string.IsNullOrWhiteSpace(outputDirectory)) throw new ArgumentException("Director invalid", nameof(outputDirectory));
         string dir = Path.GetFullPath(outputDirectory); Directory.CreateDirectory(dir);
         var report = new ScanResult { Directory = dir, OcrRequested = true };
-        int bmp = FindBmpFormatIndex(); Check(ExecuteNative(GraphicFormatSelectCommand, new nint(bmp), nint.Zero), "GraphicFormat_Select(BMP)"); Check(ExecuteNative(SetCheckResultHeightCommand, nint.Zero, nint.Zero), "Options_Set_CheckResultHeight");
+        int bmp = FindBmpFormatIndex(); Check(ExecuteNative(GraphicFormatSelectCommand, new IntPtr(bmp), nint.Zero), "GraphicFormat_Select(BMP)"); Check(ExecuteNative(SetCheckResultHeightCommand, nint.Zero, nint.Zero), "Options_Set_CheckResultHeight");
         LogDefaultLightingSchemes(report);
         ReadSdkCapabilities(report);
         ConfigureLights(report, requestExtraLights: true);
         const int OcrMrzAndVisualModes = OcrMrzMode | OcrBarcodeMode | OcrVisualGraphicsMode | OcrVisualTextMode | LocateDocumentMode | DetectDocumentTypeMode | GetImages;
         Console.WriteLine($"REGULA RAM [PROCESS]: start modes=0x{OcrMrzAndVisualModes:X}");
-        int ocrStatus = ExecuteNative(ProcessCommand, new nint(OcrMrzAndVisualModes), nint.Zero);
+        int ocrStatus = ExecuteNative(ProcessCommand, new IntPtr(OcrMrzAndVisualModes), nint.Zero);
         Console.WriteLine($"REGULA RAM [PROCESS]: status=0x{ocrStatus:X8}");
         report.OcrProcessed = ocrStatus is Success or AlreadyDone;
-        if (!report.OcrProcessed) { report.Messages.Add($"Process OCR/MRZ: 0x{ocrStatus:X8}. Se incearca doar imagini VIS."); ConfigureLights(report, requestExtraLights: false); Check(ExecuteNative(ProcessCommand, new nint(GetImages), nint.Zero), "Process(GetImages) fallback"); }
+        if (!report.OcrProcessed) { report.Messages.Add($"Process OCR/MRZ: 0x{ocrStatus:X8}. Se incearca doar imagini VIS."); ConfigureLights(report, requestExtraLights: false); Check(ExecuteNative(ProcessCommand, new IntPtr(GetImages), nint.Zero), "Process(GetImages) fallback"); }
         Console.WriteLine("REGULA RAM [VIS]: _ResultTypeAvailable");
         uint visCount = ResultTypeAvailableNative(RawImage);
         Console.WriteLine($"REGULA RAM [VIS]: count={visCount}");
@@ -378,7 +378,7 @@ public sealed class RegulaNativeScanner : IDisposable
             for (int i = 0; i < count; i++)
             {
                 Marshal.WriteInt32(buffer, 0);
-                status = ExecuteNative(LightScanItemCommand, new nint(i), buffer);
+                status = ExecuteNative(LightScanItemCommand, new IntPtr(i), buffer);
                 if (status == Success || status == AlreadyDone) lights.Add($"0x{unchecked((uint)Marshal.ReadInt32(buffer)):X8}");
                 else lights.Add($"item[{i}]=ERROR 0x{status:X8}");
             }
@@ -391,11 +391,11 @@ public sealed class RegulaNativeScanner : IDisposable
     private void ConfigureLights(ScanResult report, bool requestExtraLights)
     {
         Check(ExecuteNative(LightScanClearCommand, nint.Zero, nint.Zero), "LightScanClear");
-        Check(ExecuteNative(LightScanAddCommand, new nint(VisLight), nint.Zero), "LightScanAdd VIS");
+        Check(ExecuteNative(LightScanAddCommand, new IntPtr(VisLight), nint.Zero), "LightScanAdd VIS");
         if (!requestExtraLights) return;
         foreach (var (name, light) in new[] { ("IR", IrFull), ("UV", Uv) })
         {
-            int status = ExecuteNative(LightScanAddCommand, new nint(light), nint.Zero);
+            int status = ExecuteNative(LightScanAddCommand, new IntPtr(light), nint.Zero);
             if (status != Success && status != AlreadyDone) report.Messages.Add($"Iluminare {name} refuzata de SDK: 0x{status:X8}");
         }
     }
@@ -457,7 +457,7 @@ public sealed class RegulaNativeScanner : IDisposable
                 for (int i = 0; i < total; i++)
                 {
                     Marshal.WriteIntPtr(name, nint.Zero);
-                    Check(ExecuteNative(GraphicFormatNameCommand, new nint(i), name), $"GraphicFormat_Name({i})");
+                    Check(ExecuteNative(GraphicFormatNameCommand, new IntPtr(i), name), $"GraphicFormat_Name({i})");
                     var ptr = Marshal.ReadIntPtr(name);
                     string? value = ptr == nint.Zero ? null : Marshal.PtrToStringAnsi(ptr);
                     if (string.Equals(value, ".BMP", StringComparison.OrdinalIgnoreCase)) return i;
@@ -583,10 +583,10 @@ public sealed class RegulaNativeScanner : IDisposable
         var report = new MemoryScanResult();
         try
         {
-            int bmp = FindBmpFormatIndex(); Check(ExecuteNative(GraphicFormatSelectCommand, new nint(bmp), nint.Zero), "GraphicFormat_Select(BMP)"); Check(ExecuteNative(SetCheckResultHeightCommand, nint.Zero, nint.Zero), "Options_Set_CheckResultHeight"); Check(ExecuteNative(LightScanClearCommand, nint.Zero, nint.Zero), "LightScanClear"); Check(ExecuteNative(LightScanAddCommand, new nint(VisLight), nint.Zero), "LightScanAdd VIS");
+            int bmp = FindBmpFormatIndex(); Check(ExecuteNative(GraphicFormatSelectCommand, new IntPtr(bmp), nint.Zero), "GraphicFormat_Select(BMP)"); Check(ExecuteNative(SetCheckResultHeightCommand, nint.Zero, nint.Zero), "Options_Set_CheckResultHeight"); Check(ExecuteNative(LightScanClearCommand, nint.Zero, nint.Zero), "LightScanClear"); Check(ExecuteNative(LightScanAddCommand, new IntPtr(VisLight), nint.Zero), "LightScanAdd VIS");
             const int DirectOcrModes = OcrVisualGraphicsMode | GetImages | LocateDocumentMode | DetectDocumentTypeMode | OcrMrzMode;
-            int status = ExecuteNative(ProcessCommand, new nint(DirectOcrModes), nint.Zero);
-            if (status != Success && status != AlreadyDone) { Console.WriteLine($"REGULA: Process OCR/MRZ 0x{status:X8}; fallback VIS."); Check(ExecuteNative(ProcessCommand, new nint(GetImages), nint.Zero), "Process(GetImages)"); }
+            int status = ExecuteNative(ProcessCommand, new IntPtr(DirectOcrModes), nint.Zero);
+            if (status != Success && status != AlreadyDone) { Console.WriteLine($"REGULA: Process OCR/MRZ 0x{status:X8}; fallback VIS."); Check(ExecuteNative(ProcessCommand, new IntPtr(GetImages), nint.Zero), "Process(GetImages)"); }
             uint count = ResultTypeAvailableNative(RawImage);
             if (count == 0 || count > 32) throw new InvalidOperationException("Regula: captura VIS lipseste.");
             for (int i = 0; i < count; i++)

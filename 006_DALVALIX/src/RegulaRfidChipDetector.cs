@@ -32,7 +32,7 @@ namespace DALVALIX
                 int active = readerIndex >= 0 ? readerIndex : (before >= 0 && before < count ? before : 0);
                 if (current != active)
                 {
-                    value = execute(SetCurrent, new nint(active), 0); if (value != Ok) return new(ChipState.Unknown, $"SetCurrentDevice({active})=0x{value:X8}; current_before={before}; count={count}");
+                    value = execute(SetCurrent, new IntPtr(active), 0); if (value != Ok) return new(ChipState.Unknown, $"SetCurrentDevice({active})=0x{value:X8}; current_before={before}; count={count}");
                     Marshal.WriteInt64(parameters, 0); value = execute(GetCurrent, 0, parameters); if (value != Ok) return new(ChipState.Unknown, $"GetCurrentDevice(after SetCurrentDevice)=0x{value:X8}"); current = Marshal.ReadInt32(parameters);
                 }
                 if (current != active || current < 0 || current >= count) return new(ChipState.Unknown, $"Cititor RFID activ invalid dupa selectie: before={before}; requested={active}; actual={current}; count={count}");

@@ -5,26 +5,20 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using MetroSuite;
 using Guna.UI2.WinForms;
 using IniParser;
 using IniParser.Model;
 using System.Net.Sockets;
 using System.Timers;
 using Timer = System.Timers.Timer;
-using SQLite;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Net.Mail;
-using Global;
 using ZXing.Datamatrix;
 using Torvinix;
 using Npgsql;
 using System.Data.SqlClient;
-using static Global.Program;
-using static MetroSuite.MainForm;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
-using static KeyAuth.api;
 using ClosedXML.Excel;
 using System.Text.Encodings.Web;
 using System.Drawing.Imaging;
@@ -320,8 +314,8 @@ namespace DALVALIX
 
                 if (Program.cfgScan.ScanModel == 7)
                 {
-                    bool detectedUV = Torvinix.TorvinixScanner.Info.SdkUv;
-                    bool detectedRFID = Torvinix.TorvinixScanner.Info.SdkRfid;
+                    bool detectedUV = TorvinixScanner.Info.SdkUv;
+                    bool detectedRFID = TorvinixScanner.Info.SdkRfid;
                     EnableUV.Enabled = detectedUV;
                     EnableRF.Enabled = detectedRFID;
                     if(detectedUV)

@@ -111,13 +111,13 @@ internal static class TorvinixEDoc
         if (sdk == null) return;
         try
         {
-            result.BacOk = sdk.m_sRFIDResult.eBAC == RealPassSDK.RFIDResult.RP_EDOC_ERR_NONE;
-            result.PassiveAuthOk = sdk.m_sRFIDResult.ePA == RealPassSDK.RFIDResult.RP_EDOC_ERR_NONE;
+            result.BacOk = sdk.m_sRFIDResult.eBAC == RealPassSDK.RFIDResult.SUCCESS;
+            result.PassiveAuthOk = sdk.m_sRFIDResult.ePA == RealPassSDK.RFIDResult.SUCCESS;
             RealPassSDK.RFIDResult[] cache = sdk.m_sRFIDResult.eDGx;
             if (cache != null && cache.Length > 1)
             {
-                result.Dg1Ok = cache[0] == RealPassSDK.RFIDResult.RP_EDOC_ERR_NONE;
-                result.Dg2Ok = cache[1] == RealPassSDK.RFIDResult.RP_EDOC_ERR_NONE;
+                result.Dg1Ok = cache[0] == RealPassSDK.RFIDResult.SUCCESS;
+                result.Dg2Ok = cache[1] == RealPassSDK.RFIDResult.SUCCESS;
             }
         }
         catch (Exception ex) when (IsSdkFailure(ex))

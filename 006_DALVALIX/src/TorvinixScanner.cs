@@ -161,6 +161,54 @@ public static class TorvinixScanner
 	public static bool IsDetected { get; private set; }
 
 	/// <summary>
+	/// Loads RealPassSDK.dll from the program's folder and looks for an engine: on success reads its model,
+	/// serial and sensors into <see cref="Info"/>, then releases the SDK for the scanner to start it again.
+	/// </summary>
+	/// <returns>true if an engine was found.</returns>
+	public static bool TryDetect()
+	{
+		try
+		{
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+			{
+				SetDllDirectory(AppContext.BaseDirectory);
+			}
+
+			int result = RP_InitSDK(0, out int deviceType);
+			if (result != RpSuccess || deviceType == RpDeviceTypeUnknown)
+			{
+				Console.WriteLine($"TORVINIX: RP_InitSDK={result}, device={deviceType}");
+				if (result == RpSuccess) RP_ReleaseSDK();
+				IsDetected = false;
+				return false;
+			}
+
+			IsDetected = true;
+			Info.DeviceType = deviceType;
+			Info.Name = ModelName(deviceType);
+			result = RP_Connect(0, 0);
+			if (result == RpSuccess)
+			{
+				RefreshDeviceInfo();
+				RP_Disconnect();
+			}
+			else
+			{
+				Console.WriteLine($"TORVINIX: RP_Connect={result}");
+			}
+
+			RP_ReleaseSDK();
+			return true;
+		}
+		catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
+		{
+			Console.WriteLine("TORVINIX: " + ex.Message);
+			IsDetected = false;
+			return false;
+		}
+	}
+
+	/// <summary>
 	/// Returns true for a Torvinix RealPass device: vendor id 16D1 with a
 	/// RealPass product id or a RealPass friendly name.
 	/// </summary>

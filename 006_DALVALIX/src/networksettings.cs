@@ -1,6 +1,5 @@
 using System.Data;
 using System.Text;
-using SolrotroOnline;
 using Newtonsoft.Json;
 using IniParser.Model;
 using System.Net.Http;
