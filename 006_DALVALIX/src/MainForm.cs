@@ -123,7 +123,7 @@ public partial class MainForm : Form
 	private void settingsButton_Click(object sender, EventArgs e)
 	{
 		using Settings settings = new Settings(this);
-		settings.ShowDialog(this);
+		settings.ShowDialog();
 	}
 
 	private void MainForm_KeyDown(object sender, KeyEventArgs e)
