@@ -8,9 +8,6 @@ using System.Runtime.InteropServices;
 
 namespace DalvaLixUpdater;
 
-public record InstalledApp(RegistryHive Hive, RegistryView View, string SubKeyName, string DisplayName, string DisplayVersion, string InstallPath);
-public sealed record UpdaterSettings;
-
 public static class Updater
 {
     private static readonly string[] RequiredProtected = ["publickey.pem","certificate.crt","certificate.pfx","image.dat","settings.ini"];
@@ -122,8 +119,8 @@ public static class Updater
         try
         {
             Directory.CreateDirectory(temp); Directory.CreateDirectory(stage);
-            await using (var rs=Assembly.GetExecutingAssembly().GetManifestResourceStream(ReleasePackage.ResourceName) ?? throw new InvalidDataException("Resursa ZIP lipsește. Rulați build-release.ps1."))
-            await using (var fs=File.Create(zip)) { await rs.CopyToAsync(fs); if(fs.Length>12_000_000_000L) throw new InvalidDataException("Pachetul depășește 12 GB."); }
+            using (var rs=Assembly.GetExecutingAssembly().GetManifestResourceStream(ReleasePackage.ResourceName) ?? throw new InvalidDataException("Resursa ZIP lipsește. Rulați build-release.ps1."))
+            using (var fs=File.Create(zip)) { await rs.CopyToAsync(fs); if(fs.Length>12_000_000_000L) throw new InvalidDataException("Pachetul depășește 12 GB."); }
             progress.Report(25); ExtractSafely(zip, stage, log);
             string exe=ResolveMainExecutable(stage);
             string exeRel=Path.GetRelativePath(stage,exe);
@@ -177,7 +174,7 @@ public static class Updater
         }
         log.Report("Arhiva a fost extrasă în staging.");
     }
-    private static async Task<string> HashAsync(string file){ await using var stream=File.OpenRead(file); return Convert.ToHexString(await SHA256.HashDataAsync(stream)); }
+    private static async Task<string> HashAsync(string file){ using var stream=File.OpenRead(file); return Convert.ToHexString(await SHA256.HashDataAsync(stream)); }
     private static void Register(InstalledApp? old,string folder,string exeRelative)
     {
         using var b=RegistryKey.OpenBaseKey(old?.Hive ?? RegistryHive.LocalMachine,old?.View ?? RegistryView.Registry64);
