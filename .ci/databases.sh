@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs (if missing) and starts PostgreSQL and MariaDB on loopback for the tests and tries, as root, without
-# systemd. Both get the test user dalvivia / dalvivia; PostgreSQL gets the database vatech (the Vatech stand-in,
-# stubs/VatechDb/schema.sql, made anew), MariaDB the empty database dalvivia. Safe to run again.
+# systemd. Both get the test user dalvivia / dalvivia and an empty database dalvivia; PostgreSQL also gets the database
+# vatech (the Vatech stand-in, stubs/VatechDb/schema.sql, made anew). Safe to run again.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 if ! command -v pg_ctlcluster >/dev/null || ! command -v mysqld_safe >/dev/null; then
@@ -21,6 +21,8 @@ psql_() { (cd /tmp && PGOPTIONS=--client-min-messages=warning su postgres -c "ps
   psql_ "-c \"CREATE ROLE dalvivia LOGIN CREATEDB PASSWORD 'dalvivia'\""
 # vatech is made anew on each run, so that its rows fall in the last completed quarter.
 psql_ "-c \"DROP DATABASE IF EXISTS vatech WITH (FORCE)\" -c \"CREATE DATABASE vatech OWNER dalvivia\""
+# dalvivia: the database a connection without one opens (Npgsql takes the user name), as the network settings' list does.
+[ "$(psql_ "-c \"SELECT 1 FROM pg_database WHERE datname='dalvivia'\"")" = 1 ] || psql_ "-c \"CREATE DATABASE dalvivia OWNER dalvivia\""
 PGPASSWORD=dalvivia psql -qAt -v ON_ERROR_STOP=1 -h 127.0.0.1 -U dalvivia -d vatech -f stubs/VatechDb/schema.sql
 
 # MariaDB: Debian's config binds 127.0.0.1; the init script starts mysqld_safe.

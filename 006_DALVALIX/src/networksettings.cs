@@ -503,7 +503,23 @@ namespace DALVALIX
 
 		private void ListMongoDBDB()
 		{
+			dbs.Items.Clear();
 
+			var connectionString = $"mongodb://{username.Text}:{passConnection.Text}@{host.Text}:{hostPort.Text}/admin";
+
+			try
+			{
+				// List the database names on the server
+				var mongoClient = new MongoClient(connectionString);
+				foreach (var databaseName in mongoClient.ListDatabaseNames().ToList())
+				{
+					dbs.Items.Add(databaseName);
+				}
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show($"Error: {ex.Message}");
+			}
 		}
 
 		#endregion
