@@ -80,10 +80,11 @@ public partial class MainForm : Form
 	public MainForm()
 	{
 		InitializeComponent();
+		InitializeExport();
 		ShowScan(null);
 	}
 
-	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului.</summary>
+	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului; un document citit (imagine dată) se și exportă.</summary>
 	public void ShowScan(Image document)
 	{
 		if (InvokeRequired)
@@ -97,6 +98,7 @@ public partial class MainForm : Form
 		}
 		values[fields.Length - 1].ForeColor = scann.Doc_Expirat ? Color.Red : Color.Lime;
 		docImage.Image = document;
+		if (document != null) ScanExport(document);
 	}
 
 	/// <summary>Aduce fereastra în față (tasta ActivateWindow sau dublu-clic pe pictograma din tray).</summary>

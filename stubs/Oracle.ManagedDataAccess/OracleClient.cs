@@ -1,6 +1,6 @@
 // Stand-in for Oracle.ManagedDataAccess.Client (Oracle's managed ADO.NET provider), which is not served for net48 here.
 // No Oracle client or server exists on this machine: Open() and ExecuteReader() throw an OracleException saying so,
-// which the callers (networksettings ListORACLEDB/ListORACLETables) catch and show.
+// which the callers (networksettings ListORACLEDB/ListORACLETables, MainForm's export) catch and show.
 using System.Collections.Generic;
 using System.Data.Common;
 
@@ -46,6 +46,8 @@ namespace Oracle.ManagedDataAccess.Client
 		public OracleParameterCollection Parameters { get; } = new OracleParameterCollection();
 
 		public OracleDataReader ExecuteReader() => throw new OracleException(OracleConnection.NotAvailable + ": " + CommandText);
+
+		public int ExecuteNonQuery() => throw new OracleException(OracleConnection.NotAvailable + ": " + CommandText);
 
 		public void Dispose() { }
 	}
