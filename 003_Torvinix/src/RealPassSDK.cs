@@ -1161,6 +1161,7 @@ namespace Torvinix
 			}
 
 			// WH
+			nImgSize = RP_RPN_IMG_BMP_SIZE;
 			if( RP_GetImage( RP_IMG_TYPE_WH, RP_IMG_FORMAT_BMP, pbyImgData, ref nImgSize, 50) == RP_SUCCESS )
 			{
 				MemoryStream asMemStream = new MemoryStream(pbyImgData);
@@ -1171,6 +1172,7 @@ namespace Torvinix
 			}
 
 			// UV
+			nImgSize = RP_RPN_IMG_BMP_SIZE;
 			if( RP_GetImage( RP_IMG_TYPE_UV, RP_IMG_FORMAT_BMP, pbyImgData, ref nImgSize, 50) == RP_SUCCESS )
 			{
 				MemoryStream asMemStream=new MemoryStream(pbyImgData);
@@ -1181,6 +1183,7 @@ namespace Torvinix
 			}
 
 			// OCR
+			nImgSize = RP_RPN_IMG_BMP_SIZE;
 			if( RP_GetImage( RP_IMG_TYPE_MRZ, RP_IMG_FORMAT_GRAY_BMP, pbyImgData, ref nImgSize, 50) == RP_SUCCESS )
 			{
 				MemoryStream asMemStream=new MemoryStream(pbyImgData);
@@ -1191,6 +1194,7 @@ namespace Torvinix
 			}
 
 			// Photo
+			nImgSize = RP_RPN_IMG_BMP_SIZE;
 			if( RP_GetImage( RP_IMG_TYPE_PHOTO, RP_IMG_FORMAT_BMP, pbyImgData, ref nImgSize, 50) == RP_SUCCESS )
 			{
 				MemoryStream asMemStream=new MemoryStream(pbyImgData);
