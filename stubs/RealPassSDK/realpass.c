@@ -15,6 +15,7 @@
  * Images are returned as stored, whatever format is asked. BAC succeeds when the MRZ read by the OCR gives the same
  * key (document number, birth and expiry dates with check digits) as the chip's DG1; AA, CA, PA and TA are not done.
  * RP_CONFIG_TYPE_DOC_DETECT_TIMEOUT is in seconds (0: wait for ever).
+ * Init/release and connect/disconnect are counted: the device stays open while one user still holds it.
  * Events go through the message callback: document on/off while detecting, and for a read: read start, OCR,
  * scan, eDoc and read complete, each from the reader's own thread.
  */
@@ -154,10 +155,10 @@ static char check_digit(const char *s, int n)
 static void field(char *out, int cap, const char *s, int n, int space)
 {
 	int k = 0;
+	memset(out, 0, cap);
 	for (int i = 0; i < n && k < cap - 1; i++)
 		if (s[i] != '<' || space) out[k++] = s[i] == '<' ? ' ' : s[i];
-	while (k > 0 && out[k - 1] == ' ') k--;
-	out[k] = 0;
+	while (k > 0 && out[k - 1] == ' ') out[--k] = 0;
 }
 
 static void checked(char *value, int cap, char *cd, char *cdr, int *ok, const char *s, int n)
@@ -341,8 +342,9 @@ static void *detect(void *arg)
 		if (now != was) post(MSG_DETECT, MSG_DETECT + (now ? 2 : 1));
 		was = now;
 		if (!now && timeout > 0 && (waited += 100) >= timeout) {
+			detecting = 0; /* the application may start detecting again from the message */
+			pthread_detach(pthread_self());
 			post(MSG_DETECT, MSG_DETECT + 5);
-			detecting = 0;
 			break;
 		}
 		if (now) waited = 0;
@@ -358,7 +360,7 @@ int RP_InitSDK(int reserved, int *device_type)
 	(void)reserved;
 	if (device_type) *device_type = document() ? RP_DEVICE_TYPE_RPN_V03 : 0;
 	if (!document()) return RP_ERROR_NO_DEVICE;
-	inited = 1;
+	inited++;
 	return RP_SUCCESS;
 }
 
@@ -366,7 +368,7 @@ int RP_Connect(int reserved, void *window)
 {
 	(void)reserved, (void)window;
 	if (!inited || !document()) return RP_ERROR_NO_DEVICE;
-	connected = 1;
+	connected++;
 	return RP_SUCCESS;
 }
 
@@ -388,16 +390,17 @@ int RP_StopDocDetect(void)
 int RP_Disconnect(void)
 {
 	if (!connected) return RP_ERROR_NOT_CONNECTED;
+	if (--connected) return RP_SUCCESS;
 	RP_StopDocDetect();
 	while (reading && !pthread_equal(pthread_self(), read_thread)) usleep(10 * 1000);
-	connected = 0;
 	post(MSG_GENERAL, MSG_GENERAL + 2);
 	return RP_SUCCESS;
 }
 
 int RP_ReleaseSDK(void)
 {
-	if (connected) RP_Disconnect();
+	if (inited > 1) return inited--, RP_SUCCESS;
+	if (connected) connected = 1, RP_Disconnect();
 	inited = 0;
 	callback = NULL;
 	return RP_SUCCESS;
