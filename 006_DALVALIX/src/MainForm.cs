@@ -81,6 +81,7 @@ public partial class MainForm : Form
 	{
 		InitializeComponent();
 		ShowScan(null);
+		if (Program.cfgScan.ScanModel == TorvinixScanner.ScanModel) StartTorvinix();
 	}
 
 	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului.</summary>

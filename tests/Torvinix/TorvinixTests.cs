@@ -1,0 +1,162 @@
+extern alias DalviVia;
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Torvinix;
+using Xunit;
+
+namespace Tests.TorvinixReader;
+
+using DalviVia::DALVALIX;
+
+/// <summary>The Torvinix scan (ScanModel 7) through the RealPassSDK stand-in, whose document is the REALPASS_DOCUMENT folder.</summary>
+public class TorvinixTests
+{
+	const string PassportL1 = "P<ROUPOPESCU<<ION<MIHAI<<<<<<<<<<<<<<<<<<<<<";
+	const string PassportL2 = "0512345673ROU8503127M30011561850312400012<74";
+	static readonly string[] IdCard = { "IDROURX123456<92920704123455<<", "9207042F3107047ROU<<<<<<<<<<<8", "IONESCU<<MARIA<<<<<<<<<<<<<<<<" };
+
+	static byte[] Tlv(byte[] tag, byte[] value) =>
+		tag.Concat(value.Length < 0x80 ? new[] { (byte)value.Length } : new byte[] { 0x82, (byte)(value.Length >> 8), (byte)value.Length }).Concat(value).ToArray();
+
+	static byte[] Image(ImageFormat format)
+	{
+		using var bitmap = new Bitmap(40, 50);
+		using var stream = new MemoryStream();
+		bitmap.Save(stream, format);
+		return stream.ToArray();
+	}
+
+	/// <summary>A document folder: MRZ lines, page images, and with a chip DG1 (its MRZ) and DG2 (its face image or none).</summary>
+	static string Document(string[] mrz, bool chip = true, bool dg2Image = true, bool ePhoto = false)
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "torvinix-" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		if (mrz.Length == 0) return dir;
+		File.WriteAllLines(Path.Combine(dir, "mrz.txt"), mrz);
+		foreach (string name in new[] { "wh", "uv", "photo" }) File.WriteAllBytes(Path.Combine(dir, name + ".bmp"), Image(ImageFormat.Bmp));
+		if (!chip) return dir;
+		File.WriteAllBytes(Path.Combine(dir, "dg1.bin"), Tlv(new byte[] { 0x61 }, Tlv(new byte[] { 0x5F, 0x1F }, Encoding.ASCII.GetBytes(string.Concat(mrz)))));
+		File.WriteAllBytes(Path.Combine(dir, "dg2.bin"), Tlv(new byte[] { 0x75 }, Tlv(new byte[] { 0x5F, 0x2E }, dg2Image ? Image(ImageFormat.Jpeg) : new byte[64])));
+		if (ePhoto) File.WriteAllBytes(Path.Combine(dir, "ephoto.jpg"), Image(ImageFormat.Jpeg));
+		return dir;
+	}
+
+	static void WaitFor(Func<bool> done, int seconds = 10)
+	{
+		for (DateTime end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+	}
+
+	/// <summary>MainForm with ScanModel 7 on the given document; returns once the window's status contains <paramref name="status"/>.</summary>
+	static MainForm Scan(string dir, string status)
+	{
+		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", dir);
+		Program.cfgScan = new Program.Config { ScanModel = TorvinixScanner.ScanModel, UVScann = true, RFIDScann = true, VisibleWindows = true };
+		MainForm.scann = new MainForm.ID();
+		MainForm.UVImage = null;
+		var form = new MainForm();
+		form.Show();
+		WaitFor(() => form.torvinixStatus.Text.Contains(status), MainForm.TorvinixNoDocumentSeconds + 10);
+		return form;
+	}
+
+	[Fact]
+	public void PassportFillsTheWindowFromTheChip()
+	{
+		using MainForm form = Scan(Document(new[] { PassportL1, PassportL2 }), "cip citite");
+		Assert.Equal(("POPESCU", "ION MIHAI", "PE", "051234567", "1850312400012"),
+			(MainForm.scann.Numele, MainForm.scann.Prenumele, MainForm.scann.Tip, MainForm.scann.ID_Nr, MainForm.scann.CNP));
+		Assert.Equal(new DateTime(1985, 3, 12), MainForm.scann.Data_Nasterii);
+		Assert.NotNull(MainForm.UVImage);
+		Assert.NotNull(form.torvinixPortrait.Image);
+		Assert.Equal("DG2_JPEG", TorvinixEDoc.LastPortraitSource);
+		form.Close();
+	}
+
+	[Fact]
+	public void IdCardFillsTheWindow()
+	{
+		using MainForm form = Scan(Document(IdCard), "cip citite");
+		Assert.Equal(("IONESCU", "MARIA", "ID", "RX", "123456", "2920704123455"),
+			(MainForm.scann.Numele, MainForm.scann.Prenumele, MainForm.scann.Tip, MainForm.scann.ID_Seria, MainForm.scann.ID_Nr, MainForm.scann.CNP));
+		Assert.Equal(new DateTime(2031, 7, 4), MainForm.scann.Data_Expirarii);
+		form.Close();
+	}
+
+	[Fact]
+	public void EmptyFolderReportsNoDocument()
+	{
+		using MainForm form = Scan(Document(new string[0]), "niciun document");
+		Assert.Contains("niciun document", form.torvinixStatus.Text);
+		Assert.Null(MainForm.scann.Numele);
+		form.Close();
+	}
+
+	[Fact]
+	public void TryDetectReadsSerialAndSensors()
+	{
+		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", null);
+		Assert.False(TorvinixScanner.TryDetect());
+		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", Document(new string[0]));
+		Environment.SetEnvironmentVariable("REALPASS_SERIAL", "RPN-TEST-42");
+		Assert.True(TorvinixScanner.TryDetect());
+		Environment.SetEnvironmentVariable("REALPASS_SERIAL", null);
+		Assert.Equal(("RPN-TEST-42", true, true), (TorvinixScanner.Info.Serial, TorvinixScanner.Info.SdkUv, TorvinixScanner.Info.SdkRfid));
+	}
+
+	[Theory]
+	[InlineData(PassportL1, PassportL2, true)]
+	[InlineData("P<ROUPOPESCU<<ION<MIHAI(((<<<<<<<<<<<<<<<<<<", "O5I2345673ROU85O3127M30011561850312400012<74", true)]
+	[InlineData("p< rou popescu << ion < mihai", "0512345673 ROU 8503127 M 3001156 1850312400012 < 74", true)]
+	[InlineData("IDROURX123456<92920704123455<<", "9207042F3107047ROU<<<<<<<<<<<8", false)]
+	public void TryBuildRepairsPassportLines(string read1, string read2, bool passport)
+	{
+		Assert.Equal(passport, TorvinixMrzTd3.TryBuild(new[] { read1, read2 }, out string line1, out string line2));
+		if (passport) Assert.Equal((PassportL1, PassportL2), (line1, line2));
+	}
+
+	[Fact]
+	public void VizFieldsComeFromTheirLabels()
+	{
+		TorvinixVisFields viz = TorvinixPassportVisFields.Parse(new[]
+		{
+			"Nume/Surname POPESCU", "Locul nașterii/Place of birth", "SĂCELE JUD. BRAȘOV",
+			"Data eliberării/Date of issue 15.01.2020", "Autoritatea/Authority SPCEP BRASOV", "12.03.1985",
+		}, new DateTime(1985, 3, 12), new DateTime(2030, 1, 15), "POPESCU", "ION MIHAI");
+		Assert.Equal(("SACELE", "BRASOV", "SPCEP BRASOV", new DateTime(2020, 1, 15)), (viz.BirthPlace, viz.BirthCounty, viz.Authority, viz.IssueDate));
+	}
+
+	[Theory]
+	[InlineData(@"USB\VID_16D1&PID_1101\5&2A", "", true)]
+	[InlineData(@"USB\VID_16D1&PID_2000\1", "Torvinix RealPass-N", true)]
+	[InlineData(@"USB\VID_16D1&PID_2000\1", "Camera", false)]
+	[InlineData(@"USB\VID_0000&PID_1101\1", "RealPass", false)]
+	public void IsRealPassDeviceByVendorAndProduct(string id, string name, bool expected) =>
+		Assert.Equal(expected, TorvinixScanner.IsRealPassDevice(id, name));
+
+	[Theory]
+	[InlineData(true, false, "DG2_JPEG")]
+	[InlineData(false, true, "SDK_E_PHOTO_JPEG")]
+	[InlineData(false, false, "SDK_E_PHOTO_BITMAP")]
+	public void PortraitPrefersDg2ThenEPhotoThenSdkPhoto(bool dg2Image, bool ePhoto, string source)
+	{
+		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", Document(new[] { PassportL1, PassportL2 }, true, dg2Image, ePhoto));
+		var sdk = new RealPassSDK { m_bLog = false };
+		var done = new ManualResetEventSlim();
+		sdk.Create(e => { if (e == RealPassSDK.EventType.DOCUMENT_READING_COMPLETE) done.Set(); }, (_, _) => { });
+		sdk.Connect(0);
+		sdk.ReadDocument();
+		Assert.True(done.Wait(10000));
+		using var photo = new Bitmap(30, 40);
+		TorvinixEDocResult result = TorvinixEDoc.Read(sdk, photo);
+		sdk.Disconnect();
+		sdk.Destroy();
+		Assert.Equal(source, result.PortraitSource);
+		Assert.True(result.HasPortrait);
+	}
+}
