@@ -82,6 +82,7 @@ public partial class MainForm : Form
 		InitializeComponent();
 		ShowScan(null);
 		if (Program.cfgScan.ScanModel == TorvinixScanner.ScanModel) StartTorvinix();
+		if (Program.cfgScan.idocStoma) Program.StartPrintServer(9001);
 	}
 
 	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului.</summary>

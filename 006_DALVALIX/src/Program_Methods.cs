@@ -345,7 +345,8 @@ namespace DALVALIX
                 WindowStyle = ProcessWindowStyle.Hidden,
             };
 
-            System.Diagnostics.Process.Start(startInfo);
+            var printServer = System.Diagnostics.Process.Start(startInfo);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { if (!printServer.HasExited) printServer.Kill(); };
             Console.WriteLine($"PrintLabel Server started on port {port}.");
         }
         #endregion
