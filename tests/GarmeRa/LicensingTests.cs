@@ -1,0 +1,62 @@
+using GarmeRa;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Xunit;
+
+namespace Tests.GarmeRa;
+
+// A throwaway certificate with no licence stage, in a temporary folder the library's certificate paths point to.
+public class LicensingTests : IDisposable
+{
+    readonly string dir = Path.Combine(Path.GetTempPath(), "garmera-" + Guid.NewGuid().ToString("N"));
+    readonly Licensing lic = new Licensing("DalviVia");
+
+    public LicensingTests()
+    {
+        Directory.CreateDirectory(dir);
+        Licensing.crtCertificate = Path.Combine(dir, "certificate.crt");
+        Licensing.pfxCertificate = Path.Combine(dir, "certificate.pfx");
+    }
+
+    public void Dispose()
+    {
+        Licensing.crtCertificate = "certificate.crt";
+        Licensing.pfxCertificate = "certificate.pfx";
+        Directory.Delete(dir, true);
+    }
+
+    void MakeCertificate()
+    {
+        var gen = GeneratorUtilities.GetKeyPairGenerator("RSA");
+        gen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+        var keys = gen.GenerateKeyPair();
+        var cert = lic.GenerateData(keys, 1, "", "test@example.invalid", "DalviVia");
+        lic.SaveCrt(Licensing.crtCertificate, cert);
+        var store = new Pkcs12StoreBuilder().Build();
+        store.SetKeyEntry("DalviVia", new AsymmetricKeyEntry(keys.Private), [new X509CertificateEntry(cert)]);
+        using var f = File.Create(Licensing.pfxCertificate);
+        store.Save(f, lic.textd.ToCharArray(), new SecureRandom()); // the password the library derives
+    }
+
+    [Fact]
+    public void NetSettingsFileReadsBackWhole()
+    {
+        MakeCertificate();
+        // longer than one RSA block, as 006 writes netsettings.ini
+        string ini = "[SERVER]\r\nStatus = True\r\nServerType = MariaDB\r\nHost = localhost\r\nPort = 3306\r\nUsername = ana\r\nPassword = ș#1\r\nDatabase = db\r\nTable = t\r\n\r\n[DATA]\r\nFIELDS = "
+            + string.Join(",", Enumerable.Range(0, 40).Select(i => "camp" + i)) + "\r\nVALUES = Numele,CNP\r\n\r\n[WS]\r\nStatus = False\r\nPort = 8080";
+        string file = Path.Combine(dir, "netsettings.ini");
+        Assert.Null(lic.EncodeNetString(ini, file));
+        Assert.Contains("|", File.ReadAllText(file));
+        Assert.Equal(ini, lic.DecodeNetString(file));
+    }
+
+    [Fact]
+    public void LicenseStatusWithoutStageIsMinus3AndThrowsWithoutCertificate()
+    {
+        Assert.ThrowsAny<Exception>(() => Licensing.LicenseStatus());
+        MakeCertificate();
+        Assert.Equal(-3, Licensing.LicenseStatus());
+    }
+}

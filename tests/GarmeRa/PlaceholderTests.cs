@@ -1,2 +1,0 @@
-namespace Tests.GarmeRa;
-public class PlaceholderTests { [Xunit.Fact] public void Runs() { } }
