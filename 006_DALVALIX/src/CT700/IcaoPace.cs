@@ -148,8 +148,8 @@ internal sealed partial class IcaoPace : IDisposable
         for (int offset = 0; offset < 32768; offset += 208)
         {
             if (offset == 0) Console.WriteLine("PHOTO.STAGE=SM_READ_DG2");
-            var item = Protected(0xB0, (byte)(offset >> 8), (byte)offset, null, 208);
-            if (item.Sw is not ("9000" or "6282")) throw new InvalidOperationException($"Secure READ BINARY returned SW={item.Sw}");
+            var item = Protected(0xB0, (byte)(offset >> 8), (byte)offset, null, 208, false);
+            if (item.Sw is not ("9000" or "6282")) { if (item.Sw == "6B00" && output.Length > 0) break; throw new InvalidOperationException($"Secure READ BINARY returned SW={item.Sw}"); } // 6B00: offset at end of file (DG2 length a multiple of 208)
             output.Write(item.Data, 0, item.Data.Length);
             if (item.Sw == "6282" || item.Data.Length < 208 || item.Data.Length == 0) break;
         }
