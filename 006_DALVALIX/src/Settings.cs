@@ -5,26 +5,20 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using MetroSuite;
 using Guna.UI2.WinForms;
 using IniParser;
 using IniParser.Model;
 using System.Net.Sockets;
 using System.Timers;
 using Timer = System.Timers.Timer;
-using SQLite;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Net.Mail;
-using Global;
 using ZXing.Datamatrix;
 using Torvinix;
 using Npgsql;
 using System.Data.SqlClient;
-using static Global.Program;
-using static MetroSuite.MainForm;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
-using static KeyAuth.api;
 using ClosedXML.Excel;
 using System.Text.Encodings.Web;
 using System.Drawing.Imaging;
@@ -320,8 +314,8 @@ namespace DALVALIX
 
                 if (Program.cfgScan.ScanModel == 7)
                 {
-                    bool detectedUV = Torvinix.TorvinixScanner.Info.SdkUv;
-                    bool detectedRFID = Torvinix.TorvinixScanner.Info.SdkRfid;
+                    bool detectedUV = TorvinixScanner.Info.SdkUv;
+                    bool detectedRFID = TorvinixScanner.Info.SdkRfid;
                     EnableUV.Enabled = detectedUV;
                     EnableRF.Enabled = detectedRFID;
                     if(detectedUV)
@@ -980,7 +974,7 @@ namespace DALVALIX
             int port = 587;  // Portul SMTP
             string smtpServer = "mail.clinic.example";  // Serverul SMTP
             string password = "YOUR_SMTP_PASSWORD";  // Parola
-            string excelFilePath = $"{Raportare.Path}\\{Raportare.xlsxDoze}"; // Calea catre fisierul Excel
+            string excelFilePath = $"{Raportare.Path}\\Final\\Raport-{trimestruSelectat}.xlsx"; // Calea catre raportul completat (nu sablonul)
 
             try
             {
