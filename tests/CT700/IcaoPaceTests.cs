@@ -1,6 +1,7 @@
+extern alias DalviVia;
 using System.Security.Cryptography;
 using System.Text;
-using DALVALIX.CT700;
+using DalviVia::DALVALIX.CT700;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.TeleTrust;
 using Org.BouncyCastle.Crypto.Engines;
@@ -33,8 +34,8 @@ sealed class SimChip
         if (a[0] == 0x0C) return Secure(a);
         if (a[1] == 0xB0 && a[2] == 0x9C) return ("9000", CardAccess);
         if (a[1] != 0x22 && a[1] != 0x86) return ("6A82", []);
-        var d = Tlvs(a[5..(5 + a[4])]);
-        if (a[1] == 0x22) { Oid = ((DerObjectIdentifier)Asn1Object.FromByteArray([6, .. Tlv(0x80, d[0x80])[1..]])).Id; ParameterId = d[0x84][0]; return ("9000", []); }
+        var d = Tlvs(a.AsSpan(5, a[4]).ToArray());
+        if (a[1] == 0x22) { Oid = ((DerObjectIdentifier)Asn1Object.FromByteArray([6, (byte)d[0x80].Length, .. d[0x80]])).Id; ParameterId = d[0x84][0]; return ("9000", []); }
         int keyLen = Oid.EndsWith(".2") ? 16 : 32; var inner = Tlvs(d[0x7C]); var sk = new BigInteger(255, rnd);
         if (inner.Count == 0)
         {
@@ -59,17 +60,17 @@ sealed class SimChip
 
     (string, byte[]) Secure(byte[] a)
     {
-        Inc(); var d = Tlvs(a[5..(5 + a[4])]);
+        Inc(); var d = Tlvs(a.AsSpan(5, a[4]).ToArray());
         byte[] do87 = d.TryGetValue(0x87, out var e) ? Tlv(0x87, e) : [], do97 = d.TryGetValue(0x97, out var le) ? Tlv(0x97, le) : [];
-        if (!d[0x8E].SequenceEqual(Mac([.. ssc, .. Pad(a[..4]), .. do87, .. do97]))) return ("6988", []);
-        var data = e is null ? [] : Unpad(Aes(kEnc, Aes(kEnc, new byte[16], ssc, true), e[1..], false));
+        if (!d[0x8E].SequenceEqual(Mac([.. ssc, .. Pad(a.AsSpan(0, 4).ToArray()), .. do87, .. do97]))) return ("6988", []);
+        var data = e is null ? [] : Unpad(Aes(kEnc, Aes(kEnc, new byte[16], ssc, true), e.AsSpan(1).ToArray(), false));
         string sw = "9000"; byte[] resp = [];
         if (a[1] == 0xA4 && a[2] == 0x04) sw = Convert.ToHexString(data) == "A0000002471001" ? "9000" : "6A82";
         else if (a[1] == 0xA4) { file = Convert.ToHexString(data) == "0102" ? Dg2 : null; sw = file is null ? "6A82" : "9000"; }
         else
         {
             int off = a[2] << 8 | a[3], n = le[0] == 0 ? 256 : le[0];
-            resp = off < file.Length ? file[off..Math.Min(off + n, file.Length)] : [];
+            resp = off < file.Length ? file.AsSpan(off, Math.Min(n, file.Length - off)).ToArray() : [];
             sw = off >= file.Length ? "6B00" : resp.Length < n ? "6282" : "9000";
         }
         Inc();
@@ -79,21 +80,21 @@ sealed class SimChip
     }
 
     byte[] Token(byte[] point) => Mac(Tlv(0x7F49, [.. new DerObjectIdentifier(Oid).GetEncoded(), .. Tlv(0x86, point)]), false);
-    byte[] Mac(byte[] m, bool pad = true) { var c = new CMac(new AesEngine()); c.Init(new KeyParameter(kMac)); var p = pad ? Pad(m) : m; c.BlockUpdate(p, 0, p.Length); var o = new byte[16]; c.DoFinal(o, 0); return o[..8]; }
+    byte[] Mac(byte[] m, bool pad = true) { var c = new CMac(new AesEngine()); c.Init(new KeyParameter(kMac)); var p = pad ? Pad(m) : m; c.BlockUpdate(p, 0, p.Length); var o = new byte[16]; c.DoFinal(o, 0); return o.AsSpan(0, 8).ToArray(); }
     void Inc() { for (int i = 15; i >= 0 && ++ssc[i] == 0; i--) { } }
-    static byte[] Kdf(byte[] k, int c, int len) { byte[] m = [.. k, 0, 0, 0, (byte)c]; return (len == 16 ? SHA1.Create().ComputeHash(m) : SHA256.Create().ComputeHash(m))[..len]; }
+    static byte[] Kdf(byte[] k, int c, int len) { byte[] m = [.. k, 0, 0, 0, (byte)c]; return (len == 16 ? SHA1.Create().ComputeHash(m) : SHA256.Create().ComputeHash(m)).AsSpan(0, len).ToArray(); }
     static byte[] Aes(byte[] key, byte[] iv, byte[] data, bool enc)
     {
         using var aes = System.Security.Cryptography.Aes.Create(); aes.Key = key; aes.IV = iv; aes.Padding = PaddingMode.None;
         using var t = enc ? aes.CreateEncryptor() : aes.CreateDecryptor(); return t.TransformFinalBlock(data, 0, data.Length);
     }
     static byte[] Pad(byte[] b) => [.. b, 0x80, .. new byte[15 - b.Length % 16]];
-    static byte[] Unpad(byte[] b) => b[..Array.LastIndexOf(b, (byte)0x80)];
+    static byte[] Unpad(byte[] b) => b.AsSpan(0, Array.LastIndexOf(b, (byte)0x80)).ToArray();
     static byte[] Tlv(int tag, byte[] v) => [.. (tag > 0xFF ? new[] { (byte)(tag >> 8) } : []), (byte)tag, .. v.Length < 0x80 ? new[] { (byte)v.Length } : [0x81, (byte)v.Length], .. v];
     static Dictionary<int, byte[]> Tlvs(byte[] b)
     {
         var r = new Dictionary<int, byte[]>();
-        for (int p = 0; p < b.Length;) { int t = b[p++], l = b[p++]; if (l == 0x81) l = b[p++]; r[t] = b[p..(p + l)]; p += l; }
+        for (int p = 0; p < b.Length;) { int t = b[p++], l = b[p++]; if (l == 0x81) l = b[p++]; r[t] = b.AsSpan(p, l).ToArray(); p += l; }
         return r;
     }
 }
