@@ -82,6 +82,8 @@ public partial class MainForm : Form
 		InitializeComponent();
 		InitializeExport();
 		ShowScan(null);
+		if (Program.cfgScan.ScanModel == TorvinixScanner.ScanModel) StartTorvinix();
+		if (Program.cfgScan.idocStoma) Program.StartPrintServer(9001);
 	}
 
 	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului; un document citit (imagine dată) se și exportă.</summary>
