@@ -26,7 +26,8 @@ public class LicensingTests : IDisposable
         Directory.Delete(dir, true);
     }
 
-    void MakeCertificate()
+    // Also used by other parts' tests (tests/NetSettings), with the program's own Licensing object.
+    internal static void MakeCertificate(Licensing lic)
     {
         var gen = GeneratorUtilities.GetKeyPairGenerator("RSA");
         gen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
@@ -42,7 +43,7 @@ public class LicensingTests : IDisposable
     [Fact]
     public void NetSettingsFileReadsBackWhole()
     {
-        MakeCertificate();
+        MakeCertificate(lic);
         // longer than one RSA block, as 006 writes netsettings.ini
         string ini = "[SERVER]\r\nStatus = True\r\nServerType = MariaDB\r\nHost = localhost\r\nPort = 3306\r\nUsername = ana\r\nPassword = ș#1\r\nDatabase = db\r\nTable = t\r\n\r\n[DATA]\r\nFIELDS = "
             + string.Join(",", Enumerable.Range(0, 40).Select(i => "camp" + i)) + "\r\nVALUES = Numele,CNP\r\n\r\n[WS]\r\nStatus = False\r\nPort = 8080";
@@ -56,7 +57,7 @@ public class LicensingTests : IDisposable
     public void LicenseStatusWithoutStageIsMinus3AndThrowsWithoutCertificate()
     {
         Assert.ThrowsAny<Exception>(() => Licensing.LicenseStatus());
-        MakeCertificate();
+        MakeCertificate(lic);
         Assert.Equal(-3, Licensing.LicenseStatus());
     }
 }

@@ -3,9 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
 using Xunit;
 
 namespace Tests.NetSettings;
@@ -31,14 +28,7 @@ public class NetSettingsTests : IDisposable
     public NetSettingsTests()
     {
         Directory.SetCurrentDirectory(dir);
-        var gen = GeneratorUtilities.GetKeyPairGenerator("RSA");
-        gen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-        var keys = gen.GenerateKeyPair();
-        var cert = Program.licc.GenerateData(keys, 1, "", "test@example.invalid", Program.appName);
-        Program.licc.SaveCrt("certificate.crt", cert);
-        var store = new Pkcs12StoreBuilder().Build();
-        store.SetKeyEntry(Program.appName, new AsymmetricKeyEntry(keys.Private), [new X509CertificateEntry(cert)]);
-        using (var f = File.Create("certificate.pfx")) store.Save(f, Program.licc.textd.ToCharArray(), new SecureRandom());
+        GarmeRa.LicensingTests.MakeCertificate(Program.licc); // in the working folder, with the password the program derives
 
         Program.cfgScan = new Program.Config { NetLic = true };
         Program.nS = new Program.netSettings();
