@@ -44,15 +44,15 @@ namespace DALVALIX
         }
 
         internal static RegulaPassportRfidReader.Result ReadChip(
-            string mrzXml, string pin, string can, int readerIndex)
+            string mrzXml, string pin, string can, int readerIndex, string mode = "CEI")
         {
             LastExtraFields = new Dictionary<int, string>();
             LastPortraitBase64 = null;
             LastPortraitMime = null;
 
             if (string.IsNullOrWhiteSpace(mrzXml)) return Fail("INPUT", "MRZ XML lipsa (TD1).");
-            if (string.IsNullOrWhiteSpace(pin)) return Fail("NEED_PIN", "PIN CEI lipsa.");
-            if (string.IsNullOrWhiteSpace(can) || can.Length != 6 || !can.All(char.IsDigit))
+            if (mode == "CEI" && string.IsNullOrWhiteSpace(pin)) return Fail("NEED_PIN", "PIN CEI lipsa.");
+            if (mode == "CEI" && (string.IsNullOrWhiteSpace(can) || can.Length != 6 || !can.All(char.IsDigit)))
                 return Fail("NEED_CAN", "CAN CEI lipsa (6 cifre).");
 
             string? td1Key = null;
@@ -67,7 +67,7 @@ namespace DALVALIX
                 using var proc = System.Diagnostics.Process.Start(psi);
                 if (proc is null) return Fail("PROCESS", "Nu s-a putut porni worker-ul RFID.");
 
-                var req = new Request(mrzXml, "CEI", td1Key, pin, can, readerIndex);
+                var req = new Request(mrzXml, mode, td1Key, pin, can, readerIndex);
                 proc.StandardInput.WriteLine(JsonSerializer.Serialize(req));
                 proc.StandardInput.Close();
 
