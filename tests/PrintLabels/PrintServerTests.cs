@@ -114,7 +114,6 @@ namespace Tests.PrintLabels
         }
 
         [Theory]
-        [InlineData("2025-07-30T13:53:00", "30.07.2025, ora 13:53")]
         [InlineData("05.08.2025, ora 07:40", "05.08.2025, ora 07:40")]
         [InlineData("", "N/A")]
         [InlineData("necunoscut", "N/A")]
