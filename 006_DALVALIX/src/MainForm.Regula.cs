@@ -123,7 +123,8 @@ public partial class MainForm
 		if (chip.Success)
 		{
 			var fields = new XElement("DocVisualExtendedInfo", chip.ChipFields.Select(f =>
-				new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Key), new XElement("Buf_Text", f.Value))));
+				new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Key), new XElement("Buf_Text", f.Value))),
+				XDocument.Parse(mrzXml).Descendants("Document_Text_Data_Field")); // câmpurile lipsă din cip (și tipul documentului) rămân cele optice
 			RegulaMrzMapper.ApplyXml(scann, fields.ToString(), result.DocumentTypeXmlPath == null ? null : File.ReadAllText(result.DocumentTypeXmlPath));
 		}
 		else
