@@ -84,7 +84,7 @@ public partial class MainForm : Form
 		ShowScan(null);
 		if (Program.cfgScan.ScanModel == TorvinixScanner.ScanModel) StartTorvinix();
 		if (Program.cfgScan.idocStoma) Program.StartPrintServer(9001);
-		if (Program.cfgScan.ScanModel == 6) Load += (_, _) => StartRegula();
+		if (Program.cfgScan.ScanModel == 6) StartRegula();
 	}
 
 	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului; un document citit (imagine dată) se și exportă.</summary>

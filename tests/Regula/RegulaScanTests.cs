@@ -43,7 +43,7 @@ public class RegulaScanTests
         File.WriteAllText(Path.Combine(dir, "mrz.txt"), mrz);
         foreach (var image in new[] { "vis.jpg", "uv.jpg" }) File.WriteAllBytes(Path.Combine(dir, image), Jpeg());
         Environment.SetEnvironmentVariable("PASSPR40_DOCUMENT", dir);
-        Program.cfgScan = new Program.Config { ScanModel = 6, UVScann = true };
+        Program.cfgScan = new Program.Config { ScanModel = 6, UVScann = true, VisibleWindows = false }; // ascunsă: cititorul pornește și așa
         MainForm.scann = new MainForm.ID();
         using (var form = new MainForm())
         {
