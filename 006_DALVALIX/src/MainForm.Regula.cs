@@ -64,7 +64,7 @@ public partial class MainForm
 		ScanRegula();
 	}
 
-	private void ScanRegula()
+	private async void ScanRegula()
 	{
 		regulaBusy = true;
 		try
@@ -79,7 +79,7 @@ public partial class MainForm
 				? RegulaRfidExpectation.FromDocumentTypeXml(result.DocumentTypeXmlPath == null ? null : File.ReadAllText(result.DocumentTypeXmlPath))
 				: RegulaRfidExpectation.Status.NotExpected;
 			if (chip == RegulaRfidExpectation.Status.NotExpected) ShowRegulaScan();
-			else if (chip != RegulaRfidExpectation.Status.ExpectedOnBack) ReadRegulaChip(result);
+			else if (chip != RegulaRfidExpectation.Status.ExpectedOnBack) await ReadRegulaChip(result); // ocupat până se termină citirea cipului
 			else
 			{
 				regulaFlipPending = result;
@@ -98,7 +98,7 @@ public partial class MainForm
 	}
 
 	/// <summary>Citește cipul prin worker (CEI cu PIN și CAN, pașaport cu cheia MRZ) și ia câmpurile lui în <see cref="scann"/>.</summary>
-	private async void ReadRegulaChip(RegulaNativeScanner.ScanResult result)
+	private async Task ReadRegulaChip(RegulaNativeScanner.ScanResult result)
 	{
 		bool cei = scann.Tip == "ID";
 		string pin = "", can = "";
