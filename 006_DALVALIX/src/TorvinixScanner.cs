@@ -167,6 +167,7 @@ public static class TorvinixScanner
 	/// <returns>true if an engine was found.</returns>
 	public static bool TryDetect()
 	{
+		if (IsDetected) return true; // a second init/release would close the scanner's open session
 		try
 		{
 			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
