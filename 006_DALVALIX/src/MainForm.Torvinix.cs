@@ -46,7 +46,7 @@ public partial class MainForm
 		}
 		torvinix.Connect(0);
 		torvinix.m_sConfig.sDocDetectInfo.nTimeout = TorvinixNoDocumentSeconds;
-		FormClosed += (_, _) => { torvinix.StopDocDetect(); torvinix.Disconnect(); torvinix.Destroy(); };
+		Disposed += (_, _) => { torvinix.StopDocDetect(); torvinix.Disconnect(); torvinix.Destroy(); };
 		int result = torvinix.StartDocDetect();
 		torvinixStatus.Text = result == RealPassSDK.RP_SUCCESS ? "Torvinix: așezați documentul pe cititor" : $"Torvinix: cititorul nu pornește ({result})";
 	}
