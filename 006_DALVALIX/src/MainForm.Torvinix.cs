@@ -131,16 +131,15 @@ public partial class MainForm
 		if (!parsed) return null;
 
 		string Text(byte[] b) => Encoding.ASCII.GetString(b).TrimEnd('\0').Trim();
-		string Country(string code) => Program.country != null && Program.country.TryGetValue(code, out string name) ? name : code;
 		string birth = Text(m.strBirth), optional = Text(m.strOptional);
 		// CNP: numărul personal întreg sau, pe cartea de identitate veche, prima cifră și ultimele șase.
 		string cnp = new[] { optional, Text(m.strOptional2), optional.Length == 7 ? optional[0] + birth + optional.Substring(1) : "" }
 			.FirstOrDefault(c => c.Length == 13 && c.All(char.IsDigit)) ?? "";
 		var xml = new XElement("Torvinix", new (string Type, string Value)[]
 		{
-			("0", Text(m.strDocType)), ("1", Country(Text(m.strIssuingState))), ("2", Text(m.strDocNum)), ("3", Text(m.strExpiry)),
+			("0", Text(m.strDocType)), ("1", Text(m.strIssuingState)), ("2", Text(m.strDocNum)), ("3", Text(m.strExpiry)),
 			("5", birth), ("7", cnp), ("8", Text(m.strSurname)), ("9", Text(m.strGivenNames)), ("12", Text(m.strSex)),
-			("26", Country(Text(m.strNationality))),
+			("26", Text(m.strNationality)),
 		}.Select(f => new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Type), new XElement("Buf_Text", f.Value))));
 		ID id = new ID();
 		RegulaMrzMapper.ApplyXml(id, xml.ToString());

@@ -24,7 +24,9 @@ namespace DALVALIX
                 .GroupBy(x => x.Type ?? "", StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
             string Get(string code) => fields.TryGetValue(code, out var v) ? v : "";
-            target.Numele = Get("8"); target.Prenumele = Get("9"); target.Nationalitatea = Get("26"); target.Tara = Get("1"); target.Sex = Get("12");
+            // Țara și naționalitatea cu numele din countrycodes.dat (ambele cititoare), codul când lipsește.
+            string Country(string code) => Program.country != null && Program.country.TryGetValue(code, out string name) ? name : code;
+            target.Numele = Get("8"); target.Prenumele = Get("9"); target.Nationalitatea = Country(Get("26")); target.Tara = Country(Get("1")); target.Sex = Get("12");
             string rawDocNumber = Get("2");
             if (Get("0").StartsWith("I", StringComparison.OrdinalIgnoreCase) && rawDocNumber.Length >= 3 && char.IsLetter(rawDocNumber[0]) && char.IsLetter(rawDocNumber[1]))
             {
