@@ -86,7 +86,8 @@ public partial class MainForm
 		switch (format)
 		{
 			case "JSON":
-				JArray list = add ? JArray.Parse(File.ReadAllText(file)) : new JArray();
+				JToken old = add ? JToken.Parse(File.ReadAllText(file)) : new JArray();
+				JArray list = old as JArray ?? new JArray(old); // un fișier SINGLE (un obiect) devine primul element
 				list.Add(JObject.FromObject(scann));
 				File.WriteAllText(file, (multiple ? list : list[0]).ToString(Formatting.Indented));
 				break;
