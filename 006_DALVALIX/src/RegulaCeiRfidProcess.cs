@@ -4,7 +4,7 @@ using DALVALIX.Protection;
 namespace DALVALIX
 {
     /// <summary>
-    /// Conținut extra al cipului, cachat de ultima citire CEI reușită (per-sesiune DalviVia).
+    /// Citirea cipului prin worker (CEI cu PIN și CAN, pașaport cu cheia MRZ, după mod); extra și portretul ultimei citiri reușite rămân cachate (per-sesiune).
     /// </summary>
     internal static class RegulaCeiRfidProcess
     {
