@@ -1,5 +1,4 @@
 #pragma warning disable CS0436 // RuntimeHelpers below is meant to hide the framework's for the compiler.
-using System.Security.Cryptography;
 
 // What the code calls from newer .NET that neither .NET Framework 4.8 nor the Polyfill package gives: the smallest
 // equivalents, so the sources stay as written.
@@ -43,15 +42,6 @@ namespace DALVALIX
         extension(Array)
         {
             public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
-        }
-
-        extension(HMACSHA256)
-        {
-            public static byte[] HashData(byte[] key, byte[] source)
-            {
-                using var hmac = new HMACSHA256(key);
-                return hmac.ComputeHash(source);
-            }
         }
 
         extension(Application)
