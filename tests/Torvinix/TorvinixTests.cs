@@ -15,8 +15,17 @@ namespace Tests.TorvinixReader;
 using DalviVia::DALVALIX;
 
 /// <summary>The Torvinix scan (ScanModel 7) through the RealPassSDK stand-in, whose document is the REALPASS_DOCUMENT folder.</summary>
-public class TorvinixTests
+public class TorvinixTests : IDisposable
 {
+	readonly System.Collections.Generic.List<string> dirs = new();
+
+	/// <summary>After each test (its finally): no document left for later tests, no temp folders.</summary>
+	public void Dispose()
+	{
+		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", null);
+		dirs.ForEach(d => Directory.Delete(d, true));
+	}
+
 	const string PassportL1 = "P<ROUPOPESCU<<ION<MIHAI<<<<<<<<<<<<<<<<<<<<<";
 	const string PassportL2 = "0512345673ROU8503127M30011561850312400012<74";
 	static readonly string[] IdCard = { "IDROURX123456<92920704123455<<", "9207042F3107047ROU<<<<<<<<<<<8", "IONESCU<<MARIA<<<<<<<<<<<<<<<<" };
@@ -33,10 +42,11 @@ public class TorvinixTests
 	}
 
 	/// <summary>A document folder: MRZ lines, page images, and with a chip DG1 (its MRZ) and DG2 (its face image or none).</summary>
-	static string Document(string[] mrz, bool chip = true, bool dg2Image = true, bool ePhoto = false)
+	string Document(string[] mrz, bool chip = true, bool dg2Image = true, bool ePhoto = false)
 	{
 		string dir = Path.Combine(Path.GetTempPath(), "torvinix-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
+		dirs.Add(dir);
 		if (mrz.Length == 0) return dir;
 		File.WriteAllLines(Path.Combine(dir, "mrz.txt"), mrz);
 		foreach (string name in new[] { "wh", "uv", "photo" }) File.WriteAllBytes(Path.Combine(dir, name + ".bmp"), Image(ImageFormat.Bmp));
