@@ -134,9 +134,10 @@ public partial class MainForm
 		ShowRegulaScan();
 	}
 
-	/// <summary>Arată (și exportă) documentul citit; unul expirat sau invalid deschide InvalidAlert.</summary>
+	/// <summary>Arată (și exportă) documentul citit, cu portretul din cip când a fost citit; unul expirat sau invalid deschide InvalidAlert.</summary>
 	private void ShowRegulaScan()
 	{
+		portraitBox.Image = TorvinixEDoc.DecodePortrait(RegulaCeiRfidProcess.LastPortraitBase64 is { } chipPortrait ? Convert.FromBase64String(chipPortrait) : null);
 		ShowScan(regulaVis);
 		if (scann.Doc_Expirat) new InvalidAlert("Documentul este expirat.").Show(this);
 		else if (!scann.ID_Valid) new InvalidAlert("Documentul nu este valid.").Show(this);

@@ -19,7 +19,6 @@ public partial class MainForm
 	private RealPassSDK torvinix;
 	private TorvinixRead torvinixRead = new();
 	internal Label torvinixStatus;
-	internal PictureBox torvinixPortrait;
 
 	/// <summary>Ce a dat SDK-ul pentru documentul citit acum.</summary>
 	private sealed class TorvinixRead
@@ -33,9 +32,7 @@ public partial class MainForm
 	private void StartTorvinix()
 	{
 		torvinixStatus = new Label { AutoSize = true, Location = new Point(140, 360), ForeColor = Color.Silver, Name = "torvinixStatus" };
-		torvinixPortrait = new PictureBox { Location = new Point(380, 180), Size = new Size(90, 120), SizeMode = PictureBoxSizeMode.Zoom, Name = "torvinixPortrait" };
 		Controls.Add(torvinixStatus);
-		docImage.Controls.Add(torvinixPortrait);
 		if (!IsHandleCreated) CreateHandle();
 		torvinix = new RealPassSDK { m_bLog = false };
 		if (torvinix.Create(TorvinixEvent, TorvinixData) != RealPassSDK.RP_SUCCESS)
@@ -109,7 +106,7 @@ public partial class MainForm
 		{
 			scann = id ?? new ID();
 			UVImage = Program.cfgScan.UVScann ? read.Uv : null;
-			torvinixPortrait.Image = portrait;
+			portraitBox.Image = portrait;
 			ShowScan(read.White);
 		});
 	}

@@ -70,6 +70,8 @@ public partial class MainForm : Form
 
 	private IContainer components;
 	private PictureBox docImage;
+	/// <summary>Portretul documentului (din cip), peste imaginea lui; îl completează fluxurile de scanare.</summary>
+	internal PictureBox portraitBox;
 	private Label[] values;
 	public Label DBStatus;
 	public Label wSStatus;
@@ -189,6 +191,8 @@ public partial class MainForm : Form
 		docImage.Size = new Size(480, 320);
 		docImage.SizeMode = PictureBoxSizeMode.Zoom;
 		Controls.Add(docImage);
+		portraitBox = new PictureBox { Location = new Point(380, 180), Size = new Size(90, 120), SizeMode = PictureBoxSizeMode.Zoom, Name = "portraitBox" };
+		docImage.Controls.Add(portraitBox);
 		values = new Label[fields.Length];
 		for (int i = 0; i < fields.Length; i++)
 		{

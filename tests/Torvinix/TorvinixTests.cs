@@ -83,7 +83,7 @@ public class TorvinixTests : IDisposable
 			(MainForm.scann.Numele, MainForm.scann.Prenumele, MainForm.scann.Tip, MainForm.scann.ID_Nr, MainForm.scann.CNP));
 		Assert.Equal(new DateTime(1985, 3, 12), MainForm.scann.Data_Nasterii);
 		Assert.NotNull(MainForm.UVImage);
-		Assert.NotNull(form.torvinixPortrait.Image);
+		Assert.NotNull(form.portraitBox.Image);
 		Assert.Equal("DG2_JPEG", TorvinixEDoc.LastPortraitSource);
 		form.Close();
 	}
