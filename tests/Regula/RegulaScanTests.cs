@@ -61,6 +61,38 @@ public class RegulaScanTests
         Directory.Delete(dir, true);
     }
 
+    [Fact]
+    public void MainForm_CeiChipReadAsksPinAndCanAndReportsTheWorkersRefusalKeepingTheSeriesSplit()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "regula-" + Guid.NewGuid().ToString("N"))).FullName;
+        foreach (var file in new[] { "mrz.txt", "dg1.txt" }) File.WriteAllText(Path.Combine(dir, file), IdCard);
+        File.WriteAllBytes(Path.Combine(dir, "vis.jpg"), Jpeg());
+        Environment.SetEnvironmentVariable("PASSPR40_DOCUMENT", dir);
+        Program.cfgScan = new Program.Config { ScanModel = 6, RFIDScann = true };
+        MainForm.scann = new MainForm.ID();
+        string report = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.OfType<pincan>().FirstOrDefault(d => d.Tag == null);
+            var message = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not pincan and not MainForm and not splashscreen);
+            if (dialog != null)
+            {
+                dialog.Tag = 1;
+                (dialog.Controls["CAN"].Text, dialog.Controls["PIN"].Text) = ("123456", "1234");
+                dialog.BeginInvoke(new Action(((Button)dialog.Controls["savepincan"]).PerformClick));
+            }
+            else if (message != null) { report = message.Text; message.Close(); }
+        };
+        timer.Start();
+        using (var form = new MainForm())
+        {
+            Pump(() => report != null && form.Controls.Find("field4", false)[0].Text == "RX");
+            Assert.Equal(("RFID", "RX", "1234567"), (report, MainForm.scann.ID_Seria, MainForm.scann.ID_Nr));
+        }
+        Directory.Delete(dir, true);
+    }
+
     static string MrzXml(params (int Type, string Text)[] fields) => new XElement("DocVisualExtendedInfo", fields.Select(f =>
         new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Type), new XElement("Buf_Text", f.Text)))).ToString();
 
