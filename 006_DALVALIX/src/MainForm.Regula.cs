@@ -64,7 +64,7 @@ public partial class MainForm
 		ScanRegula();
 	}
 
-	private void ScanRegula()
+	private async void ScanRegula()
 	{
 		regulaBusy = true;
 		try
@@ -79,7 +79,7 @@ public partial class MainForm
 				? RegulaRfidExpectation.FromDocumentTypeXml(result.DocumentTypeXmlPath == null ? null : File.ReadAllText(result.DocumentTypeXmlPath))
 				: RegulaRfidExpectation.Status.NotExpected;
 			if (chip == RegulaRfidExpectation.Status.NotExpected) ShowRegulaScan();
-			else if (chip != RegulaRfidExpectation.Status.ExpectedOnBack) ReadRegulaChip(result);
+			else if (chip != RegulaRfidExpectation.Status.ExpectedOnBack) await ReadRegulaChip(result); // ocupat până se termină citirea cipului
 			else
 			{
 				regulaFlipPending = result;
@@ -98,7 +98,7 @@ public partial class MainForm
 	}
 
 	/// <summary>Citește cipul prin worker (CEI cu PIN și CAN, pașaport cu cheia MRZ) și ia câmpurile lui în <see cref="scann"/>.</summary>
-	private async void ReadRegulaChip(RegulaNativeScanner.ScanResult result)
+	private async Task ReadRegulaChip(RegulaNativeScanner.ScanResult result)
 	{
 		bool cei = scann.Tip == "ID";
 		string pin = "", can = "";
@@ -123,7 +123,8 @@ public partial class MainForm
 		if (chip.Success)
 		{
 			var fields = new XElement("DocVisualExtendedInfo", chip.ChipFields.Select(f =>
-				new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Key), new XElement("Buf_Text", f.Value))));
+				new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Key), new XElement("Buf_Text", f.Value))),
+				XDocument.Parse(mrzXml).Descendants("Document_Text_Data_Field")); // câmpurile lipsă din cip (și tipul documentului) rămân cele optice
 			RegulaMrzMapper.ApplyXml(scann, fields.ToString(), result.DocumentTypeXmlPath == null ? null : File.ReadAllText(result.DocumentTypeXmlPath));
 		}
 		else
@@ -133,9 +134,10 @@ public partial class MainForm
 		ShowRegulaScan();
 	}
 
-	/// <summary>Arată (și exportă) documentul citit; unul expirat sau invalid deschide InvalidAlert.</summary>
+	/// <summary>Arată (și exportă) documentul citit, cu portretul din cip când a fost citit; unul expirat sau invalid deschide InvalidAlert.</summary>
 	private void ShowRegulaScan()
 	{
+		portraitBox.Image = TorvinixEDoc.DecodePortrait(RegulaCeiRfidProcess.LastPortraitBase64 is { } chipPortrait ? Convert.FromBase64String(chipPortrait) : null);
 		ShowScan(regulaVis);
 		if (scann.Doc_Expirat) new InvalidAlert("Documentul este expirat.").Show(this);
 		else if (!scann.ID_Valid) new InvalidAlert("Documentul nu este valid.").Show(this);

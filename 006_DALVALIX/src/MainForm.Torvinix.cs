@@ -19,7 +19,6 @@ public partial class MainForm
 	private RealPassSDK torvinix;
 	private TorvinixRead torvinixRead = new();
 	internal Label torvinixStatus;
-	internal PictureBox torvinixPortrait;
 
 	/// <summary>Ce a dat SDK-ul pentru documentul citit acum.</summary>
 	private sealed class TorvinixRead
@@ -33,9 +32,7 @@ public partial class MainForm
 	private void StartTorvinix()
 	{
 		torvinixStatus = new Label { AutoSize = true, Location = new Point(140, 360), ForeColor = Color.Silver, Name = "torvinixStatus" };
-		torvinixPortrait = new PictureBox { Location = new Point(380, 180), Size = new Size(90, 120), SizeMode = PictureBoxSizeMode.Zoom, Name = "torvinixPortrait" };
 		Controls.Add(torvinixStatus);
-		docImage.Controls.Add(torvinixPortrait);
 		if (!IsHandleCreated) CreateHandle();
 		torvinix = new RealPassSDK { m_bLog = false };
 		if (torvinix.Create(TorvinixEvent, TorvinixData) != RealPassSDK.RP_SUCCESS)
@@ -46,7 +43,7 @@ public partial class MainForm
 		}
 		torvinix.Connect(0);
 		torvinix.m_sConfig.sDocDetectInfo.nTimeout = TorvinixNoDocumentSeconds;
-		FormClosed += (_, _) => { torvinix.StopDocDetect(); torvinix.Disconnect(); torvinix.Destroy(); };
+		Disposed += (_, _) => { torvinix.StopDocDetect(); torvinix.Disconnect(); torvinix.Destroy(); };
 		int result = torvinix.StartDocDetect();
 		torvinixStatus.Text = result == RealPassSDK.RP_SUCCESS ? "Torvinix: așezați documentul pe cititor" : $"Torvinix: cititorul nu pornește ({result})";
 	}
@@ -109,7 +106,7 @@ public partial class MainForm
 		{
 			scann = id ?? new ID();
 			UVImage = Program.cfgScan.UVScann ? read.Uv : null;
-			torvinixPortrait.Image = portrait;
+			portraitBox.Image = portrait;
 			ShowScan(read.White);
 		});
 	}
@@ -131,16 +128,15 @@ public partial class MainForm
 		if (!parsed) return null;
 
 		string Text(byte[] b) => Encoding.ASCII.GetString(b).TrimEnd('\0').Trim();
-		string Country(string code) => Program.country != null && Program.country.TryGetValue(code, out string name) ? name : code;
 		string birth = Text(m.strBirth), optional = Text(m.strOptional);
 		// CNP: numărul personal întreg sau, pe cartea de identitate veche, prima cifră și ultimele șase.
 		string cnp = new[] { optional, Text(m.strOptional2), optional.Length == 7 ? optional[0] + birth + optional.Substring(1) : "" }
 			.FirstOrDefault(c => c.Length == 13 && c.All(char.IsDigit)) ?? "";
 		var xml = new XElement("Torvinix", new (string Type, string Value)[]
 		{
-			("0", Text(m.strDocType)), ("1", Country(Text(m.strIssuingState))), ("2", Text(m.strDocNum)), ("3", Text(m.strExpiry)),
+			("0", Text(m.strDocType)), ("1", Text(m.strIssuingState)), ("2", Text(m.strDocNum)), ("3", Text(m.strExpiry)),
 			("5", birth), ("7", cnp), ("8", Text(m.strSurname)), ("9", Text(m.strGivenNames)), ("12", Text(m.strSex)),
-			("26", Country(Text(m.strNationality))),
+			("26", Text(m.strNationality)),
 		}.Select(f => new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Type), new XElement("Buf_Text", f.Value))));
 		ID id = new ID();
 		RegulaMrzMapper.ApplyXml(id, xml.ToString());
