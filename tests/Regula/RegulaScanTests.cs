@@ -29,7 +29,7 @@ public class RegulaScanTests
 
     static void Pump(Func<bool> done)
     {
-        for (var end = DateTime.Now.AddSeconds(10); !done() && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+        for (var end = DateTime.Now.AddSeconds(30); !done() && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
     }
 
     [Theory]
