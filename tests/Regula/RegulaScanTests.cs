@@ -85,12 +85,28 @@ public class RegulaScanTests
             else if (message != null) { report = message.Text; message.Close(); }
         };
         timer.Start();
-        using (var form = new MainForm())
+        // Mono's form context posts to the thread of the process's first control (an earlier test's thread, where nothing
+        // pumps): the await after the worker comes back to this thread through the window instead.
+        var (context, autoInstall) = (SynchronizationContext.Current, WindowsFormsSynchronizationContext.AutoInstall);
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        try
         {
+            using var form = new MainForm();
+            SynchronizationContext.SetSynchronizationContext(new WindowContext(form));
             Pump(() => report != null && form.Controls.Find("field4", false)[0].Text == "RX");
             Assert.Equal(("RFID", "RX", "1234567"), (report, MainForm.scann.ID_Seria, MainForm.scann.ID_Nr));
         }
+        finally
+        {
+            WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
         Directory.Delete(dir, true);
+    }
+
+    sealed class WindowContext(Control window) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object state) => window.BeginInvoke(callback, state);
     }
 
     static string MrzXml(params (int Type, string Text)[] fields) => new XElement("DocVisualExtendedInfo", fields.Select(f =>
