@@ -107,7 +107,7 @@ public partial class MainForm
 			scann = id ?? new ID();
 			UVImage = Program.cfgScan.UVScann ? read.Uv : null;
 			portraitBox.Image = portrait;
-			ShowScan(read.White);
+			ShowScan(read.White, id != null);
 		});
 	}
 

@@ -89,12 +89,12 @@ public partial class MainForm : Form
 		if (Program.cfgScan.ScanModel == 6) StartRegula();
 	}
 
-	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului; un document citit (imagine dată) se și exportă.</summary>
-	public void ShowScan(Image document)
+	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului; un document citit (imagine dată, <paramref name="read"/>) se și exportă.</summary>
+	public void ShowScan(Image document, bool read = true)
 	{
 		if (InvokeRequired)
 		{
-			Invoke(new Action(() => ShowScan(document)));
+			Invoke(new Action(() => ShowScan(document, read)));
 			return;
 		}
 		for (int i = 0; i < fields.Length; i++)
@@ -103,7 +103,7 @@ public partial class MainForm : Form
 		}
 		values[fields.Length - 1].ForeColor = scann.Doc_Expirat ? Color.Red : Color.Lime;
 		docImage.Image = document;
-		if (document != null) ScanExport(document);
+		if (document != null && read) ScanExport(document);
 	}
 
 	/// <summary>Aduce fereastra în față (tasta ActivateWindow sau dublu-clic pe pictograma din tray).</summary>

@@ -42,7 +42,7 @@ public class TorvinixTests : IDisposable
 	}
 
 	/// <summary>A document folder: MRZ lines, page images, and with a chip DG1 (its MRZ) and DG2 (its face image or none).</summary>
-	string Document(string[] mrz, bool chip = true, bool dg2Image = true, bool ePhoto = false)
+	string Document(string[] mrz, bool chip = true, bool dg2Image = true, bool ePhoto = false, byte[] dg2 = null)
 	{
 		string dir = Path.Combine(Path.GetTempPath(), "torvinix-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
@@ -52,7 +52,7 @@ public class TorvinixTests : IDisposable
 		foreach (string name in new[] { "wh", "uv", "photo" }) File.WriteAllBytes(Path.Combine(dir, name + ".bmp"), Image(ImageFormat.Bmp));
 		if (!chip) return dir;
 		File.WriteAllBytes(Path.Combine(dir, "dg1.bin"), Tlv(new byte[] { 0x61 }, Tlv(new byte[] { 0x5F, 0x1F }, Encoding.ASCII.GetBytes(string.Concat(mrz)))));
-		File.WriteAllBytes(Path.Combine(dir, "dg2.bin"), Tlv(new byte[] { 0x75 }, Tlv(new byte[] { 0x5F, 0x2E }, dg2Image ? Image(ImageFormat.Jpeg) : new byte[64])));
+		File.WriteAllBytes(Path.Combine(dir, "dg2.bin"), Tlv(new byte[] { 0x75 }, Tlv(new byte[] { 0x5F, 0x2E }, dg2 ?? (dg2Image ? Image(ImageFormat.Jpeg) : new byte[64]))));
 		if (ePhoto) File.WriteAllBytes(Path.Combine(dir, "ephoto.jpg"), Image(ImageFormat.Jpeg));
 		return dir;
 	}
@@ -63,10 +63,11 @@ public class TorvinixTests : IDisposable
 	}
 
 	/// <summary>MainForm with ScanModel 7 on the given document; returns once the window's status contains <paramref name="status"/>.</summary>
-	static MainForm Scan(string dir, string status)
+	static MainForm Scan(string dir, string status, string exportFolder = null)
 	{
 		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", dir);
-		Program.cfgScan = new Program.Config { ScanModel = TorvinixScanner.ScanModel, UVScann = true, RFIDScann = true, VisibleWindows = true };
+		Program.cfgScan = new Program.Config { ScanModel = TorvinixScanner.ScanModel, UVScann = true, RFIDScann = true, VisibleWindows = true,
+			SaveScann = exportFolder != null, AutoExport = true, Folder = exportFolder, FileName = "scann", Format = "JSON", Method = "MULTIPLE" };
 		MainForm.scann = new MainForm.ID();
 		MainForm.UVImage = null;
 		var form = new MainForm();
@@ -89,6 +90,18 @@ public class TorvinixTests : IDisposable
 	}
 
 	[Fact]
+	public void Jpeg2000ChipPortraitShowsAndTheProgramGoesOn()
+	{
+		Program.cfgScan = new Program.Config { ScanModel = TorvinixScanner.ScanModel };
+		DalviViaNativeRuntime.Warmup(); // as Program.Main before the window
+		using var jp2 = new ImageMagick.MagickImage(ImageMagick.MagickColors.Gray, 40, 50) { Format = ImageMagick.MagickFormat.Jp2 };
+		using MainForm form = Scan(Document(new[] { PassportL1, PassportL2 }, dg2: jp2.ToByteArray()), "cip citite");
+		Assert.Equal("DG2_JP2", TorvinixEDoc.LastPortraitSource);
+		Assert.NotNull(form.portraitBox.Image);
+		form.Close();
+	}
+
+	[Fact]
 	public void IdCardFillsTheWindow()
 	{
 		using MainForm form = Scan(Document(IdCard), "cip citite");
@@ -104,6 +117,16 @@ public class TorvinixTests : IDisposable
 		using MainForm form = Scan(Document(new string[0]), "niciun document");
 		Assert.Contains("niciun document", form.torvinixStatus.Text);
 		Assert.Null(MainForm.scann.Numele);
+		form.Close();
+	}
+
+	[Fact]
+	public void UnreadDocumentIsShownButNotExported()
+	{
+		string dir = Document(new[] { "XXXXXXXXXX", "1234567890" });
+		using MainForm form = Scan(dir, "MRZ necitit", dir);
+		Assert.NotNull(((PictureBox)form.Controls.Find("docImage", false)[0]).Image);
+		Assert.False(File.Exists(Path.Combine(dir, "scann.json")));
 		form.Close();
 	}
 

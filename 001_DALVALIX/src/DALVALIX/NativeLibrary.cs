@@ -10,9 +10,9 @@ internal static class NativeLibrary
 {
     private static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
-    public static nint Load(string path)
+    public static nint Load(string path, int dlopenFlags = 2)
     {
-        nint handle = IsWindows ? LoadLibrary(path) : dlopen(path, 2);
+        nint handle = IsWindows ? LoadLibrary(path) : dlopen(path, dlopenFlags);
         if (handle == 0) throw new DllNotFoundException(IsWindows ? path : path + ": " + Marshal.PtrToStringAnsi(dlerror()));
         return handle;
     }
