@@ -79,6 +79,7 @@ public partial class MainForm
 	private void TorvinixData(RealPassSDK.DataType type, object data)
 	{
 		TorvinixRead read = torvinixRead;
+		if (data is Bitmap sdkImage) data = new Bitmap(sdkImage); // Mono nu desenează imaginile SDK-ului (citite din fluxul lui) în fereastră; copiile da
 		switch (type)
 		{
 			case RealPassSDK.DataType.DOC_TYPE: read.Type = (RealPassSDK.DocType)data; break;
