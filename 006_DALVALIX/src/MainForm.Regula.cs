@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace DALVALIX;
@@ -120,18 +121,27 @@ public partial class MainForm
 			regula.RestoreOpticalAfterRfid(regulaDevice, reconnect);
 			regulaBusy = false;
 		}
-		if (chip.Success)
-		{
-			var fields = new XElement("DocVisualExtendedInfo", chip.ChipFields.Select(f =>
-				new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Key), new XElement("Buf_Text", f.Value))),
-				XDocument.Parse(mrzXml).Descendants("Document_Text_Data_Field")); // câmpurile lipsă din cip (și tipul documentului) rămân cele optice
-			RegulaMrzMapper.ApplyXml(scann, fields.ToString(), result.DocumentTypeXmlPath == null ? null : File.ReadAllText(result.DocumentTypeXmlPath));
-		}
+		if (chip.Success) ApplyRegulaChip(chip, mrzXml, result.DocumentTypeXmlPath == null ? null : File.ReadAllText(result.DocumentTypeXmlPath));
 		else
 		{
 			MessageBox.Show(this, $"Cipul nu a putut fi citit ({chip.Stage}): {chip.Diagnostic}", "RFID", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 		}
 		ShowRegulaScan();
+	}
+
+	/// <summary>
+	/// Câmpurile cipului peste cele optice (cele lipsă din cip și tipul documentului rămân cele optice) și, din DG11-13,
+	/// județul nașterii și al adresei, ca în fluxul Torvinix: județul după „JUD.”, altfel locul întreg.
+	/// </summary>
+	internal static void ApplyRegulaChip(RegulaPassportRfidReader.Result chip, string mrzXml, string documentTypeXml)
+	{
+		var fields = new XElement("DocVisualExtendedInfo", chip.ChipFields.Select(f =>
+			new XElement("Document_Text_Data_Field", new XElement("FieldType", f.Key), new XElement("Buf_Text", f.Value))),
+			XDocument.Parse(mrzXml).Descendants("Document_Text_Data_Field"));
+		RegulaMrzMapper.ApplyXml(scann, fields.ToString(), documentTypeXml);
+		string County(int type) => !chip.ExtraFields.TryGetValue(type, out string place) ? ""
+			: Regex.Match(place, @"JUD\.?\s*([^,]+)", RegexOptions.IgnoreCase) is { Success: true } m ? m.Groups[1].Value.Trim() : place;
+		(scann.Jud_Nastere, scann.Judet) = (County(6), County(17));
 	}
 
 	/// <summary>Arată (și exportă) documentul citit, cu portretul din cip când a fost citit; unul expirat sau invalid deschide InvalidAlert.</summary>
@@ -143,10 +153,11 @@ public partial class MainForm
 		else if (!scann.ID_Valid) new InvalidAlert("Documentul nu este valid.").Show(this);
 	}
 
-	private void ShowDocumentImage()
+	internal void ShowDocumentImage()
 	{
 		if (docImage.Image == null) return;
 		using var image = new ID_image(docImage.Image, true);
+		image.VisibleChanged += (_, _) => { if (!image.Visible) image.Close(); }; // butonul ei doar o ascunde: închisă, redă fereastra principală
 		image.ShowDialog(this);
 	}
 

@@ -65,7 +65,7 @@ public partial class MainForm : Form
 		("Județ naștere", s => s.Jud_Nastere),
 		("Județ", s => s.Judet),
 		("Data expirării", s => s.Data_Expirarii == default ? "" : s.Data_Expirarii.ToString("dd.MM.yyyy")),
-		("Stare", s => s.Data_Expirarii == default ? "" : s.Doc_Expirat ? "Expirat" : s.ID_Valid ? "Valid" : "Invalid"),
+		("Stare", s => s.Tip == null ? "" : s.Doc_Expirat ? "Expirat" : s.ID_Valid ? "Valid" : "Invalid"),
 	};
 
 	private IContainer components;
@@ -101,8 +101,9 @@ public partial class MainForm : Form
 		{
 			values[i].Text = fields[i].Value(scann) ?? "";
 		}
-		values[fields.Length - 1].ForeColor = scann.Doc_Expirat ? Color.Red : Color.Lime;
+		values[fields.Length - 1].ForeColor = scann.ID_Valid ? Color.Lime : Color.Red;
 		docImage.Image = document;
+		portraitBox.Visible = portraitBox.Image != null;
 		if (document != null && read) ScanExport(document);
 	}
 
@@ -138,15 +139,11 @@ public partial class MainForm : Form
 		HotKey(e.KeyValue);
 	}
 
-	protected override void SetVisibleCore(bool value)
+	protected override void OnShown(EventArgs e)
 	{
-		// VisibleWindows=false: pornește ascunsă; o aduce tasta ActivateWindow sau tray-ul.
-		if (value && !Program.cfgScan.VisibleWindows && !showRequested)
-		{
-			if (!IsHandleCreated) CreateHandle();
-			value = false;
-		}
-		base.SetVisibleCore(value);
+		base.OnShown(e);
+		// VisibleWindows=false: se ascunde odată arătată (bucla de mesaje merge mai departe); o aduce tasta ActivateWindow sau tray-ul.
+		if (!Program.cfgScan.VisibleWindows && !showRequested) Hide();
 	}
 
 	protected override void OnHandleCreated(EventArgs e)

@@ -2,6 +2,7 @@ extern alias DalviVia;
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -69,7 +70,7 @@ public class StartupTests
     public void MainForm_shows_the_fields_of_the_scanned_document(bool expired, string state)
     {
         Program.cfgScan = new Program.Config();
-        MainForm.scann = new MainForm.ID { Numele = "POPESCU", Prenumele = "ION", CNP = "1800101221144", ID_Seria = "XV", ID_Nr = "123456",
+        MainForm.scann = new MainForm.ID { Tip = "ID", Numele = "POPESCU", Prenumele = "ION", CNP = "1800101221144", ID_Seria = "XV", ID_Nr = "123456",
             Data_Nasterii = new DateTime(1980, 1, 1), Varsta = 46, Data_Expirarii = new DateTime(expired ? 2020 : 2030, 1, 1), Doc_Expirat = expired, ID_Valid = !expired };
         using var image = new Bitmap(40, 30);
         using var form = new MainForm();
@@ -79,16 +80,50 @@ public class StartupTests
         Assert.Equal(("POPESCU", "ION", "1800101221144", "XV", "123456"), (Field(0), Field(1), Field(2), Field(4), Field(5)));
         Assert.Equal(("01.01.1980", "46", state), (Field(7), Field(8), Field(14)));
         Assert.Same(image, ((PictureBox)form.Controls.Find("docImage", false)[0]).Image);
+        Assert.False(form.portraitBox.Visible);
     }
 
     [Fact]
-    public void MainForm_starts_hidden_without_VisibleWindows_until_ActivateWindow()
+    public void MainForm_gets_its_window_back_when_the_image_window_closes()
     {
-        Program.cfgScan = new Program.Config { VisibleWindows = false };
+        Program.cfgScan = new Program.Config();
         using var form = new MainForm();
         form.Show();
-        Assert.False(form.Visible);
-        form.ActivateWindow();
-        Assert.True(form.Visible);
+        form.ShowScan(new Bitmap(40, 30));
+        bool stuck = false;
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            var image = Application.OpenForms.OfType<ID_image>().FirstOrDefault();
+            if (image?.Visible == true) ((Button)image.Controls.Find("guna2CircleButton1", true)[0]).PerformClick();
+            else if (image != null) (stuck, image.DialogResult) = (true, DialogResult.Cancel);
+        };
+        timer.Start();
+        form.ShowDocumentImage();
+        Assert.False(stuck);
+        Assert.True(form.Enabled);
+    }
+
+    [Fact]
+    public void MainForm_starts_hidden_without_VisibleWindows_keeps_its_loop_running_until_ActivateWindow()
+    {
+        Program.cfgScan = new Program.Config { VisibleWindows = false };
+        bool hidden = false, shown = false;
+        // Its own thread: a message loop that stops running leaves the thread behind and fails the test, instead of hanging the run.
+        var thread = new System.Threading.Thread(() =>
+        {
+            using var form = new MainForm();
+            using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (_, _) =>
+            {
+                if (form.Visible) (shown, _) = (true, form.BeginInvoke(new Action(form.Close))); // BeginInvoke: the loop runs too
+                else (hidden, _) = (true, form.BeginInvoke(new Action(form.ActivateWindow)));
+            };
+            timer.Start();
+            Application.Run(form);
+        }) { IsBackground = true };
+        thread.Start();
+        Assert.True(thread.Join(30000));
+        Assert.True(hidden && shown);
     }
 }

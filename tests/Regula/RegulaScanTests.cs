@@ -125,6 +125,18 @@ public class RegulaScanTests
         Assert.Equal((type, series, number, mappedCnp, birthDate), (id.Tip, id.ID_Seria, id.ID_Nr, id.CNP, id.Data_Nasterii.ToString("yyyy-MM-dd")));
     }
 
+    [Fact]
+    public void ChipRead_FillsTheCountiesFromDg11()
+    {
+        MainForm.scann = new MainForm.ID();
+        var chip = new RegulaPassportRfidReader.Result(true, "EID_CHIP", "", new System.Collections.Generic.Dictionary<int, string>())
+        {
+            ExtraFields = new System.Collections.Generic.Dictionary<int, string> { [6] = "SACELE, JUD. BRASOV", [17] = "JUD. CLUJ, MUN. CLUJ-NAPOCA, STR. EXEMPLU NR.1" },
+        };
+        MainForm.ApplyRegulaChip(chip, MrzXml((0, "ID"), (2, "RX1234567"), (8, "IONESCU")), null);
+        Assert.Equal(("IONESCU", "BRASOV", "CLUJ"), (MainForm.scann.Numele, MainForm.scann.Jud_Nastere, MainForm.scann.Judet));
+    }
+
     [Theory]
     [InlineData("<d><RFID_Presence>2</RFID_Presence></d>", "ExpectedOnBack")]
     [InlineData("<d><RFIDPresence>rfpMainPage</RFIDPresence></d>", "ExpectedOnFront")]
