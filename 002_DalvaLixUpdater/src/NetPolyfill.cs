@@ -17,6 +17,12 @@ internal static class NetPolyfill
                 : path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && path[2] is '\\' or '/');
     }
 
+    extension(Environment)
+    {
+        // The updater's own exe: Polyfill's (the process's main module) is the runtime under Mono.
+        public static string ProcessPath => typeof(NetPolyfill).Assembly.Location;
+    }
+
     extension(SHA256)
     {
         public static Task<byte[]> HashDataAsync(Stream source) => Task.Run(() =>

@@ -58,6 +58,27 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal($"v{int.Parse(digits[..^2])}.{digits[^2..]}", ReleasePackage.DisplayWithV);
     }
 
+    [Fact]
+    public async Task RunAsync_InstallsThePayload_WithTheUpdaterAsUninstaller_AndRegistersIt()
+    {
+        // Under Mono Program Files is an empty path: the install goes to SolmeMex/DalvaLix in the current folder, the entry
+        // to HKEY_LOCAL_MACHINE under build.sh's scratch MONO_REGISTRY_PATH.
+        string cwd = Directory.GetCurrentDirectory(), install = Path.Combine(dir, "SolmeMex", "DalvaLix");
+        string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + ReleasePackage.RegistryKeyName;
+        Directory.SetCurrentDirectory(dir);
+        try
+        {
+            string exe = await DalvaLixUpdater.Updater.RunAsync(null, new UpdaterSettings(), new Progress<string>(), new Progress<int>());
+            Assert.Equal(Path.Combine(install, "DalviVia.exe"), exe);
+            Assert.True(File.Exists(exe));
+            Assert.True(File.ReadAllBytes(typeof(ReleasePackage).Assembly.Location).SequenceEqual(File.ReadAllBytes(Path.Combine(install, "DalvaLixUninstall.exe"))));
+            using var k = Registry.LocalMachine.OpenSubKey(key);
+            Assert.Equal("DalvaLix", k.GetValue("DisplayName"));
+            Assert.Equal(install, k.GetValue("InstallLocation"));
+        }
+        finally { Directory.SetCurrentDirectory(cwd); Registry.LocalMachine.DeleteSubKeyTree(key, false); }
+    }
+
     [Theory]
     [InlineData("ID Scanner", "2.9", false)]
     [InlineData("Alt Program", "99.0", false)]
