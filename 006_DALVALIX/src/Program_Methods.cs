@@ -345,8 +345,7 @@ namespace DALVALIX
                 WindowStyle = ProcessWindowStyle.Hidden,
             };
 
-            var printServer = System.Diagnostics.Process.Start(startInfo);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { if (!printServer.HasExited) printServer.Kill(); };
+            System.Diagnostics.Process.Start(startInfo);
             Console.WriteLine($"PrintLabel Server started on port {port}.");
         }
         #endregion

@@ -820,6 +820,8 @@ namespace DALVALIX
 
         private static void RunDSPCount(string dateRange, string Trim)
         {
+            pacientiValues.Clear();
+            kermaValues.Clear();
             string queryFilePath = "count.sql";
             string queryFilePath2 = "dose.sql";
             string outputFilePath = $@"{Raportare.Path}\Based\Raportare-{Trim}.txt";
@@ -974,7 +976,7 @@ namespace DALVALIX
             int port = 587;  // Portul SMTP
             string smtpServer = "mail.clinic.example";  // Serverul SMTP
             string password = "YOUR_SMTP_PASSWORD";  // Parola
-            string excelFilePath = $"{Raportare.Path}\\Final\\Raport-{trimestruSelectat}.xlsx"; // Calea catre raportul completat (nu sablonul)
+            string excelFilePath = $"{Raportare.Path}\\Final\\Raport-{trimestruSelectat}.xlsx"; // Calea catre raportul completat al trimestrului (Final)
 
             try
             {
@@ -1044,8 +1046,6 @@ namespace DALVALIX
                 {
                     ws.Cell(cells[41]).Value = 0;
                 }
-                pacientiValues.Clear();
-                kermaValues.Clear();
                 ws = workbook.Worksheets.FirstOrDefault(ws => ws.Name == Raportare.sheetUnitate);
                 var cellUnit = Raportare.CellsUnit.Split(',');
                 ws.Cell(cellUnit[0]).Value = startDate.Year.ToString();

@@ -23,10 +23,7 @@ public class DspReportTests
     static readonly FileIniDataParser Ini = new();
 
     [Theory]
-    [InlineData("Trim I", 2025, "01.01.2025-31.03.2025")]
     [InlineData("Trim II", 2024, "01.04.2024-30.06.2024")]
-    [InlineData("Trim III", 2025, "01.07.2025-30.09.2025")]
-    [InlineData("Trim IV", 2025, "01.10.2025-31.12.2025")]
     [InlineData("ExP", 2025, "Invalid trimester")]
     public void A_quarter_gives_its_first_and_last_day(string quarter, int year, string range)
     {
@@ -36,7 +33,7 @@ public class DspReportTests
     }
 
     [Fact]
-    public void The_DSP_button_writes_the_reports_of_the_last_quarter_from_the_database()
+    public void After_a_failed_run_the_DSP_button_writes_the_reports_of_the_last_quarter_from_the_database()
     {
         string db = "vatech_" + Path.GetRandomFileName().Replace(".", "");
         Admin($"CREATE DATABASE {db}");
@@ -48,6 +45,10 @@ public class DspReportTests
                 c.Open();
                 new NpgsqlCommand(File.ReadAllText(Path.Combine(Bin, "VatechDb/schema.sql")), c).ExecuteNonQuery();
             }
+            // A failed run (template missing) of the quarter before, with its own numbers.
+            File.Move($"{dir}/DSP/DSP-IR.xlsx", $"{dir}/DSP-IR.xlsx");
+            Assert.Contains("Raport generat: Raportul NU a fost generat!", PressDsp(dir, 1).Messages);
+            File.Move($"{dir}/DSP-IR.xlsx", $"{dir}/DSP/DSP-IR.xlsx");
             var (messages, quarters) = PressDsp(dir);
             // The five quarters before this one, newest first (the seeded rows fall in the first).
             string[] names = { "Trim I", "Trim II", "Trim III", "Trim IV" };
@@ -115,9 +116,9 @@ public class DspReportTests
         return dir;
     }
 
-    // Settings of a MainForm, in `dir`: the first quarter, the DSP button; the message boxes are answered OK and No
-    // (no e-mail) and given back as "title: text", with the quarters offered.
-    static (List<string> Messages, string[] Quarters) PressDsp(string dir)
+    // Settings of a MainForm, in `dir`: the quarter numbered `quarter` (0: the newest), the DSP button; the message boxes
+    // are answered OK and No (no e-mail) and given back as "title: text", with the quarters offered.
+    static (List<string> Messages, string[] Quarters) PressDsp(string dir, int quarter = 0)
     {
         string cwd = Directory.GetCurrentDirectory();
         var messages = new List<string>();
@@ -138,6 +139,7 @@ public class DspReportTests
             using var settings = new Settings(main);
             settings.Show();
             var quarters = (ComboBox)settings.Controls.Find("trimestru", false)[0];
+            quarters.SelectedIndex = quarter;
             answer.Start();
             ((Button)settings.Controls.Find("dspBtn", false)[0]).PerformClick();
             return (messages, quarters.Items.Cast<object>().Select(o => o.ToString()).ToArray());

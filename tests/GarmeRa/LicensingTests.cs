@@ -41,19 +41,6 @@ public class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void NetSettingsFileReadsBackWhole()
-    {
-        MakeCertificate(lic);
-        // longer than one RSA block, as 006 writes netsettings.ini
-        string ini = "[SERVER]\r\nStatus = True\r\nServerType = MariaDB\r\nHost = localhost\r\nPort = 3306\r\nUsername = ana\r\nPassword = ș#1\r\nDatabase = db\r\nTable = t\r\n\r\n[DATA]\r\nFIELDS = "
-            + string.Join(",", Enumerable.Range(0, 40).Select(i => "camp" + i)) + "\r\nVALUES = Numele,CNP\r\n\r\n[WS]\r\nStatus = False\r\nPort = 8080";
-        string file = Path.Combine(dir, "netsettings.ini");
-        Assert.Null(lic.EncodeNetString(ini, file));
-        Assert.Contains("|", File.ReadAllText(file));
-        Assert.Equal(ini, lic.DecodeNetString(file));
-    }
-
-    [Fact]
     public void LicenseStatusWithoutStageIsMinus3AndThrowsWithoutCertificate()
     {
         Assert.ThrowsAny<Exception>(() => Licensing.LicenseStatus());

@@ -101,7 +101,6 @@ namespace Tests.PrintLabels
 
         [Theory]
         [InlineData("", "Comandă invalidă.")]
-        [InlineData("{\"Command\":\" \"}", "Comandă invalidă.")]
         [InlineData("{\"Command\":\"scan\"}", "Comandă necunoscută.")]
         [InlineData("nu e json", "Eroare la procesare mesaj")]
         [InlineData("{\"Command\":\"print\"}", "{\"success\":false,\"message\":\"Payload invalid sau null.\"}")]

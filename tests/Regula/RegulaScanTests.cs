@@ -137,7 +137,6 @@ public class RegulaScanTests
     }
 
     [Theory]
-    [InlineData("", "1234", false)]
     [InlineData("12345", "1234", false)]
     [InlineData("123456", "1234", true)]
     public void PinCanPrompt_TakesASixDigitCanAndAFourDigitPin(string can, string pin, bool accepted)

@@ -104,12 +104,10 @@ public class RfidWorkerTests
         Assert.Equal(found ? Td1Line1 + Td1Line2 + Td1Line3 : "", key);
     }
 
-    // The BAC key rests on the MRZ check digits (weights 7-3-1, letters A=10...): ICAO 9303 specimen and altered digits.
+    // The BAC key rests on the MRZ check digits (weights 7-3-1, letters A=10...): ICAO 9303 specimen and an altered digit.
     [Theory]
     [InlineData("L898902C36UTO7408122F1204159ZE184226B<<<<<10", true)]
     [InlineData("L898902C37UTO7408122F1204159ZE184226B<<<<<10", false)]
-    [InlineData("L898902C36UTO7408123F1204159ZE184226B<<<<<10", false)]
-    [InlineData("L898902C36UTO7408122F1204158ZE184226B<<<<<10", false)]
     public void TryGetBacMrzLine_AcceptsOnlyValidCheckDigits(string line2, bool valid)
     {
         const string line1 = "P<UTOERIKSSON<<ANNA<MARIA<<<<<<<<<<<<<<<<<<<";

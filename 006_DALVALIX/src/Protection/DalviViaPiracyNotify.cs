@@ -7,7 +7,7 @@ namespace DALVALIX.Protection;
 
 /// <summary>
 /// Raportul de incident (pornire fără licență validă): către serverul de licențiere din image.dat, apoi către serverul
-/// de rezervă; când niciunul nu îl primește, rămâne în jurnal.
+/// de rezervă; când niciunul nu îl primește, în jurnal (incident.log) se scrie doar că a rămas netrimis.
 /// </summary>
 internal static class DalviViaPiracyNotify
 {
