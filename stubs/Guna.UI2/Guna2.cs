@@ -2,6 +2,7 @@
 // Each control derives from the nearest WinForms control and adds only the members the forms of 006 set or read.
 // The styling members (edges, shadows, states, radii, colours) are only stored; FillColor paints the control's own
 // background, so a Transparent BackColor (Guna's outer background) never reaches controls that refuse it.
+// Guna2Button draws its Image centred at ImageSize.
 // Guna2ToggleSwitch is a working CheckBox, Guna2TextBox a working TextBox with a placeholder text,
 // Guna2BorderlessForm lets its borderless form be dragged.
 using System.ComponentModel;
@@ -85,17 +86,28 @@ namespace Guna.UI2.WinForms
 
 	public class Guna2Button : Button
 	{
+		private Image image;
+
 		public Guna2Button() { FlatStyle = FlatStyle.Flat; FlatAppearance.BorderSize = 0; }
 
 		public Color FillColor { get => BackColor; set => BackColor = value; }
 		public bool AutoRoundedCorners { get; set; }
 		public int BorderRadius { get; set; }
+		// Drawn centred at ImageSize, as Guna draws it (Button would draw it at its own size); not drawn while ImageSize is unset.
+		public new Image Image { get => image; set { image = value; Invalidate(); } }
 		public Size ImageSize { get; set; }
 		public CustomizableEdges CustomizableEdges { get; set; } = new CustomizableEdges();
 		public ShadowDecoration ShadowDecoration { get; } = new ShadowDecoration();
 		public ControlState CheckedState { get; } = new ControlState();
 		public ControlState DisabledState { get; } = new ControlState();
 		public ControlState HoverState { get; } = new ControlState();
+
+		protected override void OnPaint(PaintEventArgs e)
+		{
+			base.OnPaint(e);
+			if (image != null && !ImageSize.IsEmpty)
+				e.Graphics.DrawImage(image, new Rectangle((Width - ImageSize.Width) / 2, (Height - ImageSize.Height) / 2, ImageSize.Width, ImageSize.Height));
+		}
 	}
 
 	public class Guna2CircleButton : Guna2Button { }
