@@ -393,6 +393,7 @@ namespace DALVALIX
                 MessageBox.Show("Programul se va reporni pentru activarea noilor setări !", "Repornire aplicație", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 var exeName = Application.ExecutablePath;
                 System.Diagnostics.Process.Start(exeName);
+                Dispose(); // sub Mono mesajul de mai sus rămâne al ferestrei: nedescărcată, finalizatorul lui pică la ieșire
                 Environment.Exit(0);
             }
             Close();
@@ -473,7 +474,7 @@ namespace DALVALIX
         private void settingsdialog_Click(object sender, EventArgs e)
         {
             Hide();
-            networksettings newsettings = new networksettings(this, mainform);
+            using networksettings newsettings = new networksettings(this, mainform);
             newsettings.FormClosed += settng;
             newsettings.ShowDialog();
         }
