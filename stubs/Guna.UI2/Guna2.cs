@@ -2,7 +2,7 @@
 // Each control derives from the nearest WinForms control and adds only the members the forms of 006 set or read.
 // The styling members (edges, shadows, states, radii, colours) are only stored; FillColor paints the control's own
 // background, so a Transparent BackColor (Guna's outer background) never reaches controls that refuse it.
-// Guna2Button draws its Image centred at ImageSize.
+// Guna2Button draws its Image centred at ImageSize; Guna2HtmlLabel draws a line taller than itself.
 // Guna2ToggleSwitch is a working CheckBox, Guna2TextBox a working TextBox with a placeholder text,
 // Guna2BorderlessForm lets its borderless form be dragged.
 using System.ComponentModel;
@@ -144,6 +144,20 @@ namespace Guna.UI2.WinForms
 	public class Guna2HtmlLabel : Label
 	{
 		public ContentAlignment TextAlignment { get => TextAlign; set => TextAlign = value; }
+
+		// Drawn as Label draws it, without Mono's line limit, which drops a line taller than the label (InvalidAlert's
+		// 12 pt message in 17 px) where Guna draws it cut at the label's edges.
+		protected override void OnPaint(PaintEventArgs e)
+		{
+			int a = (int)TextAlign;
+			using var format = new StringFormat
+			{
+				Alignment = (a & 0x222) != 0 ? StringAlignment.Center : (a & 0x444) != 0 ? StringAlignment.Far : StringAlignment.Near,
+				LineAlignment = a >= 0x100 ? StringAlignment.Far : a >= 0x10 ? StringAlignment.Center : StringAlignment.Near
+			};
+			using var brush = new SolidBrush(ForeColor);
+			e.Graphics.DrawString(Text, Font, brush, ClientRectangle, format);
+		}
 	}
 
 	public class Guna2Panel : Panel
