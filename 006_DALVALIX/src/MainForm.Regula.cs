@@ -32,7 +32,6 @@ public partial class MainForm
 			if (devices.Count == 0) throw new InvalidOperationException("Niciun cititor Regula conectat.");
 			regulaDevice = devices[0].Index;
 			regula.Connect(regulaDevice);
-			docImage.Click += (_, _) => ShowDocumentImage();
 			Disposed += (_, _) => regula?.Dispose();
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or DllNotFoundException or EntryPointNotFoundException or PlatformNotSupportedException)
@@ -144,13 +143,11 @@ public partial class MainForm
 		(scann.Jud_Nastere, scann.Judet) = (County(6), County(17));
 	}
 
-	/// <summary>Arată (și exportă) documentul citit, cu portretul din cip când a fost citit; unul expirat sau invalid deschide InvalidAlert.</summary>
+	/// <summary>Arată (și exportă) documentul citit, cu portretul din cip când a fost citit.</summary>
 	private void ShowRegulaScan()
 	{
 		portraitBox.Image = TorvinixEDoc.DecodePortrait(RegulaCeiRfidProcess.LastPortraitBase64 is { } chipPortrait ? Convert.FromBase64String(chipPortrait) : null);
 		ShowScan(regulaVis);
-		if (scann.Doc_Expirat) new InvalidAlert("Documentul este expirat.").Show(this);
-		else if (!scann.ID_Valid) new InvalidAlert("Documentul nu este valid.").Show(this);
 	}
 
 	internal void ShowDocumentImage()

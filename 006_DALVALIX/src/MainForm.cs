@@ -89,7 +89,10 @@ public partial class MainForm : Form
 		if (Program.cfgScan.ScanModel == 6) StartRegula();
 	}
 
-	/// <summary>Arată câmpurile din <see cref="scann"/> și imaginea documentului; un document citit (imagine dată, <paramref name="read"/>) se și exportă.</summary>
+	/// <summary>
+	/// Arată câmpurile din <see cref="scann"/> și imaginea documentului; un document citit (imagine dată, <paramref name="read"/>)
+	/// se și exportă, iar unul expirat sau invalid deschide InvalidAlert.
+	/// </summary>
 	public void ShowScan(Image document, bool read = true)
 	{
 		if (InvokeRequired)
@@ -104,7 +107,15 @@ public partial class MainForm : Form
 		values[fields.Length - 1].ForeColor = scann.ID_Valid ? Color.Lime : Color.Red;
 		docImage.Image = document;
 		portraitBox.Visible = portraitBox.Image != null;
-		if (document != null && read) ScanExport(document);
+		if (document == null || !read)
+		{
+			lastDocument = null; // un document arătat, dar necitit, nu lasă nimic de exportat
+			exportButton.Enabled = false;
+			return;
+		}
+		ScanExport(document);
+		if (scann.Doc_Expirat) new InvalidAlert("Documentul este expirat.").Show(this);
+		else if (!scann.ID_Valid) new InvalidAlert("Documentul nu este valid.").Show(this);
 	}
 
 	/// <summary>Aduce fereastra în față (tasta ActivateWindow sau dublu-clic pe pictograma din tray).</summary>
@@ -187,6 +198,7 @@ public partial class MainForm : Form
 		docImage.Name = "docImage";
 		docImage.Size = new Size(480, 320);
 		docImage.SizeMode = PictureBoxSizeMode.Zoom;
+		docImage.Click += (_, _) => ShowDocumentImage();
 		Controls.Add(docImage);
 		portraitBox = new PictureBox { Location = new Point(380, 180), Size = new Size(90, 120), SizeMode = PictureBoxSizeMode.Zoom, Name = "portraitBox" };
 		docImage.Controls.Add(portraitBox);

@@ -81,12 +81,14 @@ public class StartupTests
         Assert.Equal(("01.01.1980", "46", state), (Field(7), Field(8), Field(14)));
         Assert.Same(image, ((PictureBox)form.Controls.Find("docImage", false)[0]).Image);
         Assert.False(form.portraitBox.Visible);
+        Application.OpenForms.OfType<InvalidAlert>().ToList().ForEach(alert => alert.Close());
     }
 
     [Fact]
     public void MainForm_gets_its_window_back_when_the_image_window_closes()
     {
         Program.cfgScan = new Program.Config();
+        MainForm.scann = new MainForm.ID { Tip = "ID", ID_Valid = true };
         using var form = new MainForm();
         form.Show();
         form.ShowScan(new Bitmap(40, 30));

@@ -40,6 +40,7 @@ public class ExportTests
             form.ShowScan(new Bitmap(40, 30));
             afterEach?.Invoke(scan);
         }
+        System.Windows.Forms.Application.OpenForms.OfType<InvalidAlert>().ToList().ForEach(alert => alert.Close()); // opened by the invalid scans
     }
 
     [Theory]

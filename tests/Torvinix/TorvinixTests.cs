@@ -108,6 +108,25 @@ public class TorvinixTests : IDisposable
 		Assert.Equal(("IONESCU", "MARIA", "ID", "RX", "123456", "2920704123455"),
 			(MainForm.scann.Numele, MainForm.scann.Prenumele, MainForm.scann.Tip, MainForm.scann.ID_Seria, MainForm.scann.ID_Nr, MainForm.scann.CNP));
 		Assert.Equal(new DateTime(2031, 7, 4), MainForm.scann.Data_Expirarii);
+		Assert.Empty(Application.OpenForms.OfType<InvalidAlert>());
+		bool opened = false; // a click on the document's image opens the image window, as with the Regula reader
+		using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+		timer.Tick += (_, _) => Application.OpenForms.OfType<ID_image>().ToList().ForEach(image => (opened, image.DialogResult) = (true, DialogResult.Cancel));
+		timer.Start();
+		typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+			.Invoke(form.Controls.Find("docImage", false)[0], new object[] { EventArgs.Empty });
+		Assert.True(opened);
+		form.Close();
+	}
+
+	[Fact]
+	public void ExpiredDocumentOpensInvalidAlert()
+	{
+		using MainForm form = Scan(Document(new[] { IdCard[0], "9207042F2107040ROU<<<<<<<<<<<0", IdCard[2] }), "cip citite");
+		Assert.True(MainForm.scann.Doc_Expirat);
+		var alert = Application.OpenForms.OfType<InvalidAlert>().Single();
+		Assert.Equal("Documentul este expirat.", alert.messageAllert.Text);
+		alert.Close();
 		form.Close();
 	}
 
@@ -124,9 +143,16 @@ public class TorvinixTests : IDisposable
 	public void UnreadDocumentIsShownButNotExported()
 	{
 		string dir = Document(new[] { "XXXXXXXXXX", "1234567890" });
-		using MainForm form = Scan(dir, "MRZ necitit", dir);
+		using MainForm form = Scan(Document(IdCard), "cip citite", dir);
+		Control export = form.Controls.Find("exportButton", false)[0];
+		Assert.True(export.Enabled);
+		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", Document(new string[0])); // the read document is taken off, the unread one laid on
+		WaitFor(() => form.torvinixStatus.Text.Contains("niciun document"), MainForm.TorvinixNoDocumentSeconds + 10);
+		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", dir);
+		WaitFor(() => form.torvinixStatus.Text.Contains("MRZ necitit"));
 		Assert.NotNull(((PictureBox)form.Controls.Find("docImage", false)[0]).Image);
-		Assert.False(File.Exists(Path.Combine(dir, "scann.json")));
+		Assert.False(export.Enabled);
+		Assert.Single(Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(Path.Combine(dir, "scann.json"))));
 		form.Close();
 	}
 
