@@ -78,7 +78,7 @@ public partial class MainForm
 			var chip = Program.cfgScan.RFIDScann && result.MrzXmlPath != null
 				? RegulaRfidExpectation.FromDocumentTypeXml(result.DocumentTypeXmlPath == null ? null : File.ReadAllText(result.DocumentTypeXmlPath))
 				: RegulaRfidExpectation.Status.NotExpected;
-			if (chip == RegulaRfidExpectation.Status.NotExpected) ShowRegulaScan();
+			if (chip == RegulaRfidExpectation.Status.NotExpected) ShowRegulaScan(result.MrzXmlPath != null); // fără MRZ: arătat, necitit
 			else if (chip != RegulaRfidExpectation.Status.ExpectedOnBack) await ReadRegulaChip(result); // ocupat până se termină citirea cipului
 			else
 			{
@@ -143,11 +143,11 @@ public partial class MainForm
 		(scann.Jud_Nastere, scann.Judet) = (County(6), County(17));
 	}
 
-	/// <summary>Arată (și exportă) documentul citit, cu portretul din cip când a fost citit.</summary>
-	private void ShowRegulaScan()
+	/// <summary>Arată (și, citit, exportă) documentul, cu portretul din cip când a fost citit.</summary>
+	private void ShowRegulaScan(bool read = true)
 	{
 		portraitBox.Image = TorvinixEDoc.DecodePortrait(RegulaCeiRfidProcess.LastPortraitBase64 is { } chipPortrait ? Convert.FromBase64String(chipPortrait) : null);
-		ShowScan(regulaVis);
+		ShowScan(regulaVis, read);
 	}
 
 	internal void ShowDocumentImage()

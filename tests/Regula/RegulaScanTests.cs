@@ -43,7 +43,8 @@ public class RegulaScanTests
         File.WriteAllText(Path.Combine(dir, "mrz.txt"), mrz);
         foreach (var image in new[] { "vis.jpg", "uv.jpg" }) File.WriteAllBytes(Path.Combine(dir, image), Jpeg());
         Environment.SetEnvironmentVariable("PASSPR40_DOCUMENT", dir);
-        Program.cfgScan = new Program.Config { ScanModel = 6, UVScann = true, VisibleWindows = false }; // ascunsă: cititorul pornește și așa
+        Program.cfgScan = new Program.Config { ScanModel = 6, UVScann = true, VisibleWindows = false, // ascunsă: cititorul pornește și așa
+            SaveScann = true, AutoExport = true, Folder = dir, FileName = "scann", Format = "JSON", Method = "MULTIPLE" };
         MainForm.scann = new MainForm.ID();
         using (var form = new MainForm())
         {
@@ -57,6 +58,16 @@ public class RegulaScanTests
             var alerts = Application.OpenForms.OfType<InvalidAlert>().ToList();
             Assert.Equal(alert, alerts.Any());
             alerts.ForEach(a => a.Close());
+            Environment.SetEnvironmentVariable("PASSPR40_DOCUMENT", Path.Combine(dir, "none")); // the read document taken off, a page without MRZ laid on
+            Thread.Sleep(300); // the reader sees the glass empty
+            File.Delete(Path.Combine(dir, "mrz.txt"));
+            Environment.SetEnvironmentVariable("PASSPR40_DOCUMENT", dir);
+            Pump(() => MainForm.scann.Numele == null);
+            Assert.Null(MainForm.scann.Numele);
+            Assert.NotNull(((PictureBox)form.Controls.Find("docImage", false)[0]).Image);
+            Assert.False(form.Controls.Find("exportButton", false)[0].Enabled);
+            Assert.Single(Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(Path.Combine(dir, "scann.json"))));
+            Assert.Empty(Application.OpenForms.OfType<InvalidAlert>());
         }
         Directory.Delete(dir, true);
     }
