@@ -308,7 +308,7 @@ internal static class RegulaPassportRfidReader
         return false;
     }
 
-    // Picks the candidate whose score (issuer ROU, ID prefix, valid CNP in the third line) clearly beats the runner-up.
+    // Picks the candidate whose score (issuer ROU, ID prefix, valid CNP in the first line's optional data) clearly beats the runner-up.
     private static bool TryPickBestTd1Key(IEnumerable<string> keys, out string key)
     {
         key = "";
@@ -463,7 +463,7 @@ internal static class RegulaPassportRfidReader
             : new string('<', 11);
         if (docClean.Length > 11) docClean = docClean[..11];
         var row2 = $"{birthYmd}{birthCheck}{gender}{expYmd}{expCheck}{nationalityMrz[..3]}{docClean}";
-        var compositeForCheck = line1[5..] + row2;
+        var compositeForCheck = line1[5..] + row2[..7] + row2[8..15] + row2[18..];
         var compCheck = ComputeMrzCheckDigit(compositeForCheck);
         var line2 = FitTd1Line(row2 + compCheck);
         var surname = MrzNameToken(surnameRaw);
@@ -484,11 +484,11 @@ internal static class RegulaPassportRfidReader
         if (key90.Length != 90) return 0;
         int score = 0;
         var row1 = key90[..30];
-        var row3 = key90[60..];
+        var optional = key90[15..30];
         if (row1.Contains("ROU", StringComparison.Ordinal)) score += 8;
         if (row1.StartsWith("ID", StringComparison.Ordinal) || row1.StartsWith("I<", StringComparison.Ordinal)) score += 4;
         var digits = new StringBuilder(13);
-        foreach (var ch in row3)
+        foreach (var ch in optional)
         {
             if (char.IsDigit(ch)) digits.Append(ch);
             if (digits.Length >= 13) break;
@@ -663,12 +663,12 @@ internal static class RegulaPassportRfidReader
         if (s.Length != 30) return false;
         if (s[0] != 'A' && s[0] != 'C' && s[0] != 'I') return false;
         if (s[1] != '<' && s[1] is not (>= 'A' and <= 'Z')) return false;
-        return s.Substring(2, 3).All(c => c is >= 'A' and <= 'Z');
+        return s.Substring(2, 3).All(c => c is >= 'A' and <= 'Z') && s.Any(char.IsDigit);
     }
 
     private static bool IsTd1SecondLine(string s) => s.Length == 30 && !IsTd1FirstLine(s) && s.Count(IsTd1MrzChar) >= 20;
 
-    private static bool IsTd1ThirdLine(string s) => s.Length == 30 && !IsTd1FirstLine(s) && s.Count(char.IsDigit) >= 5;
+    private static bool IsTd1ThirdLine(string s) => s.Length == 30 && !IsTd1FirstLine(s) && s.Count(char.IsDigit) < 5;
 
     private static bool IsTd3FirstLine(string s)
     {

@@ -1,3 +1,4 @@
+extern alias DalviVia;
 using System.Diagnostics;
 using System.Xml.Linq;
 using DALVALIX;
@@ -91,6 +92,8 @@ public class RfidWorkerTests
     [Theory]
     [InlineData("MRZ_String1-3", true)]
     [InlineData("MRZ_Strings", true)]
+    [InlineData("separate fields", true)]
+    [InlineData("two readings of line 1", true)]   // the one whose CNP checks wins
     [InlineData("no MRZ", false)]
     public void TryGetTd1MrzKey_FindsTheThreeTd1Lines(string kind, bool found)
     {
@@ -98,10 +101,25 @@ public class RfidWorkerTests
         {
             "MRZ_String1-3" => MrzXml((32, Td1Line1), (33, Td1Line2), (34, Td1Line3)),
             "MRZ_Strings" => MrzXml(Td1Line1, Td1Line2, Td1Line3),
+            "separate fields" => MrzXml((0, Td1Line1), (0, Td1Line2), (0, Td1Line3)),
+            "two readings of line 1" => MrzXml((0, Td1Line1), (0, Td1Line1[..^3] + "9<<"), (0, Td1Line2), (0, Td1Line3)),
             _ => MrzXml((8, "IONESCU"), (2, "RX1234567"))
         };
         Assert.Equal(found, RegulaPassportRfidReader.TryGetTd1MrzKey(xml, out var key));
         Assert.Equal(found ? Td1Line1 + Td1Line2 + Td1Line3 : "", key);
+        Assert.Equal(found, DalviVia::DALVALIX.RegulaPassportRfidReader.TryGetTd1MrzKey(xml, out var mainKey));   // 006's copy
+        Assert.Equal(key, mainKey);
+    }
+
+    // Without the MRZ lines the key is built from the fields; the composite digit leaves out sex and nationality (ICAO 9303).
+    [Fact]
+    public void TryGetTd1MrzKey_BuildsTheKeyFromTheIdentityFields()
+    {
+        var xml = MrzXml((2, "RX1234567"), (8, "IONESCU"), (9, "ION"), (5, "900512"), (3, "310512"), (12, "M"), (26, "ROU"));
+        Assert.True(RegulaPassportRfidReader.TryGetTd1MrzKey(xml, out var key));
+        Assert.Equal("IDROURX12345676<<<<<<<<<<<<<<<" + "9005123M3105124ROU<<<<<<<<<<<6" + "IONESCU<<ION<<<<<<<<<<<<<<<<<<", key);
+        Assert.True(DalviVia::DALVALIX.RegulaPassportRfidReader.TryGetTd1MrzKey(xml, out var mainKey));
+        Assert.Equal(key, mainKey);
     }
 
     // The BAC key rests on the MRZ check digits (weights 7-3-1, letters A=10...): ICAO 9303 specimen and an altered digit.

@@ -728,7 +728,7 @@ internal static partial class RegulaPassportRfidReader
         }
 
         var l2body = $"{birthYy}{bCheck}{sex}{expiryYy}{eCheck}{nation[..3]}{optional}";
-        var compositeCheck = ComputeMrzCheckDigit(l1[5..] + l2body);
+        var compositeCheck = ComputeMrzCheckDigit(l1[5..] + l2body[..7] + l2body[8..15] + l2body[18..]);
         var l2 = FitTd1Line(l2body + compositeCheck);
 
         var surName = MrzNameToken(surnameRaw);
@@ -757,7 +757,7 @@ internal static partial class RegulaPassportRfidReader
 
         var score = 0;
         var l1 = key90[..30];
-        var l2 = key90[60..];
+        var optional = key90[15..30];
         if (l1.Contains("ROU", StringComparison.Ordinal))
         {
             score += 8;
@@ -769,7 +769,7 @@ internal static partial class RegulaPassportRfidReader
         }
 
         var digits = new System.Text.StringBuilder(13);
-        foreach (var c in l2)
+        foreach (var c in optional)
         {
             if (char.IsDigit(c))
             {
@@ -1085,7 +1085,7 @@ internal static partial class RegulaPassportRfidReader
         return s.All(IsTd1MrzChar);
     }
 
-    /// <summary>L1 TD-1: A/C/I + &lt; sau literă + 3 litere țară.</summary>
+    /// <summary>L1 TD-1: A/C/I + &lt; sau literă + 3 litere țară; numărul documentului are cifre (rândul numelor nu).</summary>
     private static bool IsTd1FirstLine(string s)
     {
         if (s.Length != 30)
@@ -1103,7 +1103,7 @@ internal static partial class RegulaPassportRfidReader
             return false;
         }
 
-        return s.Substring(2, 3).All(c => c is >= 'A' and <= 'Z');
+        return s.Substring(2, 3).All(c => c is >= 'A' and <= 'Z') && s.Any(char.IsDigit);
     }
 
     private static bool IsTd1SecondLine(string s)
@@ -1123,7 +1123,7 @@ internal static partial class RegulaPassportRfidReader
             return false;
         }
 
-        return s.Count(char.IsDigit) >= 5;
+        return s.Count(char.IsDigit) < 5;
     }
 
     /// <summary>L1 TD-3 / pașaport: P + &lt; sau literă + 3 litere țară.</summary>
