@@ -615,9 +615,23 @@ namespace DALVALIX
                 {
                     DalviViaComponentGuard.MarkLicensedApplicationHost();
                     DalviViaNativeRuntime.Warmup();
-                    var app = new MainForm();
-                    DalviViaApplicationIcon.ApplyTo(app);
-                    Application.Run(app);
+                    // [STAThread] does not reach an async Main, and after the awaits above this is a pool (MTA) thread:
+                    // the window gets an STA thread of its own; what it throws goes on to the catch below.
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo uiError = null;
+                    var ui = new Thread(() =>
+                    {
+                        try
+                        {
+                            var app = new MainForm();
+                            DalviViaApplicationIcon.ApplyTo(app);
+                            Application.Run(app);
+                        }
+                        catch (Exception ex) { uiError = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); }
+                    });
+                    ui.SetApartmentState(ApartmentState.STA);
+                    ui.Start();
+                    ui.Join();
+                    uiError?.Throw();
                 }
             }
             catch (Exception ex)

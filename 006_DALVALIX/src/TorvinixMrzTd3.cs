@@ -93,8 +93,12 @@ internal static class TorvinixMrzTd3
         var tokens = name.ToString().Split('<', StringSplitOptions.RemoveEmptyEntries);
         if (tokens.Length < 2) return null;
 
-        var surname = tokens[0];
-        var given = string.Join("<", tokens.Skip(1));
+        // The surname ends at the first double filler; a surname of several parts keeps them all.
+        var names = name.ToString().TrimStart('<');
+        int sep = names.IndexOf("<<", StringComparison.Ordinal);
+        int count = sep > 0 ? names[..sep].Split('<').Length : 1;
+        var surname = string.Join("<", tokens.Take(count));
+        var given = string.Join("<", tokens.Skip(count));
         var line = $"P{type}{new string(country)}{surname}<<{given}";
         line = line.Length >= LineLength ? line[..LineLength] : line.PadRight(LineLength, '<');
         return IsFirstLineShapeOk(line) ? line : null;
@@ -177,22 +181,13 @@ internal static class TorvinixMrzTd3
 
         if (doc == null)
         {
-            // Nothing closed the composite: keep the fields as read and align each check digit to them.
-            AlignCheckDigit(sb, 0, 9, 9);
-            AlignCheckDigit(sb, 13, 6, 19);
-            AlignCheckDigit(sb, 21, 6, 27);
+            // Nothing closed the composite: keep the fields and their check digits as read, so the error still shows.
             return sb.ToString();
         }
         Write(sb, 0, doc.Value.Value); sb[9] = doc.Value.CheckDigitChar;
         Write(sb, 13, bDate!.Value.Value); sb[19] = bDate.Value.CheckDigitChar;
         Write(sb, 21, eDate!.Value.Value); sb[27] = eDate.Value.CheckDigitChar;
         return sb.ToString();
-    }
-
-    private static void AlignCheckDigit(StringBuilder sb, int from, int length, int cdIndex)
-    {
-        var data = sb.ToString(from, length);
-        if (CheckDigit(data) != sb[cdIndex]) sb[cdIndex] = CheckDigit(data);
     }
 
     // Cost 0 = read checks out, 1 = one substitution, 2 = two substitutions, 3 = kept as read

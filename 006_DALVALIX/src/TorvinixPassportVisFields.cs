@@ -283,7 +283,7 @@ internal static class TorvinixPassportVisFields
 			return false;
 		}
 
-		if (!Regex.IsMatch(value, @"^[A-Z][A-Z0-9 .\-]*$"))
+		if (!Regex.IsMatch(value, @"^[A-Z][A-Z0-9 .,\-]*$"))
 		{
 			return false;
 		}

@@ -142,12 +142,12 @@ public class IcaoPaceTests
     }
 
     [Theory]
-    [InlineData("662430220C054D617269611E0E0049006F006E00650073006300758009427563757265737469", "BER_TLV", "Maria|Ionescu|Bucuresti")]
+    [InlineData("662330210C054D617269611E0E0049006F006E00650073006300758008506C6F6965737469", "BER_TLV", "Maria|Ionescu|Ploiesti")]
     [InlineData("", "FALLBACK_TEXT_SCAN+UTF8_RUNS", "Str. Lungă 12, Brașov")]
     public void Dg06DecoderFindsTheTexts(string hex, string mode, string texts)
     {
         var r = Dg06Decoder.Decode(hex.Length > 0 ? Convert.FromHexString(hex) : Encoding.UTF8.GetBytes(texts));
         Assert.Equal(mode, r.Mode);
-        Assert.All(texts.Split('|'), t => Assert.Contains(t, r.Texts));
+        Assert.Equal(texts.Split('|'), r.Texts);   // no UTF-16 misreading of a text already read
     }
 }

@@ -173,18 +173,22 @@ public class TorvinixTests : IDisposable
 	[InlineData("P<ROUPOPESCU<<ION<MIHAI(((<<<<<<<<<<<<<<<<<<", "O5I2345673ROU85O3127M30011561850312400012<74", true)]
 	[InlineData("p< rou popescu << ion < mihai", "0512345673 ROU 8503127 M 3001156 1850312400012 < 74", true)]
 	[InlineData("IDROURX123456<92920704123455<<", "9207042F3107047ROU<<<<<<<<<<<8", false)]
-	public void TryBuildRepairsPassportLines(string read1, string read2, bool passport)
+	[InlineData("P<ROUPOPESCU<IONESCU<<ION<MIHAI<<<<<<<<<<<<<", PassportL2, true, "P<ROUPOPESCU<IONESCU<<ION<MIHAI<<<<<<<<<<<<<")]
+	[InlineData(PassportL1, "0512345673ROU8503121M30011561850312400012<75", true, null, "0512345673ROU8503121M30011561850312400012<75")]   // nothing closes the composite: read as is
+	public void TryBuildRepairsPassportLines(string read1, string read2, bool passport, string? expected1 = null, string? expected2 = null)
 	{
 		Assert.Equal(passport, TorvinixMrzTd3.TryBuild(new[] { read1, read2 }, out string line1, out string line2));
-		if (passport) Assert.Equal((PassportL1, PassportL2), (line1, line2));
+		if (passport) Assert.Equal((expected1 ?? PassportL1, expected2 ?? PassportL2), (line1, line2));
 	}
 
-	[Fact]
-	public void VizFieldsComeFromTheirLabels()
+	[Theory]
+	[InlineData("SĂCELE JUD. BRAȘOV")]
+	[InlineData("SĂCELE, JUD. BRAȘOV")]
+	public void VizFieldsComeFromTheirLabels(string birthPlace)
 	{
 		TorvinixVisFields viz = TorvinixPassportVisFields.Parse(new[]
 		{
-			"Nume/Surname POPESCU", "Locul nașterii/Place of birth", "SĂCELE JUD. BRAȘOV",
+			"Nume/Surname POPESCU", "Locul nașterii/Place of birth", birthPlace,
 			"Data eliberării/Date of issue 15.01.2020", "Autoritatea/Authority SPCEP BRASOV", "12.03.1985",
 		}, new DateTime(1985, 3, 12), new DateTime(2030, 1, 15), "POPESCU", "ION MIHAI");
 		Assert.Equal(("SACELE", "BRASOV", "SPCEP BRASOV", new DateTime(2020, 1, 15)), (viz.BirthPlace, viz.BirthCounty, viz.Authority, viz.IssueDate));

@@ -57,11 +57,12 @@ internal static class Dg06Decoder {
     }
     private static void TryText(byte[] data, int offset, int length, int tag, List<string> found) {
         if (length is < 3 or > 4096) return;
+        int before = found.Count;
         try {
             string text = (tag & 0x1f) switch { 30 when (tag & 0xc0) == 0 => Utf16Be.GetString(data, offset, length), 28 when (tag & 0xc0) == 0 => new UTF32Encoding(true, false, true).GetString(data, offset, length), _ => Utf8.GetString(data, offset, length) };
             if (LooksHumanReadable(text)) found.Add(text.Trim('\0', ' ', '\t', '\r', '\n'));
         } catch (DecoderFallbackException) {}
-        if (length % 2 == 0 && length >= 8) foreach (var encoding in new[] { Utf16Be, Utf16Le }) {
+        if (found.Count == before && length % 2 == 0 && length >= 8) foreach (var encoding in new[] { Utf16Be, Utf16Le }) {
             try { var text = encoding.GetString(data, offset, length); if (LooksHumanReadable(text)) found.Add(text.Trim('\0', ' ', '\t', '\r', '\n')); } catch (DecoderFallbackException) {}
         }
     }
