@@ -97,7 +97,7 @@ public static class Updater
                 }
             }
 
-        var apps = found.DistinctBy(x=>(x.Hive,x.View,x.SubKeyName)).ToArray();
+        var apps = found.DistinctBy(x=>(x.Hive,x.Hive==RegistryHive.CurrentUser?RegistryView.Default:x.View,x.SubKeyName)).ToArray();
         if(apps.Length>1) throw new InvalidOperationException("Mai multe instalări DalvaLix găsite. Migrarea automată este blocată până la clarificare.");
         return apps.SingleOrDefault();
     }
@@ -215,7 +215,7 @@ public static class Updater
         using(var svcRoot=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services")) if(svcRoot is not null) foreach(string svc in svcRoot.GetSubKeyNames()) using(var svc2=svcRoot.OpenSubKey(svc)){string image=svc2?.GetValue("ImagePath") as string ?? "";if(image.Contains(folder+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException($"Serviciu/driver Windows '{svc}' referă instalarea veche. Migrarea automată este blocată.");}
         foreach(var hive in new[]{RegistryHive.LocalMachine,RegistryHive.CurrentUser}) foreach(var view in new[]{RegistryView.Registry64,RegistryView.Registry32}){
             using var b=RegistryKey.OpenBaseKey(hive,view); using var root=b.OpenSubKey(@"SOFTWARE\Classes\CLSID"); if(root is null) continue;
-            foreach(string clsid in root.GetSubKeyNames()) { using var k=root.OpenSubKey(clsid); foreach(string server in new[]{"InprocServer32","LocalServer32"}){ string image=k?.OpenSubKey(server)?.GetValue(null) as string ?? ""; if(image.Contains(folder+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException($"Componentă COM ({clsid}) referă instalarea veche. Este necesară migrare specifică."); } }
+            foreach(string clsid in root.GetSubKeyNames()) { using var k=root.OpenSubKey(clsid); foreach(string server in new[]{"InprocServer32","LocalServer32"}){ using var s=k?.OpenSubKey(server); string image=s?.GetValue(null) as string ?? ""; if(image.Contains(folder+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException($"Componentă COM ({clsid}) referă instalarea veche. Este necesară migrare specifică."); } }
         }
         log.Report("Audit conservator complet: fără instalare MSI sau legături directe către servicii/COM cunoscute.");
         log.Report("Driverele și SDK-urile instalate global NU vor fi dezinstalate sau modificate.");

@@ -16,7 +16,8 @@ static class Program
    if(MessageBox.Show("ATENTIE: Dezinstalarea completa sterge definitiv aplicatia, setarile, licentele si certificatele din directorul DalvaLix. Nu exista recuperare automata. Continuati?","Confirmare stergere definitiva",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;
    string copy=Path.Combine(Path.GetTempPath(),$"DalvaLixUninstall_{Guid.NewGuid():N}.exe");
    File.Copy(Environment.ProcessPath!,copy);
-   Process.Start(new ProcessStartInfo(copy){Arguments="--uninstall-worker \""+AppContext.BaseDirectory.TrimEnd('\\')+"\"",UseShellExecute=true,Verb="runas"});
+   try{Process.Start(new ProcessStartInfo(copy){Arguments="--uninstall-worker \""+AppContext.BaseDirectory.TrimEnd('\\')+"\"",UseShellExecute=true,Verb="runas"});}
+   catch(System.ComponentModel.Win32Exception ex){File.Delete(copy);if(ex.NativeErrorCode!=1223)MessageBox.Show(ex.Message,"Dezinstalare eșuată");}
    return;
   }
   if(args.Length > 1 && args[0]=="--uninstall-worker")

@@ -106,7 +106,7 @@ namespace Torvinix
 		public const int	RP_DOC_DETECT_CAM_BAR_MRZ		= (RP_DOC_DETECT_CAM | RP_DOC_DETECT_BAR | RP_DOC_DETECT_MRZ);		
 		public const int	RP_DOC_DETECT_CAM_BAR_FACE		= (RP_DOC_DETECT_CAM | RP_DOC_DETECT_BAR | RP_DOC_DETECT_FACE);		
 		public const int	RP_DOC_DETECT_CAM_MRZ_FACE		= (RP_DOC_DETECT_CAM | RP_DOC_DETECT_MRZ | RP_DOC_DETECT_FACE);		
-		public const int	RP_DOC_DETECT_CAM_BAR_MRZ_FACE		= (RP_DOC_DETECT_SEN | RP_DOC_DETECT_BAR | RP_DOC_DETECT_MRZ | RP_DOC_DETECT_FACE);
+		public const int	RP_DOC_DETECT_CAM_BAR_MRZ_FACE		= (RP_DOC_DETECT_CAM | RP_DOC_DETECT_BAR | RP_DOC_DETECT_MRZ | RP_DOC_DETECT_FACE);
 		public const int	RP_CONFIG_TYPE_DOC_DETECT_TIMEOUT	= 0x211;
 		public const int 	RP_CONFIG_TYPE_DOC_DETECT_CHECK_NOTREMOVED  = 0x221;
         
@@ -1615,7 +1615,7 @@ namespace Torvinix
 			    eRes = RFIDResult.IMPOSSIBLE;
 			    break;
 		    case RP_E_PASS_EXISTED:
-			    eRes = RFIDResult.ERR_READ_DATA;
+			    eRes = RFIDResult.EXISTED;
 			    break;
 		    case RP_E_PASS_ERR_READ_DATA:
 			    eRes = RFIDResult.ERR_READ_DATA;
@@ -1646,12 +1646,14 @@ namespace Torvinix
             
             hWND = (IntPtr) 0;
 
-            if (RP_Connect(0, hWND) == RP_SUCCESS)
+            int nRet = RP_Connect(0, hWND);
+            if (nRet == RP_SUCCESS)
                 GetSDKConfiguration();
 
             m_delMessageCallback = new RP_MessageCallback(fMsgCallback);
             
-            return RP_SetMessageCallback(m_delMessageCallback);
+            int nCbRet = RP_SetMessageCallback(m_delMessageCallback);
+            return nRet != RP_SUCCESS ? nRet : nCbRet;
 
         }
 
@@ -1711,7 +1713,7 @@ namespace Torvinix
 
 		public int eDoc_AddCVCertification(string strCVCertFileName, string strCVCertKeyFileName )
 		{
-            char[] charFileName = new char[strCVCertFileName.Length];
+            char[] charFileName = new char[strCVCertFileName.Length + 1];
             char[] charKeyFileName;
 
             for (int i = 0; i < strCVCertFileName.Length; i++)
@@ -1723,7 +1725,7 @@ namespace Torvinix
                 return RP_eDoc_AddCVCertification(charFileName, null);
 
 
-            charKeyFileName = new char[strCVCertKeyFileName.Length];
+            charKeyFileName = new char[strCVCertKeyFileName.Length + 1];
             for (int i = 0; i < strCVCertKeyFileName.Length; i++)
             {
                 charKeyFileName[i] = strCVCertKeyFileName[i];
@@ -1734,7 +1736,7 @@ namespace Torvinix
 
 		public int SaveImage(ImageType eImgType, ImageFromat eImgFormat, int nComRatio, string strFileName)
 		{
-            char[] charFileName = strFileName.ToCharArray();
+            char[] charFileName = (strFileName + "\0").ToCharArray();
 
             return RP_SaveImage((int)eImgType, (int)eImgFormat, nComRatio, charFileName);
 		}

@@ -131,6 +131,23 @@ public class TorvinixTests : IDisposable
 	}
 
 	[Fact]
+	public void LargerImageAfterASmallerOneIsRead()
+	{
+		string dir = Document(IdCard);
+		using (var uv = new Bitmap(80, 100)) uv.Save(Path.Combine(dir, "uv.bmp"), ImageFormat.Bmp); // after the 40x50 white image
+		using MainForm form = Scan(dir, "cip citite");
+		Assert.Equal(new Size(80, 100), MainForm.UVImage?.Size);
+		form.Close();
+	}
+
+	[Fact]
+	public void ConnectWithoutReaderFails()
+	{
+		Environment.SetEnvironmentVariable("REALPASS_DOCUMENT", null);
+		Assert.NotEqual(RealPassSDK.RP_SUCCESS, new RealPassSDK { m_bLog = false }.Connect(0));
+	}
+
+	[Fact]
 	public void EmptyFolderReportsNoDocument()
 	{
 		using MainForm form = Scan(Document(new string[0]), "niciun document");
