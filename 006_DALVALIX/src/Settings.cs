@@ -346,6 +346,7 @@ namespace DALVALIX
                 EnableUV.Enabled = false;
                 EnableRF.Enabled = false;
             }
+            Program.reloadApp = false; // valorile puse mai sus la încărcare nu schimbă scanerul
             #endregion
         }
         #region Combobox events.
@@ -833,16 +834,15 @@ namespace DALVALIX
             (string connectionString, string query) = ReadSqlQueryFromFile(queryFilePath);
             string sqlQuery1 = query;
 
-            // Extragerea datelor pentru perioadă
-            string[] dateRanges = dateRange.Split('-');
-            DateTime startDate = DateTime.ParseExact(dateRanges[0], "dd.MM.yyyy", null);
-            DateTime endDate = DateTime.ParseExact(dateRanges[1], "dd.MM.yyyy", null);
-
             // Creare conexiune PostgreSQL
             using (var connection = new NpgsqlConnection(connectionString))
             {
                 try
                 {
+                    // Extragerea datelor pentru perioadă
+                    string[] dateRanges = dateRange.Split('-');
+                    DateTime startDate = DateTime.ParseExact(dateRanges[0], "dd.MM.yyyy", null);
+                    DateTime endDate = DateTime.ParseExact(dateRanges[1], "dd.MM.yyyy", null);
 
                     connection.Open();
                     Console.WriteLine("Connected to PostgreSQL.");
@@ -982,7 +982,7 @@ namespace DALVALIX
             try
             {
                 // Crearea mesajului de email
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 mail.From = new MailAddress(Raportare.Email);
                 mail.To.Add(toEmail);
                 mail.Subject = $"Raportare trimestriala - {trimestruSelectat} ";
@@ -993,7 +993,7 @@ namespace DALVALIX
                 mail.Attachments.Add(attachment);
 
                 // Configurarea server SMTP
-                SmtpClient smtp = new SmtpClient(smtpServer, port)
+                using SmtpClient smtp = new SmtpClient(smtpServer, port)
                 {
                     Credentials = new System.Net.NetworkCredential(Raportare.Email, password),
                     EnableSsl = enableSSL
@@ -1008,6 +1008,7 @@ namespace DALVALIX
             catch (Exception ex)
             {
                 Console.WriteLine("Eroare la trimiterea emailului: " + ex.Message);
+                MessageBox.Show($"Eroare la trimiterea emailului: {ex.Message}", "Export email", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
         }
@@ -1021,7 +1022,7 @@ namespace DALVALIX
 
             try
             {
-                var workbook = new XLWorkbook(filename);
+                using var workbook = new XLWorkbook(filename);
                 var ws = workbook.Worksheets.FirstOrDefault(ws => ws.Name == Raportare.sheetDentare);
                 for (int i = 0; i <= 29; i++)
                 {

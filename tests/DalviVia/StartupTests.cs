@@ -85,6 +85,32 @@ public class StartupTests
     }
 
     [Fact]
+    public void Settings_opened_unchanged_asks_no_restart_a_new_scanner_does()
+    {
+        string cwd = Directory.GetCurrentDirectory();
+        string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        File.WriteAllText(Path.Combine(dir, "settings.ini"), File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "settings.ini"))
+            .Replace("ScanModel = 0", "ScanModel = 3").Replace("ComPort = N/A", "ComPort = COM5"));
+        try
+        {
+            Directory.SetCurrentDirectory(dir);
+            Program.cfgScan = new Program.Config();
+            using var main = new MainForm();
+            using var settings = new Settings(main);
+            settings.Show();
+            Assert.False(Program.reloadApp);
+            ((ComboBox)settings.Controls.Find("tipScanner", false)[0]).SelectedIndex = 6;
+            Assert.True(Program.reloadApp);
+        }
+        finally
+        {
+            Program.reloadApp = false;
+            Directory.SetCurrentDirectory(cwd);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void MainForm_gets_its_window_back_when_the_image_window_closes()
     {
         Program.cfgScan = new Program.Config();

@@ -69,13 +69,16 @@ public class DspReportTests
         }
     }
 
-    [Fact]
-    public void A_wrong_database_password_shows_the_error_and_writes_no_report()
+    // A wrong database password, and the last entry of the quarter list (ExP, no date range).
+    [Theory]
+    [InlineData("wrong", 0, "28P01: password authentication failed")]
+    [InlineData(null, 5, "String was not recognized as a valid DateTime")]
+    public void A_failing_run_shows_the_error_and_writes_no_report(string password, int quarter, string error)
     {
-        string dir = Folder("vatech", "wrong");
+        string dir = Folder("vatech", password);
         try
         {
-            Assert.Contains("Eroare generală: Eroare: 28P01: password authentication failed", Assert.Single(PressDsp(dir).Messages));
+            Assert.Contains("Eroare generală: Eroare: " + error, Assert.Single(PressDsp(dir, quarter).Messages));
             Assert.Equal(new[] { "DSP-IR.xlsx" }, Directory.GetFiles($"{dir}/DSP", "*", SearchOption.AllDirectories).Select(Path.GetFileName));
         }
         finally
