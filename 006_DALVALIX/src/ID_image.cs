@@ -130,19 +130,21 @@ public class ID_image : Form
 	{
 		OPENFILENAME lpLibFileName = new OPENFILENAME
 		{
-			lpstrFilter = "*.png;*.jpg;*.jpeg",
+			lpstrFilter = "Images (*.png;*.jpg;*.jpeg)\0*.png;*.jpg;*.jpeg\0",
 			lpstrFile = new string('\0', 260),
 			nMaxFile = 260,
 			lpstrFileTitle = null,
 			nMaxFileTitle = 0,
 			lpstrInitialDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
 			lpstrTitle = "Save File As",
+			lpstrDefExt = "png",
 			flags = 2050
 		};
 		if (GetSaveFileName(lpLibFileName))
 		{
 			string text = lpLibFileName.lpstrFile;
-			((PictureBox)ID_Img).Image.Save(text);
+			string extension = Path.GetExtension(text).ToLowerInvariant();
+			((PictureBox)ID_Img).Image.Save(text, extension == ".jpg" || extension == ".jpeg" ? System.Drawing.Imaging.ImageFormat.Jpeg : System.Drawing.Imaging.ImageFormat.Png);
 		}
 	}
 

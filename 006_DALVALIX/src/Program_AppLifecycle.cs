@@ -41,6 +41,7 @@ namespace DALVALIX
         public static async Task HandleClientConnection()
         {
             var buffer = new byte[4096];
+            var received = new MemoryStream();
 
             try
             {
@@ -54,9 +55,14 @@ namespace DALVALIX
                         break;
                     }
 
-                    if (result.Count > 0)
+                    received.Write(buffer, 0, result.Count);
+                    if (!result.EndOfMessage)
+                        continue;
+
+                    if (received.Length > 0)
                     {
-                        var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                        var message = Encoding.UTF8.GetString(received.ToArray());
+                        received.SetLength(0);
                         Console.WriteLine("Received from client: " + message);
 
                         await SendMessage(new { Status = "Message Received", EchoedMessage = message, Timestamp = DateTime.Now.ToString("o") });
@@ -91,6 +97,7 @@ namespace DALVALIX
                 catch (WebSocketException ex)
                 {
                     Console.WriteLine("WebSocket send error: " + ex.Message);
+                    try { connectedWebSocket?.Dispose(); } catch { }
                     connectedWebSocket = null;
                 }
                 catch (Exception ex)

@@ -67,7 +67,7 @@ namespace DALVALIX
         static bool TryParseMrzDate(string yymmdd, bool isBirth, string cnp, out DateTime date) {
             date = default; if (yymmdd.Length != 6 || !yymmdd.All(char.IsDigit)) return false;
             int yy = int.Parse(yymmdd[..2]), mm = int.Parse(yymmdd.Substring(2, 2)), dd = int.Parse(yymmdd.Substring(4, 2)); int year;
-            if (isBirth && IsValidRomanianCnp(cnp))
+            if (isBirth && IsValidRomanianCnp(cnp) && cnp[0] < '7')
             {
                 int century = cnp[0] switch { '1' or '2' => 1900, '3' or '4' => 1800, '5' or '6' => 2000, _ => -1 }; if (century < 0) return false;
                 if (cnp.Substring(1, 6) != yymmdd) return false; year = century + yy;

@@ -108,7 +108,8 @@ namespace DALVALIX
                             LabelSerial = labelSerial,
                             LabelSerialText = labelSerial.ToString("X"),
                             Lights = lights,
-                            Features = capabilities
+                            Features = capabilities,
+                            Capabilities = capabilities
                         });
                     }
                     finally

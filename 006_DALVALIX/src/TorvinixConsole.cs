@@ -19,8 +19,8 @@ internal static class TorvinixConsole
         {
             semantic.Append(ch switch
             {
-                'Ă' or 'ă' => 'a', 'Â' or 'â' => 'a', 'Î' or 'î' => 'i',
-                'Ș' or 'ș' => 's', 'Ț' or 'ț' => 't',
+                'Ă' or 'Â' => 'A', 'ă' or 'â' => 'a', 'Î' => 'I', 'î' => 'i',
+                'Ș' => 'S', 'ș' => 's', 'Ț' => 'T', 'ț' => 't',
                 '–' or '—' => '-', '«' or '»' or '“' or '”' or '„' => '"',
                 '…' => '.', '°' => ' ', '’' => '\'', _ => ch
             });

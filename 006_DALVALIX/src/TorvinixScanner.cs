@@ -225,7 +225,7 @@ public static class TorvinixScanner
 
 		bool realPass = deviceId.IndexOf("PID_110", StringComparison.OrdinalIgnoreCase) >= 0
 			|| deviceId.IndexOf("PID_111", StringComparison.OrdinalIgnoreCase) >= 0
-			|| deviceName.Contains("RealPass", StringComparison.OrdinalIgnoreCase);
+			|| deviceName?.Contains("RealPass", StringComparison.OrdinalIgnoreCase) == true;
 		if (!realPass)
 		{
 			return false;

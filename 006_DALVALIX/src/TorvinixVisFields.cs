@@ -9,6 +9,6 @@ namespace DALVALIX
         public string Authority { get; set; } = string.Empty;
         public DateTime IssueDate { get; set; }
 
-        public bool Any => BirthPlace.Length > 0 || Authority.Length > 0 || IssueDate != default;
+        public bool Any => BirthPlace.Length > 0 || BirthCounty.Length > 0 || Authority.Length > 0 || IssueDate != default;
     }
 }

@@ -85,6 +85,12 @@ namespace DALVALIX
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null) components.Dispose();
+            base.Dispose(disposing);
+        }
+
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
