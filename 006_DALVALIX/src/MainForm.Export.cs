@@ -124,7 +124,7 @@ public partial class MainForm
 		if (n.ServerType == "MongoDB")
 		{
 			var doc = new BsonDocument(fields.Select((f, i) => new BsonElement(f, BsonValue.Create(values[i] is DBNull ? null : values[i]))));
-			new MongoClient($"mongodb://{Uri.EscapeDataString(n.Username)}:{Uri.EscapeDataString(n.Password)}@{n.Host}:{n.Port}/admin").GetDatabase(n.Database).GetCollection<BsonDocument>(n.Table).InsertOne(doc);
+			new MongoClient($"mongodb://{n.Username}:{n.Password}@{n.Host}:{n.Port}/admin").GetDatabase(n.Database).GetCollection<BsonDocument>(n.Table).InsertOne(doc);
 			return;
 		}
 		bool oracle = n.ServerType == "Oracle XE";

@@ -335,7 +335,7 @@ namespace DALVALIX
 		{
 			tbs.Items.Clear();
 
-			var connectionString = $"mongodb://{Uri.EscapeDataString(username.Text)}:{Uri.EscapeDataString(passConnection.Text)}@{host.Text}:{hostPort.Text}/admin";
+			var connectionString = $"mongodb://{username.Text}:{passConnection.Text}@{host.Text}:{hostPort.Text}/admin";
 
 			try
 			{
@@ -505,7 +505,7 @@ namespace DALVALIX
 		{
 			dbs.Items.Clear();
 
-			var connectionString = $"mongodb://{Uri.EscapeDataString(username.Text)}:{Uri.EscapeDataString(passConnection.Text)}@{host.Text}:{hostPort.Text}/admin";
+			var connectionString = $"mongodb://{username.Text}:{passConnection.Text}@{host.Text}:{hostPort.Text}/admin";
 
 			try
 			{
