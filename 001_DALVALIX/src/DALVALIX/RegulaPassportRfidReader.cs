@@ -1533,21 +1533,21 @@ internal static partial class RegulaPassportRfidReader
         string secret, List<nint> heap, nint session)
     {
         var raw = Encoding.ASCII.GetBytes(secret + "\0");
-        var ft = Marshal.AllocHGlobal(raw.Length);
-        _sessionSecrets.Add((ft, raw.Length));
-        Marshal.Copy(raw, 0, ft, raw.Length);
+        var dataPtr = Marshal.AllocHGlobal(raw.Length);
+        _sessionSecrets.Add((dataPtr, raw.Length));
+        Marshal.Copy(raw, 0, dataPtr, raw.Length);
         Array.Clear(raw, 0, raw.Length);
-        var sz = Marshal.SizeOf<RfidAccessKeyNative>();
-        var k = Marshal.AllocHGlobal(sz);
-        _sessionSecrets.Add((k, sz));
+        var keySize = Marshal.SizeOf<RfidAccessKeyNative>();
+        var keyPtr = Marshal.AllocHGlobal(keySize);
+        _sessionSecrets.Add((keyPtr, keySize));
         Marshal.StructureToPtr(new RfidAccessKeyNative
         {
             AccessType = accessType,
             KeyType = keyType,
             FtDataLength = (uint)secret.Length,
-            FtDataPtr = ft
-        }, k, false);
-        return execute(CmdSessionSetAccessKey, k, session);
+            FtDataPtr = dataPtr
+        }, keyPtr, false);
+        return execute(CmdSessionSetAccessKey, keyPtr, session);
     }
 
     private static uint SetCryptKeyWithRetry(Execute execute, nint mrzPtr)
@@ -1750,7 +1750,7 @@ internal static partial class RegulaPassportRfidReader
                 return code;
             }
 
-            code = SessionSetPasswordKey(execute, PptCan, PptCan, can, heap, session);
+            code = SessionSetPasswordKey(execute, AcptPace, PptCan, can, heap, session);
             if (code is not (Ok or Already))
             {
                 diagnostic = $"{tdiag}; SetKey_CAN=0x{code:X8}";
@@ -1760,7 +1760,7 @@ internal static partial class RegulaPassportRfidReader
             code = RunSessionAccessControl(execute, AcptPace, heap, session, out var acDiag);
             if (code != Ok && !String.IsNullOrEmpty(mrzFallback))
             {
-                code = SessionSetPasswordKey(execute, PptCan, PptMrz, mrzFallback, heap, session);
+                code = SessionSetPasswordKey(execute, AcptPace, PptMrz, mrzFallback, heap, session);
                 if (code is Ok or Already)
                 {
                     code = RunSessionAccessControl(execute, AcptPace, heap, session, out acDiag);
