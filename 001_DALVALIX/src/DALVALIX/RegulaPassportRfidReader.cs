@@ -431,7 +431,7 @@ internal static partial class RegulaPassportRfidReader
             return false;
         }
 
-        var book = new HashSet<string>(StringComparer.Ordinal);
+        var hits = new HashSet<string>(StringComparer.Ordinal);
         for (int start = 0; start + 90 <= raw.Length; start++)
         {
             var line1 = raw.Substring(start, 30);
@@ -450,23 +450,23 @@ internal static partial class RegulaPassportRfidReader
             var block = raw.Substring(start, 90);
             if (block.All(IsTd1MrzChar))
             {
-                book.Add(block);
+                hits.Add(block);
             }
         }
 
-        diagnostic += $"; TD1_DENUDED_HITS={book.Count}";
-        if (book.Count == 0)
+        diagnostic += $"; TD1_DENUDED_HITS={hits.Count}";
+        if (hits.Count == 0)
         {
             return false;
         }
 
-        if (book.Count == 1)
+        if (hits.Count == 1)
         {
-            key = book.Single();
+            key = hits.Single();
             return true;
         }
 
-        if (TryPickBestTd1Key(book, out key))
+        if (TryPickBestTd1Key(hits, out key))
         {
             diagnostic += "; TD1_DENUDED_SCORED";
             return true;
