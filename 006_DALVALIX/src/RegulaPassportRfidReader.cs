@@ -404,7 +404,7 @@ internal static class RegulaPassportRfidReader
 
     private static Dictionary<int, string> CollectRegulaFieldMap(XDocument xml)
     {
-        var d = new Dictionary<int, string>();
+        var map = new Dictionary<int, string>();
         foreach (var f in xml.Descendants())
         {
             var ft = f.Elements().FirstOrDefault(x => x.Name.LocalName.Equals("FieldType", StringComparison.OrdinalIgnoreCase));
@@ -418,11 +418,11 @@ internal static class RegulaPassportRfidReader
                 var val = f.Elements().FirstOrDefault(x => x.Name.LocalName.Equals(child, StringComparison.OrdinalIgnoreCase))?.Value?.Trim() ?? "";
                 if (val.Length <= 0)
                     continue;
-                d[code] = val;
+                map[code] = val;
                 break;
             }
         }
-        return d;
+        return map;
     }
 
     private static bool TryBuildTd1KeyFromRegulaIdentity(XDocument xml, out string key, out string diagnostic)
@@ -511,7 +511,7 @@ internal static class RegulaPassportRfidReader
     private static bool TryGetTd1FromRegulaStructured(XDocument xml, out string key, out string diagnostic)
     {
         key = "";
-        var d = CollectRegulaFieldMap(xml);
+        var map = CollectRegulaFieldMap(xml);
         var byTypeString = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var f in xml.Descendants())
         {
@@ -546,11 +546,11 @@ internal static class RegulaPassportRfidReader
             }
         }
 
-        diagnostic = $"TD1_STRUCTURED; map={d.Count}; mapS={byTypeString.Count}; F32={d.ContainsKey(32)}; F33={d.ContainsKey(33)}; F34={d.ContainsKey(34)}; "
-                     +$"F51={d.ContainsKey(51)}; F172={d.ContainsKey(172)}; F464={d.ContainsKey(464)}";
+        diagnostic = $"TD1_STRUCTURED; map={map.Count}; mapS={byTypeString.Count}; F32={map.ContainsKey(32)}; F33={map.ContainsKey(33)}; F34={map.ContainsKey(34)}; "
+                     +$"F51={map.ContainsKey(51)}; F172={map.ContainsKey(172)}; F464={map.ContainsKey(464)}";
         foreach (var tryNum in new[] { 172, 464, 51, 35 })
         {
-            if (!d.TryGetValue(tryNum, out var block)) continue;
+            if (!map.TryGetValue(tryNum, out var block)) continue;
             if (TryParseTd1Blob(block, out key))
             {
                 diagnostic = $"TD1_STRUCTURED_FT{tryNum}";
@@ -558,7 +558,7 @@ internal static class RegulaPassportRfidReader
             }
         }
 
-        string FromType(int fieldType) => d.TryGetValue(fieldType, out var value) ? Td1LineOrEmpty(value) : "";
+        string FromType(int fieldType) => map.TryGetValue(fieldType, out var value) ? Td1LineOrEmpty(value) : "";
         string FromTypeString(string code) => byTypeString.TryGetValue(code, out var value) ? Td1LineOrEmpty(value) : "";
 
         var l1 = FromType(32);

@@ -632,7 +632,7 @@ internal static partial class RegulaPassportRfidReader
 
     private static Dictionary<int, string> CollectRegulaFieldMap(XDocument xml)
     {
-        var d = new Dictionary<int, string>();
+        var map = new Dictionary<int, string>();
         foreach (var record in xml.Descendants())
         {
             var ft = record.Elements().FirstOrDefault(x => x.Name.LocalName.Equals("FieldType", StringComparison.OrdinalIgnoreCase));
@@ -648,13 +648,13 @@ internal static partial class RegulaPassportRfidReader
                     ?.Value?.Trim() ?? "";
                 if (v.Length > 0)
                 {
-                    d[type] = v;
+                    map[type] = v;
                     break;
                 }
             }
         }
 
-        return d;
+        return map;
     }
 
     private static bool TryBuildTd1KeyFromRegulaIdentity(XDocument xml, out string key, out string diagnostic)
@@ -1245,8 +1245,8 @@ internal static partial class RegulaPassportRfidReader
             {
                 Thread.Sleep(500);
                 Marshal.WriteInt64(presencePtr, 0);
-                var d = execute(IsDocument, nint.Zero, presencePtr);
-                if (d != Ok)
+                var presence = execute(IsDocument, nint.Zero, presencePtr);
+                if (presence != Ok)
                 {
                     break;
                 }
