@@ -885,15 +885,13 @@ internal static partial class RegulaPassportRfidReader
             return flat.All(IsTd1MrzChar) ? flat : "";
         }
 
-        string NormMap(string raw) => NormalizeTd1Line(raw);
-
         key = "";
         var map = CollectRegulaFieldMap(xml);
         var byTypeString = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        string Norm(int ft) => map.TryGetValue(ft, out var v) ? NormalizeTd1Line(v) : "";
+        string FromType(int ft) => map.TryGetValue(ft, out var v) ? NormalizeTd1Line(v) : "";
 
-        string NormS(string code) => byTypeString.TryGetValue(code, out var v) ? NormMap(v) : "";
+        string FromTypeString(string code) => byTypeString.TryGetValue(code, out var v) ? NormalizeTd1Line(v) : "";
 
         foreach (var details in xml.Descendants())
         {
@@ -962,10 +960,10 @@ internal static partial class RegulaPassportRfidReader
             }
         }
 
-        var l32 = Norm(32);
+        var l32 = FromType(32);
         if (l32.Length == 0)
         {
-            l32 = NormS("32");
+            l32 = FromTypeString("32");
         }
 
         if (l32.Length == 0)
@@ -973,10 +971,10 @@ internal static partial class RegulaPassportRfidReader
             l32 = NormalizeTd1Line(ReadField(xml, "32"));
         }
 
-        var l33 = Norm(33);
+        var l33 = FromType(33);
         if (l33.Length == 0)
         {
-            l33 = NormS("33");
+            l33 = FromTypeString("33");
         }
 
         if (l33.Length == 0)
@@ -984,10 +982,10 @@ internal static partial class RegulaPassportRfidReader
             l33 = NormalizeTd1Line(ReadField(xml, "33"));
         }
 
-        var l34 = Norm(34);
+        var l34 = FromType(34);
         if (l34.Length == 0)
         {
-            l34 = NormS("34");
+            l34 = FromTypeString("34");
         }
 
         if (l34.Length == 0)
