@@ -1679,33 +1679,33 @@ internal static partial class RegulaPassportRfidReader
         var lastCode = 0x80010004u;
         foreach (var (apt, term, procFirst) in tries)
         {
-            uint c;
+            uint code;
             if (procFirst)
             {
-                c = SessionSetProcedure(execute, apt, session);
-                if (c is Ok or Already)
+                code = SessionSetProcedure(execute, apt, session);
+                if (code is Ok or Already)
                 {
-                    c = SessionSetTerminal(execute, term, heap, session);
+                    code = SessionSetTerminal(execute, term, heap, session);
                 }
             }
             else
             {
-                c = SessionSetTerminal(execute, term, heap, session);
-                if (c is Ok or Already)
+                code = SessionSetTerminal(execute, term, heap, session);
+                if (code is Ok or Already)
                 {
-                    c = SessionSetProcedure(execute, apt, session);
+                    code = SessionSetProcedure(execute, apt, session);
                 }
             }
 
-            if (c is Ok or Already)
+            if (code is Ok or Already)
             {
                 diagnostic = $"term={term.TermType}; authReq={term.AuthReq}; authReq2={term.AuthReq2}; " +
                              $"apt={apt}; procFirst={procFirst}";
                 return Ok;
             }
 
-            lastCode = c;
-            diagnostic = $"term={term.TermType}; apt={apt}; procFirst={procFirst}; err=0x{c:X8}";
+            lastCode = code;
+            diagnostic = $"term={term.TermType}; apt={apt}; procFirst={procFirst}; err=0x{code:X8}";
         }
 
         return lastCode;
@@ -1741,17 +1741,17 @@ internal static partial class RegulaPassportRfidReader
                 return code is Ok or Already ? 0x80010004u : code;
             }
 
-            code = TryConfigureEidSession(execute, heap, session, out var tdiag);
+            code = TryConfigureEidSession(execute, heap, session, out var termDiag);
             if (code is not (Ok or Already))
             {
-                diagnostic = $"amend=0x{amendCode:X8}; {tdiag}";
+                diagnostic = $"amend=0x{amendCode:X8}; {termDiag}";
                 return code;
             }
 
             code = SessionSetPasswordKey(execute, AcptPace, PptCan, can, heap, session);
             if (code is not (Ok or Already))
             {
-                diagnostic = $"{tdiag}; SetKey_CAN=0x{code:X8}";
+                diagnostic = $"{termDiag}; SetKey_CAN=0x{code:X8}";
                 return code;
             }
 
@@ -1767,7 +1767,7 @@ internal static partial class RegulaPassportRfidReader
                 acDiag = "PACE_MRZ_FALLBACK;" + acDiag;
             }
 
-            diagnostic = $"amend=0x{amendCode:X8}; {tdiag}; {acDiag}; PIN_NOT_SENT";
+            diagnostic = $"amend=0x{amendCode:X8}; {termDiag}; {acDiag}; PIN_NOT_SENT";
             return code;
         }
         finally
