@@ -1002,26 +1002,25 @@ internal static class RegulaPassportRfidReader
         uint last=0x80010004;
         foreach(var (apt,term,procFirst) in combos)
         {
-            uint step1,step2;
+            uint code;
             if(procFirst)
             {
-                step1=SessionSetProcedure(execute,apt,heap);
-                if(step1==Ok||step1==Already) step1=SessionSetTerminal(execute,term,heap);
+                code=SessionSetProcedure(execute,apt,heap);
+                if(code==Ok||code==Already) code=SessionSetTerminal(execute,term,heap);
             }
             else
             {
-                step1=SessionSetTerminal(execute,term,heap);
-                if(step1==Ok||step1==Already) step1=SessionSetProcedure(execute,apt,heap);
+                code=SessionSetTerminal(execute,term,heap);
+                if(code==Ok||code==Already) code=SessionSetProcedure(execute,apt,heap);
             }
-            step2=step1;
-            if(step2==Ok||step2==Already)
+            if(code==Ok||code==Already)
             {
                 diagnostic=$"term={term.TermType}; authReq={term.AuthReq}; authReq2={term.AuthReq2}; "+
                            $"apt={apt}; procFirst={procFirst}";
                 return Ok;
             }
-            last=step2;
-            diagnostic=$"term={term.TermType}; apt={apt}; procFirst={procFirst}; err=0x{step2:X8}";
+            last=code;
+            diagnostic=$"term={term.TermType}; apt={apt}; procFirst={procFirst}; err=0x{code:X8}";
         }
         return last;
     }
