@@ -2085,16 +2085,16 @@ internal static partial class RegulaPassportRfidReader
 
             uint dg1Code = 0;
             var lastCode = select;
-            foreach (byte unit in new byte[] { 0x01, 0x02, 0x0B, 0x0C, 0x0D })
+            foreach (byte dg in new byte[] { 0x01, 0x02, 0x0B, 0x0C, 0x0D })
             {
-                var c = SessionReadFile(execute, session, new byte[] { 0x01, unit }, heap);
-                diag.Add($"DG{unit}=0x{c:X8}");
-                if (unit == 0x01)
+                var code = SessionReadFile(execute, session, new byte[] { 0x01, dg }, heap);
+                diag.Add($"DG{dg}=0x{code:X8}");
+                if (dg == 0x01)
                 {
-                    dg1Code = c;
+                    dg1Code = code;
                 }
 
-                lastCode = c;
+                lastCode = code;
             }
 
             if (dg1Code != Ok)
