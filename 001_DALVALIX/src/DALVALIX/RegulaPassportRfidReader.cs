@@ -2248,7 +2248,7 @@ internal static partial class RegulaPassportRfidReader
         {
             var container = Marshal.PtrToStructure<ResultContainer>(nint.Add(root.Items, checked(c * containerSize)));
             resultTypes.Add(container.ResultType);
-            if (container.ResultType != 102 || container.Buffer == nint.Zero)
+            if (container.ResultType != RfidTextDataType || container.Buffer == nint.Zero)
             {
                 continue;
             }
@@ -2338,7 +2338,7 @@ internal static partial class RegulaPassportRfidReader
                 }
             }
 
-            if (container.ResultType != 102 || container.Buffer == nint.Zero)
+            if (container.ResultType != RfidTextDataType || container.Buffer == nint.Zero)
             {
                 continue;
             }
