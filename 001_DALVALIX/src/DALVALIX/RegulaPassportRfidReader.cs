@@ -127,7 +127,7 @@ internal static partial class RegulaPassportRfidReader
             .ToArray();
         var first = new HashSet<string>(StringComparer.Ordinal);
         var second = new HashSet<string>(StringComparer.Ordinal);
-        var testedFirst = 0;
+        var exactFirst = 0;
         var forcedFirst = 0;
         var rejectedFirst = 0;
         var secondChecksumValid = 0;
@@ -147,7 +147,7 @@ internal static partial class RegulaPassportRfidReader
                     if (IsTd3FirstLine(candidate))
                     {
                         first.Add(candidate);
-                        testedFirst++;
+                        exactFirst++;
                     }
                     if (IsTd3SecondLine(candidate))
                     {
@@ -164,7 +164,7 @@ internal static partial class RegulaPassportRfidReader
                         if (IsTd3FirstLine(candidate))
                         {
                             first.Add(candidate);
-                            testedFirst++;
+                            exactFirst++;
                         }
                         else
                         {
@@ -188,7 +188,7 @@ internal static partial class RegulaPassportRfidReader
 
         diagnostic =
             $"MRZ_XML_LEAVES={values.Length}; " +
-            $"TD3_FIRST={first.Count}; FIRST_EXACT={testedFirst}; " +
+            $"TD3_FIRST={first.Count}; FIRST_EXACT={exactFirst}; " +
             $"FIRST_TRAILING_FILL_RESTORED={forcedFirst}; " +
             $"FIRST_REJECTED={rejectedFirst}; SECOND_CHECKSUM_OK={second.Count}";
 
