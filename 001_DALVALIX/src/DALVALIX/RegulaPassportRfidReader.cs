@@ -663,8 +663,8 @@ internal static partial class RegulaPassportRfidReader
         diagnostic = "TD1_BUILD_SKIP";
         if (!TryRegulaMrzField(xml, "2", out var docRaw)
             || !TryRegulaMrzField(xml, "8", out var surnameRaw)
-            || !TryRegulaMrzField(xml, "5", out var birthYy)
-            || !TryRegulaMrzField(xml, "3", out var expiryYy))
+            || !TryRegulaMrzField(xml, "5", out var birthYmd)
+            || !TryRegulaMrzField(xml, "3", out var expiryYmd))
         {
             return false;
         }
@@ -675,9 +675,9 @@ internal static partial class RegulaPassportRfidReader
         TryRegulaMrzField(xml, "26", out var nation);
         TryRegulaMrzField(xml, "1", out var country);
 
-        if (birthYy.Length != 6 || expiryYy.Length != 6
-            || !birthYy.All(char.IsDigit)
-            || !expiryYy.All(char.IsDigit))
+        if (birthYmd.Length != 6 || expiryYmd.Length != 6
+            || !birthYmd.All(char.IsDigit)
+            || !expiryYmd.All(char.IsDigit))
         {
             return false;
         }
@@ -714,8 +714,8 @@ internal static partial class RegulaPassportRfidReader
 
         var l1 = FitTd1Line($"ID{country[..3]}{docNum}{docCheck}{personalDigits}");
 
-        var bCheck = ComputeMrzCheckDigit(birthYy);
-        var eCheck = ComputeMrzCheckDigit(expiryYy);
+        var bCheck = ComputeMrzCheckDigit(birthYmd);
+        var eCheck = ComputeMrzCheckDigit(expiryYmd);
         char sex = sexRaw.Length > 0 && (sexRaw[0] == '<' || sexRaw[0] == 'F' || sexRaw[0] == 'M' || sexRaw[0] == 'X')
             ? char.ToUpperInvariant(sexRaw[0])
             : '<';
@@ -727,7 +727,7 @@ internal static partial class RegulaPassportRfidReader
             optional = optional[..11];
         }
 
-        var l2body = $"{birthYy}{bCheck}{sex}{expiryYy}{eCheck}{nation[..3]}{optional}";
+        var l2body = $"{birthYmd}{bCheck}{sex}{expiryYmd}{eCheck}{nation[..3]}{optional}";
         var compositeCheck = ComputeMrzCheckDigit(l1[5..] + l2body[..7] + l2body[8..15] + l2body[18..]);
         var l2 = FitTd1Line(l2body + compositeCheck);
 
