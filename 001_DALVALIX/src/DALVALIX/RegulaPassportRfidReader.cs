@@ -236,8 +236,7 @@ internal static partial class RegulaPassportRfidReader
             return true;
         }
 
-        var buildDiag = "TD1_BUILD_SKIP";
-        if (TryBuildTd1KeyFromRegulaIdentity(xml, out key, out buildDiag))
+        if (TryBuildTd1KeyFromRegulaIdentity(xml, out key, out var buildDiag))
         {
             diagnostic = buildDiag;
             return true;
