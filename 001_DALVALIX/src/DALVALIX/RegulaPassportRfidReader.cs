@@ -816,7 +816,7 @@ internal static partial class RegulaPassportRfidReader
     {
         static string ReadField(XDocument doc, string fieldType)
         {
-            // Varianta 1: <Document_Text_Data_Field><FieldType>32</FieldType><Buf_Text>...
+            // <Document_Text_Data_Field><FieldType>32</FieldType><Buf_Text>...
             foreach (var record in doc.Descendants())
             {
                 if (!record.Name.LocalName.Equals("Document_Text_Data_Field", StringComparison.OrdinalIgnoreCase))
