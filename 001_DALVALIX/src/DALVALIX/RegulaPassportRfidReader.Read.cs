@@ -15,7 +15,7 @@ internal static partial class RegulaPassportRfidReader
             return EarlyFailure("MRZ", "MRZ TD-3 pentru cheia BAC lipsa; " + mrzDiagnostic);
         }
 
-        return WithRfidSdk(readerIndex, (execute, checkResult, ptr, reader, diagnostic) =>
+        return WithRfidSdk(readerIndex, (execute, checkResult, presencePtr, reader, diagnostic) =>
         {
             var mrzPtr = Marshal.StringToHGlobalAnsi(line);
             var resultListPtr = Marshal.AllocHGlobal(nint.Size);
@@ -27,7 +27,7 @@ internal static partial class RegulaPassportRfidReader
                     return Failure("BAC", $"{diagnostic}; SetCryptKey=0x{code:X8}");
                 }
 
-                code = ReadDg1WithPresenceRetry(execute, resultListPtr, ptr);
+                code = ReadDg1WithPresenceRetry(execute, resultListPtr, presencePtr);
                 var list = Marshal.ReadIntPtr(resultListPtr);
                 if (code != Ok || list == nint.Zero)
                 {
@@ -40,7 +40,7 @@ internal static partial class RegulaPassportRfidReader
                     return Failure("PARSE_DG1", $"{diagnostic}; {textDiagnostic}");
                 }
 
-                var dg2 = TryRecoverPassportDg2Portrait(execute, ptr, mrzPtr, resultListPtr, out var mime,
+                var dg2 = TryRecoverPassportDg2Portrait(execute, presencePtr, mrzPtr, resultListPtr, out var mime,
                     out var portraitDiagnostic);
                 return new Result(true, "PASSPORT_CHIP",
                     $"PASSPORT RFID; {diagnostic}; {textDiagnostic}; DG2={portraitDiagnostic}", fields)
@@ -68,7 +68,7 @@ internal static partial class RegulaPassportRfidReader
         }
 
         var mrzFallback = !string.IsNullOrEmpty(td1Key) ? td1Key : TryGetTd1MrzKey(mrzXml, out var key) ? key : "";
-        return WithRfidSdk(readerIndex, (execute, checkResult, ptr, reader, diagnostic) =>
+        return WithRfidSdk(readerIndex, (execute, checkResult, presencePtr, reader, diagnostic) =>
         {
             var session = nint.Zero;
             try
@@ -93,7 +93,7 @@ internal static partial class RegulaPassportRfidReader
         });
     }
 
-    private delegate Result ChipRead(Execute execute, CheckResult checkResult, nint ptr, int reader, string diagnostic);
+    private delegate Result ChipRead(Execute execute, CheckResult checkResult, nint presencePtr, int reader, string diagnostic);
 
     /// <summary>
     /// Încarcă PasspR40.dll ca RegulaRfidChipDetector, inițializează, așteaptă cipul pe cititor, citește, eliberează.
