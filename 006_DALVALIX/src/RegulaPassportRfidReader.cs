@@ -1349,7 +1349,7 @@ internal static class RegulaPassportRfidReader
         new(false, stage, message, new Dictionary<int, string>());
 
     // Reads DG1; when no chip is seen yet, waits for the document to be present and tries once more.
-    private static uint ReadDg1WaitingForChip(Execute execute, IntPtr resultListPtr, IntPtr ptr)
+    private static uint ReadDg1WaitingForChip(Execute execute, IntPtr resultListPtr, IntPtr presencePtr)
     {
         Marshal.WriteIntPtr(resultListPtr, IntPtr.Zero);
         var result = execute(ReadProtocol4, new IntPtr(Dg1Flag), resultListPtr);
@@ -1358,9 +1358,9 @@ internal static class RegulaPassportRfidReader
             for (var attempt = 0; attempt < 10; attempt++)
             {
                 Thread.Sleep(500);
-                Marshal.WriteInt64(ptr, 0);
-                if (execute(IsDocument, IntPtr.Zero, ptr) != Ok) break;
-                if (Marshal.ReadInt32(ptr) == 0) continue;
+                Marshal.WriteInt64(presencePtr, 0);
+                if (execute(IsDocument, IntPtr.Zero, presencePtr) != Ok) break;
+                if (Marshal.ReadInt32(presencePtr) == 0) continue;
                 Marshal.WriteIntPtr(resultListPtr, IntPtr.Zero);
                 result = execute(ReadProtocol4, new IntPtr(Dg1Flag), resultListPtr);
                 break;
