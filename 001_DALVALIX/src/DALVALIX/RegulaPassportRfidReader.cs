@@ -713,8 +713,8 @@ internal static partial class RegulaPassportRfidReader
 
         var l1 = FitTd1Line($"ID{country[..3]}{docNum}{docCheck}{personalDigits}");
 
-        var bCheck = ComputeMrzCheckDigit(birthYmd);
-        var eCheck = ComputeMrzCheckDigit(expiryYmd);
+        var birthCheck = ComputeMrzCheckDigit(birthYmd);
+        var expiryCheck = ComputeMrzCheckDigit(expiryYmd);
         char sex = sexRaw.Length > 0 && (sexRaw[0] == '<' || sexRaw[0] == 'F' || sexRaw[0] == 'M' || sexRaw[0] == 'X')
             ? char.ToUpperInvariant(sexRaw[0])
             : '<';
@@ -726,7 +726,7 @@ internal static partial class RegulaPassportRfidReader
             optional = optional[..11];
         }
 
-        var l2body = $"{birthYmd}{bCheck}{sex}{expiryYmd}{eCheck}{nation[..3]}{optional}";
+        var l2body = $"{birthYmd}{birthCheck}{sex}{expiryYmd}{expiryCheck}{nation[..3]}{optional}";
         var compositeCheck = ComputeMrzCheckDigit(l1[5..] + l2body[..7] + l2body[8..15] + l2body[18..]);
         var l2 = FitTd1Line(l2body + compositeCheck);
 
