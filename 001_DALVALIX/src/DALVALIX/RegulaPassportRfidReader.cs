@@ -534,7 +534,7 @@ internal static partial class RegulaPassportRfidReader
 
     private static char ComputeMrzCheckDigit(string data)
     {
-        var w = new[] { 7, 3, 1 };
+        var weights = new[] { 7, 3, 1 };
         var sum = 0;
         for (var i = 0; i < data.Length; i++)
         {
@@ -542,7 +542,7 @@ internal static partial class RegulaPassportRfidReader
             var val = c == '<'
                 ? 0
                 : (c >= '0' && c <= '9' ? c - '0' : c >= 'A' && c <= 'Z' ? c - 'A' + 10 : 0);
-            sum += val * w[i % 3];
+            sum += val * weights[i % 3];
         }
 
         return (char)('0' + (sum % 10));
