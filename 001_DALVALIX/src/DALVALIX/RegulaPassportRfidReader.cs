@@ -1892,9 +1892,9 @@ internal static partial class RegulaPassportRfidReader
         var applicationCount = Marshal.ReadInt32(applications);
         var applicationArray = Marshal.ReadIntPtr(applications + 4);
         var foundTypes = new List<int>();
-        for (var apps = 0; apps < applicationCount && apps < 16 && applicationArray != nint.Zero; apps++)
+        for (var appIndex = 0; appIndex < applicationCount && appIndex < 16 && applicationArray != nint.Zero; appIndex++)
         {
-            var application = Marshal.ReadIntPtr(applicationArray + (apps * nint.Size));
+            var application = Marshal.ReadIntPtr(applicationArray + (appIndex * nint.Size));
             if (application == nint.Zero)
             {
                 continue;
