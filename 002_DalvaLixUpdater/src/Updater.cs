@@ -309,8 +309,8 @@ public static class Updater
 
     public static void Uninstall(string folder)
     {
-        folder=Canon(folder); var parent=new DirectoryInfo(folder);
-        if(!AllowedLegacyFolders.Contains(parent.Name,StringComparer.OrdinalIgnoreCase) || parent.Parent is null || !parent.Parent.Name.Equals("SolmeMex",StringComparison.OrdinalIgnoreCase) || !(Below(folder,Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86))||Below(folder,Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)))) throw new InvalidOperationException("Locatia instalarii nu a trecut verificarea de siguranta.");
+        folder=Canon(folder); var dir=new DirectoryInfo(folder);
+        if(!AllowedLegacyFolders.Contains(dir.Name,StringComparer.OrdinalIgnoreCase) || dir.Parent is null || !dir.Parent.Name.Equals("SolmeMex",StringComparison.OrdinalIgnoreCase) || !(Below(folder,Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86))||Below(folder,Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)))) throw new InvalidOperationException("Locatia instalarii nu a trecut verificarea de siguranta.");
         var matched=new List<(RegistryHive Hive,RegistryView View)>();
         foreach(var hive in new[]{RegistryHive.CurrentUser,RegistryHive.LocalMachine}) foreach(var view in new[]{RegistryView.Registry64,RegistryView.Registry32})
         {
