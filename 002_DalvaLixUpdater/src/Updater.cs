@@ -212,7 +212,7 @@ public static class Updater
         ResolveMainExecutable(folder, app);
         using(var b=RegistryKey.OpenBaseKey(app.Hive,app.View)) using(var k=b.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\"+app.SubKeyName))
         { if(k is null) throw new InvalidOperationException("Înregistrarea veche a dispărut."); if(k.GetValue("WindowsInstaller") is { } msi && Convert.ToInt32(msi)==1) throw new InvalidOperationException("Instalare MSI detectată. Necesită migrare prin Windows Installer, fără ștergerea manuală a înregistrării."); if(!SamePath(k.GetValue("InstallLocation") as string ?? "",folder)) throw new InvalidOperationException("Registry InstallLocation s-a modificat."); }
-        using(var svcRoot=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services")) if(svcRoot is not null) foreach(string svc in svcRoot.GetSubKeyNames()) using(var svc2=svcRoot.OpenSubKey(svc)){string image=svc2?.GetValue("ImagePath") as string ?? "";if(image.Contains(folder+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException($"Serviciu/driver Windows '{svc}' referă instalarea veche. Migrarea automată este blocată.");}
+        using(var svcRoot=Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services")) if(svcRoot is not null) foreach(string svc in svcRoot.GetSubKeyNames()) using(var svcKey=svcRoot.OpenSubKey(svc)){string image=svcKey?.GetValue("ImagePath") as string ?? "";if(image.Contains(folder+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException($"Serviciu/driver Windows '{svc}' referă instalarea veche. Migrarea automată este blocată.");}
         foreach(var hive in new[]{RegistryHive.LocalMachine,RegistryHive.CurrentUser}) foreach(var view in new[]{RegistryView.Registry64,RegistryView.Registry32}){
             using var b=RegistryKey.OpenBaseKey(hive,view); using var root=b.OpenSubKey(@"SOFTWARE\Classes\CLSID"); if(root is null) continue;
             foreach(string clsid in root.GetSubKeyNames()) { using var k=root.OpenSubKey(clsid); foreach(string server in new[]{"InprocServer32","LocalServer32"}){ using var s=k?.OpenSubKey(server); string image=s?.GetValue(null) as string ?? ""; if(image.Contains(folder+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException($"Componentă COM ({clsid}) referă instalarea veche. Este necesară migrare specifică."); } }
@@ -309,8 +309,8 @@ public static class Updater
 
     public static void Uninstall(string folder)
     {
-        folder=Canon(folder); var parent=new DirectoryInfo(folder);
-        if(!AllowedLegacyFolders.Contains(parent.Name,StringComparer.OrdinalIgnoreCase) || parent.Parent is null || !parent.Parent.Name.Equals("SolmeMex",StringComparison.OrdinalIgnoreCase) || !(Below(folder,Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86))||Below(folder,Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)))) throw new InvalidOperationException("Locatia instalarii nu a trecut verificarea de siguranta.");
+        folder=Canon(folder); var dir=new DirectoryInfo(folder);
+        if(!AllowedLegacyFolders.Contains(dir.Name,StringComparer.OrdinalIgnoreCase) || dir.Parent is null || !dir.Parent.Name.Equals("SolmeMex",StringComparison.OrdinalIgnoreCase) || !(Below(folder,Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86))||Below(folder,Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)))) throw new InvalidOperationException("Locatia instalarii nu a trecut verificarea de siguranta.");
         var matched=new List<(RegistryHive Hive,RegistryView View)>();
         foreach(var hive in new[]{RegistryHive.CurrentUser,RegistryHive.LocalMachine}) foreach(var view in new[]{RegistryView.Registry64,RegistryView.Registry32})
         {
