@@ -1177,9 +1177,9 @@ namespace Torvinix
 			{
 				MemoryStream asMemStream=new MemoryStream(pbyImgData);
 
-                Bitmap bmImgWH = new Bitmap(asMemStream);
+                Bitmap bmImgUV = new Bitmap(asMemStream);
 
-                m_DataDelegate(DataType.IMAGE_UV, bmImgWH);
+                m_DataDelegate(DataType.IMAGE_UV, bmImgUV);
 			}
 
 			// OCR
