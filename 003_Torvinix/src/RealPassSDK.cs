@@ -1100,7 +1100,6 @@ namespace Torvinix
 				}
 
 				RP_MRZ_INFO_STRUCT  sMrzInfo = new RP_MRZ_INFO_STRUCT();
-                int nSize = Marshal.SizeOf(sMrzInfo);
 
 				nRes = RP_ParsingMRZ( bypMRZ1, bypMRZ2, bypMRZ3, ref sMrzInfo);
 				if( nRes == RP_SUCCESS )
@@ -1471,8 +1470,6 @@ namespace Torvinix
                     nCusdocType = nDocType;
 
                     RP_CUSDATA_ISO18013_STRUCT sISO18013 = new RP_CUSDATA_ISO18013_STRUCT();
-
-                    int size = Marshal.SizeOf(sISO18013);
 
                     ret = RP_GetCustomDocData_ISO18013(ref (sISO18013));
                     if (ret != RP_SUCCESS)
