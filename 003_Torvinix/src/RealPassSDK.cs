@@ -1235,7 +1235,7 @@ namespace Torvinix
 
                     if( m_sRFIDResult.eDGx[i] == RFIDResult.SUCCESS )
                     {
-                        int nReadSize = ( 64*1024 );
+                        int nReadSize = RP_EDOC_DATA_GROUP_SIZE_MAX;
                         byte[] byReadData = new byte[nReadSize];
 
                         if (RP_eDoc_GetData(i, byReadData, ref nReadSize) == RP_SUCCESS)
@@ -1333,9 +1333,9 @@ namespace Torvinix
 				for(int i=0;i<nBarCnt;i++)
 				{
 					int nBarType=0;
-					int nBarDataLen=4096;
+					int nBarDataLen=RP_BAR_MAX_LEN;
 					
-					byte[] pbyBarData = new byte[4096];
+					byte[] pbyBarData = new byte[RP_BAR_MAX_LEN];
                     if (RP_GetBarcodeData(i, ref (nBarType), pbyBarData, ref (nBarDataLen)) == RP_SUCCESS)
 					{
                         BARType eBarType = BARType.UNKNOWN;
