@@ -1223,15 +1223,15 @@ namespace Torvinix
             {
                 m_sRFIDResult.eDGx = new RFIDResult[16];
 
-                m_sRFIDResult.eBAC= ConvertRP_E_PASS_REUSLT(nBAC);
-                m_sRFIDResult.eAA = ConvertRP_E_PASS_REUSLT(nAA);
-                m_sRFIDResult.eCA = ConvertRP_E_PASS_REUSLT(nCA);
-                m_sRFIDResult.ePA = ConvertRP_E_PASS_REUSLT(nPA);
-                m_sRFIDResult.eTA = ConvertRP_E_PASS_REUSLT(nTA);
+                m_sRFIDResult.eBAC= ConvertRP_E_PASS_RESULT(nBAC);
+                m_sRFIDResult.eAA = ConvertRP_E_PASS_RESULT(nAA);
+                m_sRFIDResult.eCA = ConvertRP_E_PASS_RESULT(nCA);
+                m_sRFIDResult.ePA = ConvertRP_E_PASS_RESULT(nPA);
+                m_sRFIDResult.eTA = ConvertRP_E_PASS_RESULT(nTA);
 
                 for (int i = 0; i <= 15; i++)
                 {
-                    m_sRFIDResult.eDGx[i] = ConvertRP_E_PASS_REUSLT(pnDGx[i]);
+                    m_sRFIDResult.eDGx[i] = ConvertRP_E_PASS_RESULT(pnDGx[i]);
 
                     if( m_sRFIDResult.eDGx[i] == RFIDResult.SUCCESS )
                     {
@@ -1596,7 +1596,7 @@ namespace Torvinix
 			return RP_SUCCESS;
 		}
 
-        private RFIDResult ConvertRP_E_PASS_REUSLT(int nRPePassResult)
+        private RFIDResult ConvertRP_E_PASS_RESULT(int nRPePassResult)
         {
             RFIDResult eRes;
 
