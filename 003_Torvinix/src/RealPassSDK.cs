@@ -785,13 +785,13 @@ namespace Torvinix
         /// <summary>
         /// Creates the instance.
         /// </summary>
-        /// <param name="eventdeleate">Event Delegate routine</param>
-        /// <param name="datadeleate">Data Delegate routine</param>
+        /// <param name="eventDelegate">Event Delegate routine</param>
+        /// <param name="dataDelegate">Data Delegate routine</param>
         /// <returns>RP_SUCCESS on success, otherwise an error code.</returns>
-        public int Create(EventDelegate eventdeleate, DataDelegate datadeleate)
+        public int Create(EventDelegate eventDelegate, DataDelegate dataDelegate)
         {
-            m_EventDelegate = eventdeleate;
-            m_DataDelegate = datadeleate;
+            m_EventDelegate = eventDelegate;
+            m_DataDelegate = dataDelegate;
 
             int nRet = 0, nDeviceType = 0;
 
