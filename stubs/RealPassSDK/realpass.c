@@ -292,7 +292,7 @@ static void *read_document(void *arg)
 {
 	char name[16], chip[3][45];
 	long n = 0;
-	mrz_info a, b;
+	mrz_info ocr, dg1;
 	(void)arg;
 	post(MSG_GENERAL, MSG_GENERAL + 11);
 	const char *dir = document();
@@ -315,9 +315,9 @@ static void *read_document(void *arg)
 		post(MSG_SCAN, MSG_SCAN + (exists("scan.") || exists("wh.") || exists("ir.") || exists("uv.") ? 1 : 2));
 	if (*cfg(0x501) && chip_read && ocr_ok) {
 		post(MSG_EDOC, MSG_EDOC + 21);
-		bac = chip_mrz(chip) == RP_SUCCESS && parse_mrz(ocr_mrz[0], ocr_mrz[1], ocr_mrz[2], &a) == RP_SUCCESS
-			&& parse_mrz(chip[0], chip[1], chip[2], &b) == RP_SUCCESS && !strcmp(a.doc_num, b.doc_num)
-			&& a.doc_num_cd[0] == b.doc_num_cd[0] && !strcmp(a.birth, b.birth) && !strcmp(a.expiry, b.expiry)
+		bac = chip_mrz(chip) == RP_SUCCESS && parse_mrz(ocr_mrz[0], ocr_mrz[1], ocr_mrz[2], &ocr) == RP_SUCCESS
+			&& parse_mrz(chip[0], chip[1], chip[2], &dg1) == RP_SUCCESS && !strcmp(ocr.doc_num, dg1.doc_num)
+			&& ocr.doc_num_cd[0] == dg1.doc_num_cd[0] && !strcmp(ocr.birth, dg1.birth) && !strcmp(ocr.expiry, dg1.expiry)
 			? E_SUCCESS : E_ERROR;
 		for (int i = 0; i < 16; i++) {
 			snprintf(name, sizeof name, "dg%d.bin", i + 1);
