@@ -785,13 +785,13 @@ namespace Torvinix
         /// <summary>
         /// Creates the instance.
         /// </summary>
-        /// <param name="eventdeleate">Event Delegate routine</param>
-        /// <param name="datadeleate">Data Delegate routine</param>
+        /// <param name="eventDelegate">Event Delegate routine</param>
+        /// <param name="dataDelegate">Data Delegate routine</param>
         /// <returns>RP_SUCCESS on success, otherwise an error code.</returns>
-        public int Create(EventDelegate eventdeleate, DataDelegate datadeleate)
+        public int Create(EventDelegate eventDelegate, DataDelegate dataDelegate)
         {
-            m_EventDelegate = eventdeleate;
-            m_DataDelegate = datadeleate;
+            m_EventDelegate = eventDelegate;
+            m_DataDelegate = dataDelegate;
 
             int nRet = 0, nDeviceType = 0;
 
@@ -1100,7 +1100,6 @@ namespace Torvinix
 				}
 
 				RP_MRZ_INFO_STRUCT  sMrzInfo = new RP_MRZ_INFO_STRUCT();
-                int nSize = Marshal.SizeOf(sMrzInfo);
 
 				nRes = RP_ParsingMRZ( bypMRZ1, bypMRZ2, bypMRZ3, ref sMrzInfo);
 				if( nRes == RP_SUCCESS )
@@ -1177,9 +1176,9 @@ namespace Torvinix
 			{
 				MemoryStream asMemStream=new MemoryStream(pbyImgData);
 
-                Bitmap bmImgWH = new Bitmap(asMemStream);
+                Bitmap bmImgUV = new Bitmap(asMemStream);
 
-                m_DataDelegate(DataType.IMAGE_UV, bmImgWH);
+                m_DataDelegate(DataType.IMAGE_UV, bmImgUV);
 			}
 
 			// OCR
@@ -1224,19 +1223,19 @@ namespace Torvinix
             {
                 m_sRFIDResult.eDGx = new RFIDResult[16];
 
-                m_sRFIDResult.eBAC= ConvertRP_E_PASS_REUSLT(nBAC);
-                m_sRFIDResult.eAA = ConvertRP_E_PASS_REUSLT(nAA);
-                m_sRFIDResult.eCA = ConvertRP_E_PASS_REUSLT(nCA);
-                m_sRFIDResult.ePA = ConvertRP_E_PASS_REUSLT(nPA);
-                m_sRFIDResult.eTA = ConvertRP_E_PASS_REUSLT(nTA);
+                m_sRFIDResult.eBAC= ConvertRP_E_PASS_RESULT(nBAC);
+                m_sRFIDResult.eAA = ConvertRP_E_PASS_RESULT(nAA);
+                m_sRFIDResult.eCA = ConvertRP_E_PASS_RESULT(nCA);
+                m_sRFIDResult.ePA = ConvertRP_E_PASS_RESULT(nPA);
+                m_sRFIDResult.eTA = ConvertRP_E_PASS_RESULT(nTA);
 
                 for (int i = 0; i <= 15; i++)
                 {
-                    m_sRFIDResult.eDGx[i] = ConvertRP_E_PASS_REUSLT(pnDGx[i]);
+                    m_sRFIDResult.eDGx[i] = ConvertRP_E_PASS_RESULT(pnDGx[i]);
 
                     if( m_sRFIDResult.eDGx[i] == RFIDResult.SUCCESS )
                     {
-                        int nReadSize = ( 64*1024 );
+                        int nReadSize = RP_EDOC_DATA_GROUP_SIZE_MAX;
                         byte[] byReadData = new byte[nReadSize];
 
                         if (RP_eDoc_GetData(i, byReadData, ref nReadSize) == RP_SUCCESS)
@@ -1334,9 +1333,9 @@ namespace Torvinix
 				for(int i=0;i<nBarCnt;i++)
 				{
 					int nBarType=0;
-					int nBarDataLen=4096;
+					int nBarDataLen=RP_BAR_MAX_LEN;
 					
-					byte[] pbyBarData = new byte[4096];
+					byte[] pbyBarData = new byte[RP_BAR_MAX_LEN];
                     if (RP_GetBarcodeData(i, ref (nBarType), pbyBarData, ref (nBarDataLen)) == RP_SUCCESS)
 					{
                         BARType eBarType = BARType.UNKNOWN;
@@ -1472,8 +1471,6 @@ namespace Torvinix
 
                     RP_CUSDATA_ISO18013_STRUCT sISO18013 = new RP_CUSDATA_ISO18013_STRUCT();
 
-                    int size = Marshal.SizeOf(sISO18013);
-
                     ret = RP_GetCustomDocData_ISO18013(ref (sISO18013));
                     if (ret != RP_SUCCESS)
                     {
@@ -1599,7 +1596,7 @@ namespace Torvinix
 			return RP_SUCCESS;
 		}
 
-        private RFIDResult ConvertRP_E_PASS_REUSLT(int nRPePassResult)
+        private RFIDResult ConvertRP_E_PASS_RESULT(int nRPePassResult)
         {
             RFIDResult eRes;
 
