@@ -125,7 +125,6 @@ namespace GarmeRa
                 appname = localLicense.appname,
                 SerialCertificat = certificate.SerialNumber.ToString()
             };
-            string finalrasp = "";
             /* --------- Impachetam in format JSON -----------*/
             string jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(jsonObject);
             try
@@ -137,8 +136,7 @@ namespace GarmeRa
                     var content = new StringContent(jsonString, Encoding.UTF8, "application/json");
                     HttpResponseMessage response = await client.PostAsync(url, content);
                     string responseData = await response.Content.ReadAsStringAsync();
-                    UpdateResponse message = Newtonsoft.Json.JsonConvert.DeserializeObject<UpdateResponse>(responseData);
-                    return message;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<UpdateResponse>(responseData);
 
                 }
             }
