@@ -936,7 +936,7 @@ namespace GarmeRa
         {
             try
             {
-                System.Net.IPHostEntry e = System.Net.Dns.GetHostByName("www.google.com");
+                System.Net.Dns.GetHostByName("www.google.com");
                 return true;
             }
             catch
