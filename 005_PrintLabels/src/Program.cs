@@ -315,8 +315,8 @@ namespace PrintLabels
                     var de = doc.GetObject("DE");
                     if (de != null) de.Text = expirareStr;
 
-                    var gen = doc.GetObject("Descriere");
-                    if (gen != null) gen.Text = data.Descriere;
+                    var descriere = doc.GetObject("Descriere");
+                    if (descriere != null) descriere.Text = data.Descriere;
 
                     var arhiva = doc.GetObject("arh");
                     if (arhiva != null) arhiva.Text = "";
@@ -373,8 +373,8 @@ namespace PrintLabels
                     var fisa = doc.GetObject("FisaNr");
                     if (fisa != null) fisa.Text = data.FisaNr.ToString();
 
-                    var Pac = doc.GetObject("Pacient");
-                    if (Pac != null) Pac.Text = data.Pacinet;
+                    var pacient = doc.GetObject("Pacient");
+                    if (pacient != null) pacient.Text = data.Pacinet;
 
 
 
@@ -388,8 +388,8 @@ namespace PrintLabels
                     var du = doc.GetObject("DU");
                     if (du != null) du.Text = utilizareStr;
 
-                    var gen = doc.GetObject("Descriere");
-                    if (gen != null) gen.Text = data.Descriere;
+                    var descriere = doc.GetObject("Descriere");
+                    if (descriere != null) descriere.Text = data.Descriere;
 
                     var arhiva = doc.GetObject("arh");
                     if (arhiva != null) arhiva.Text = "";
