@@ -194,9 +194,8 @@ namespace PrintLabels
                 Thread.Sleep(2000);
 
                 var result = new { success = true, message = $"{datalist.Count} truse procesate." };
-                string jsonResult = JsonConvert.SerializeObject(result);
                 
-                socket.Send(jsonResult);
+                socket.Send(JsonConvert.SerializeObject(result));
             }
             catch (Exception ex)
             {
@@ -254,9 +253,8 @@ namespace PrintLabels
                 Thread.Sleep(2000);
 
                 var result = new { success = true, message = $"{datalist.Count} truse procesate." };
-                string jsonResult = JsonConvert.SerializeObject(result);
 
-                socket.Send(jsonResult);
+                socket.Send(JsonConvert.SerializeObject(result));
             }
             catch (Exception ex)
             {
@@ -268,8 +266,7 @@ namespace PrintLabels
         static public void ErrSocket(IWebSocketConnection socket, string mess)
         {
             var resultobj = new { success = false, message = mess };
-            string json = JsonConvert.SerializeObject(resultobj);
-            socket.Send(json);
+            socket.Send(JsonConvert.SerializeObject(resultobj));
         }
 
         public static bool PrintLabel(LabelData data, bool duplicate = false)
@@ -324,8 +321,7 @@ namespace PrintLabels
                     var qr = doc.GetObject("QR");
                     if (qr != null)
                     {
-                        string text= $"Seria: {data.Seria}, IO:{data.IO}, SJ:{data.Sarja}, AutoclavID:{data.AutoclavID}, DS:{sterilizareStr}, DE:{expirareStr}, {data.Descriere}";
-                        qr.Text = text;
+                        qr.Text = $"Seria: {data.Seria}, IO:{data.IO}, SJ:{data.Sarja}, AutoclavID:{data.AutoclavID}, DS:{sterilizareStr}, DE:{expirareStr}, {data.Descriere}";
                     }
 
 
@@ -397,8 +393,7 @@ namespace PrintLabels
                     var qr = doc.GetObject("QR");
                     if (qr != null)
                     {
-                        string text = $"Seria: {data.Seria}, IO:{data.IO}, SJ:{data.Sarja}, AutoclavID:{data.AutoclavID}, DS:{sterilizareStr}, DE:{expirareStr}, {data.Descriere}";
-                        qr.Text = text;
+                        qr.Text = $"Seria: {data.Seria}, IO:{data.IO}, SJ:{data.Sarja}, AutoclavID:{data.AutoclavID}, DS:{sterilizareStr}, DE:{expirareStr}, {data.Descriere}";
                     }
 
 
