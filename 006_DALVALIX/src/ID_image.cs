@@ -111,19 +111,19 @@ public class ID_image : Form
 	{
 		if (strechImage)
 		{
-			((PictureBox)ID_Img).SizeMode = PictureBoxSizeMode.Zoom;
+			ID_Img.SizeMode = PictureBoxSizeMode.Zoom;
 		}
 		else
 		{
-			((PictureBox)ID_Img).SizeMode = PictureBoxSizeMode.Zoom;
+			ID_Img.SizeMode = PictureBoxSizeMode.Zoom;
 		}
-		((PictureBox)ID_Img).Image = transfer;
-		((Control)numele2).Text = MainForm.scann.Numele + " " + MainForm.scann.Prenumele;
+		ID_Img.Image = transfer;
+		numele2.Text = MainForm.scann.Numele + " " + MainForm.scann.Prenumele;
 		bool visible = Program.cfgScan.UVScann && Program.cfgScan.ScanModel != 5;
-		((Control)UV1).Visible = visible;
-		((Control)UVImageToggle).Visible = visible;
-		((Control)UV2).Visible = visible;
-		((Control)UVImageToggle).Enabled = visible && _allowUv && MainForm.UVImage != null;
+		UV1.Visible = visible;
+		UVImageToggle.Visible = visible;
+		UV2.Visible = visible;
+		UVImageToggle.Enabled = visible && _allowUv && MainForm.UVImage != null;
 	}
 
 	private void guna2CircleButton2_Click(object sender, EventArgs e)
@@ -144,7 +144,7 @@ public class ID_image : Form
 		{
 			string text = lpLibFileName.lpstrFile;
 			string extension = Path.GetExtension(text).ToLowerInvariant();
-			((PictureBox)ID_Img).Image.Save(text, extension == ".jpg" || extension == ".jpeg" ? System.Drawing.Imaging.ImageFormat.Jpeg : System.Drawing.Imaging.ImageFormat.Png);
+			ID_Img.Image.Save(text, extension == ".jpg" || extension == ".jpeg" ? System.Drawing.Imaging.ImageFormat.Jpeg : System.Drawing.Imaging.ImageFormat.Png);
 		}
 	}
 
@@ -160,15 +160,15 @@ public class ID_image : Form
 				_uvToggleGuard = false;
 				return;
 			}
-			temp = ((PictureBox)ID_Img).Image;
-			tempPMS = ((PictureBox)ID_Img).SizeMode;
-			((PictureBox)ID_Img).SizeMode = PictureBoxSizeMode.Zoom;
-			((PictureBox)ID_Img).Image = MainForm.UVImage;
+			temp = ID_Img.Image;
+			tempPMS = ID_Img.SizeMode;
+			ID_Img.SizeMode = PictureBoxSizeMode.Zoom;
+			ID_Img.Image = MainForm.UVImage;
 		}
 		if (!UVImageToggle.Checked)
 		{
-			((PictureBox)ID_Img).SizeMode = tempPMS;
-			((PictureBox)ID_Img).Image = temp;
+			ID_Img.SizeMode = tempPMS;
+			ID_Img.Image = temp;
 		}
 	}
 
@@ -206,101 +206,101 @@ public class ID_image : Form
 		docid.DragStartTransparencyValue = 0.5;
 		docid.ResizeForm = false;
 		docid.TransparentWhileDrag = true;
-		((Control)ID_Img).BackColor = System.Drawing.Color.Transparent;
+		ID_Img.BackColor = System.Drawing.Color.Transparent;
 		ID_Img.CustomizableEdges = customizableEdges;
 		ID_Img.FillColor = System.Drawing.Color.Transparent;
 		ID_Img.ImageRotate = 0f;
-		((Control)ID_Img).Location = new System.Drawing.Point(12, 47);
-		((Control)ID_Img).Name = "ID_Img";
+		ID_Img.Location = new System.Drawing.Point(12, 47);
+		ID_Img.Name = "ID_Img";
 		ID_Img.ShadowDecoration.CustomizableEdges = customizableEdges2;
-		((Control)ID_Img).Size = new System.Drawing.Size(756, 519);
-		((PictureBox)ID_Img).SizeMode = PictureBoxSizeMode.Zoom;
-		((PictureBox)ID_Img).TabIndex = 0;
-		((PictureBox)ID_Img).TabStop = false;
-		((Control)guna2CircleButton1).BackColor = System.Drawing.Color.Transparent;
+		ID_Img.Size = new System.Drawing.Size(756, 519);
+		ID_Img.SizeMode = PictureBoxSizeMode.Zoom;
+		ID_Img.TabIndex = 0;
+		ID_Img.TabStop = false;
+		guna2CircleButton1.BackColor = System.Drawing.Color.Transparent;
 		guna2CircleButton1.DisabledState.BorderColor = System.Drawing.Color.DarkGray;
 		guna2CircleButton1.DisabledState.CustomBorderColor = System.Drawing.Color.DarkGray;
 		guna2CircleButton1.DisabledState.FillColor = System.Drawing.Color.FromArgb(169, 169, 169);
 		guna2CircleButton1.DisabledState.ForeColor = System.Drawing.Color.FromArgb(141, 141, 141);
 		guna2CircleButton1.FillColor = System.Drawing.Color.Transparent;
-		((Control)guna2CircleButton1).Font = new System.Drawing.Font("Segoe UI", 9f);
-		((Control)guna2CircleButton1).ForeColor = System.Drawing.Color.Transparent;
+		guna2CircleButton1.Font = new System.Drawing.Font("Segoe UI", 9f);
+		guna2CircleButton1.ForeColor = System.Drawing.Color.Transparent;
 		guna2CircleButton1.HoverState.Image = Resources.close_btn_Over;
 		guna2CircleButton1.Image = Resources.close_btn_Normal;
 		guna2CircleButton1.ImageSize = new System.Drawing.Size(62, 62);
-		((Control)guna2CircleButton1).Location = new System.Drawing.Point(706, 582);
-		((Control)guna2CircleButton1).Name = "guna2CircleButton1";
+		guna2CircleButton1.Location = new System.Drawing.Point(706, 582);
+		guna2CircleButton1.Name = "guna2CircleButton1";
 		guna2CircleButton1.ShadowDecoration.CustomizableEdges = customizableEdges3;
 		guna2CircleButton1.ShadowDecoration.Mode = Guna.UI2.WinForms.Enums.ShadowMode.Circle;
-		((Control)guna2CircleButton1).Size = new System.Drawing.Size(62, 62);
-		((Control)guna2CircleButton1).TabIndex = 1;
-		((Control)guna2CircleButton1).Click += new System.EventHandler(guna2CircleButton1_Click);
-		((Control)numele2).Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom;
-		((Control)numele2).AutoSize = false;
-		((Control)numele2).BackColor = System.Drawing.Color.Transparent;
-		((Control)numele2).Font = new System.Drawing.Font("Lato", 28f, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel);
-		((Control)numele2).ForeColor = System.Drawing.Color.FromArgb(242, 122, 84);
-		((Control)numele2).Location = new System.Drawing.Point(80, 599);
-		((Control)numele2).Name = "numele2";
-		((Control)numele2).Size = new System.Drawing.Size(384, 42);
-		((Control)numele2).TabIndex = 18;
-		((Control)numele2).Text = null;
+		guna2CircleButton1.Size = new System.Drawing.Size(62, 62);
+		guna2CircleButton1.TabIndex = 1;
+		guna2CircleButton1.Click += new System.EventHandler(guna2CircleButton1_Click);
+		numele2.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom;
+		numele2.AutoSize = false;
+		numele2.BackColor = System.Drawing.Color.Transparent;
+		numele2.Font = new System.Drawing.Font("Lato", 28f, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel);
+		numele2.ForeColor = System.Drawing.Color.FromArgb(242, 122, 84);
+		numele2.Location = new System.Drawing.Point(80, 599);
+		numele2.Name = "numele2";
+		numele2.Size = new System.Drawing.Size(384, 42);
+		numele2.TabIndex = 18;
+		numele2.Text = null;
 		numele2.TextAlignment = System.Drawing.ContentAlignment.MiddleLeft;
-		((Control)guna2CircleButton2).BackColor = System.Drawing.Color.Transparent;
+		guna2CircleButton2.BackColor = System.Drawing.Color.Transparent;
 		guna2CircleButton2.DisabledState.BorderColor = System.Drawing.Color.DarkGray;
 		guna2CircleButton2.DisabledState.CustomBorderColor = System.Drawing.Color.DarkGray;
 		guna2CircleButton2.DisabledState.FillColor = System.Drawing.Color.FromArgb(169, 169, 169);
 		guna2CircleButton2.DisabledState.ForeColor = System.Drawing.Color.FromArgb(141, 141, 141);
 		guna2CircleButton2.FillColor = System.Drawing.Color.Transparent;
-		((Control)guna2CircleButton2).Font = new System.Drawing.Font("Segoe UI", 9f);
-		((Control)guna2CircleButton2).ForeColor = System.Drawing.Color.Transparent;
+		guna2CircleButton2.Font = new System.Drawing.Font("Segoe UI", 9f);
+		guna2CircleButton2.ForeColor = System.Drawing.Color.Transparent;
 		guna2CircleButton2.HoverState.Image = Resources.Save_O;
 		guna2CircleButton2.Image = Resources.Save_N;
 		guna2CircleButton2.ImageSize = new System.Drawing.Size(62, 62);
-		((Control)guna2CircleButton2).Location = new System.Drawing.Point(12, 582);
-		((Control)guna2CircleButton2).Name = "guna2CircleButton2";
+		guna2CircleButton2.Location = new System.Drawing.Point(12, 582);
+		guna2CircleButton2.Name = "guna2CircleButton2";
 		guna2CircleButton2.ShadowDecoration.CustomizableEdges = customizableEdges4;
 		guna2CircleButton2.ShadowDecoration.Mode = Guna.UI2.WinForms.Enums.ShadowMode.Circle;
-		((Control)guna2CircleButton2).Size = new System.Drawing.Size(62, 62);
-		((Control)guna2CircleButton2).TabIndex = 19;
-		((Control)guna2CircleButton2).Click += new System.EventHandler(guna2CircleButton2_Click);
-		((Control)UVImageToggle).BackColor = System.Drawing.Color.Transparent;
+		guna2CircleButton2.Size = new System.Drawing.Size(62, 62);
+		guna2CircleButton2.TabIndex = 19;
+		guna2CircleButton2.Click += new System.EventHandler(guna2CircleButton2_Click);
+		UVImageToggle.BackColor = System.Drawing.Color.Transparent;
 		UVImageToggle.CheckedState.BorderColor = System.Drawing.Color.FromArgb(94, 148, 255);
 		UVImageToggle.CheckedState.FillColor = System.Drawing.Color.FromArgb(37, 40, 46);
 		UVImageToggle.CheckedState.InnerBorderColor = System.Drawing.Color.White;
 		UVImageToggle.CheckedState.InnerColor = System.Drawing.Color.FromArgb(242, 122, 84);
-		((Control)UVImageToggle).Cursor = System.Windows.Forms.Cursors.Hand;
+		UVImageToggle.Cursor = System.Windows.Forms.Cursors.Hand;
 		UVImageToggle.CustomizableEdges = customizableEdges5;
-		((Control)UVImageToggle).Location = new System.Drawing.Point(384, 571);
-		((Control)UVImageToggle).Name = "UVImageToggle";
+		UVImageToggle.Location = new System.Drawing.Point(384, 571);
+		UVImageToggle.Name = "UVImageToggle";
 		UVImageToggle.ShadowDecoration.CustomizableEdges = customizableEdges6;
 		UVImageToggle.ShadowDecoration.Depth = 50;
 		UVImageToggle.ShadowDecoration.Mode = Guna.UI2.WinForms.Enums.ShadowMode.Circle;
 		UVImageToggle.ShadowDecoration.Shadow = new System.Windows.Forms.Padding(1);
-		((Control)UVImageToggle).Size = new System.Drawing.Size(45, 22);
-		((Control)UVImageToggle).TabIndex = 49;
+		UVImageToggle.Size = new System.Drawing.Size(45, 22);
+		UVImageToggle.TabIndex = 49;
 		UVImageToggle.UncheckedState.BorderColor = System.Drawing.Color.FromArgb(125, 137, 149);
 		UVImageToggle.UncheckedState.FillColor = System.Drawing.Color.FromArgb(37, 40, 46);
 		UVImageToggle.UncheckedState.InnerBorderColor = System.Drawing.Color.White;
 		UVImageToggle.UncheckedState.InnerBorderRadius = 6;
 		UVImageToggle.UncheckedState.InnerColor = System.Drawing.Color.Silver;
 		UVImageToggle.CheckedChanged += new System.EventHandler(UVImage_CheckedChanged);
-		((Control)UV1).BackColor = System.Drawing.Color.Transparent;
-		((Control)UV1).Font = new System.Drawing.Font("Microsoft Sans Serif", 9f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel, 0);
-		((Control)UV1).ForeColor = System.Drawing.Color.Gray;
-		((Control)UV1).Location = new System.Drawing.Point(327, 575);
-		((Control)UV1).Name = "UV1";
-		((Control)UV1).Size = new System.Drawing.Size(51, 14);
-		((Control)UV1).TabIndex = 50;
-		((Control)UV1).Text = "Document :";
-		((Control)UV2).BackColor = System.Drawing.Color.Transparent;
-		((Control)UV2).Font = new System.Drawing.Font("Microsoft Sans Serif", 9f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel, 0);
-		((Control)UV2).ForeColor = System.Drawing.Color.Gray;
-		((Control)UV2).Location = new System.Drawing.Point(432, 575);
-		((Control)UV2).Name = "UV2";
-		((Control)UV2).Size = new System.Drawing.Size(22, 14);
-		((Control)UV2).TabIndex = 50;
-		((Control)UV2).Text = ": UV";
+		UV1.BackColor = System.Drawing.Color.Transparent;
+		UV1.Font = new System.Drawing.Font("Microsoft Sans Serif", 9f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel, 0);
+		UV1.ForeColor = System.Drawing.Color.Gray;
+		UV1.Location = new System.Drawing.Point(327, 575);
+		UV1.Name = "UV1";
+		UV1.Size = new System.Drawing.Size(51, 14);
+		UV1.TabIndex = 50;
+		UV1.Text = "Document :";
+		UV2.BackColor = System.Drawing.Color.Transparent;
+		UV2.Font = new System.Drawing.Font("Microsoft Sans Serif", 9f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel, 0);
+		UV2.ForeColor = System.Drawing.Color.Gray;
+		UV2.Location = new System.Drawing.Point(432, 575);
+		UV2.Name = "UV2";
+		UV2.Size = new System.Drawing.Size(22, 14);
+		UV2.TabIndex = 50;
+		UV2.Text = ": UV";
 		base.AutoScaleDimensions = new System.Drawing.SizeF(96f, 96f);
 		base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
 		BackColor = System.Drawing.Color.White;

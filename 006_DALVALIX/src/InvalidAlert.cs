@@ -27,7 +27,7 @@ public class InvalidAlert : Form
 
 	private void InvalidAlert_Load(object sender, EventArgs e)
 	{
-		((Control)messageAllert).Text = mess;
+		messageAllert.Text = mess;
 	}
 
 	private void Anulare_Click(object sender, EventArgs e)
@@ -58,38 +58,38 @@ public class InvalidAlert : Form
 		bf3.DockIndicatorTransparencyValue = 0.6;
 		bf3.DragStartTransparencyValue = 0.5;
 		bf3.TransparentWhileDrag = true;
-		((Control)messageAllert).AutoSize = false;
-		((Control)messageAllert).BackColor = System.Drawing.Color.Transparent;
-		((Control)messageAllert).Font = new System.Drawing.Font("Poppins ExtraLight", 12f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
-		((Control)messageAllert).ForeColor = System.Drawing.Color.Red;
-		((Control)messageAllert).Location = new System.Drawing.Point(12, 114);
-		((Control)messageAllert).Name = "messageAllert";
-		((Control)messageAllert).Size = new System.Drawing.Size(376, 17);
-		((Control)messageAllert).TabIndex = 48;
-		((Control)messageAllert).Text = "Certificările: IR și UV au eșuat. ";
+		messageAllert.AutoSize = false;
+		messageAllert.BackColor = System.Drawing.Color.Transparent;
+		messageAllert.Font = new System.Drawing.Font("Poppins ExtraLight", 12f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
+		messageAllert.ForeColor = System.Drawing.Color.Red;
+		messageAllert.Location = new System.Drawing.Point(12, 114);
+		messageAllert.Name = "messageAllert";
+		messageAllert.Size = new System.Drawing.Size(376, 17);
+		messageAllert.TabIndex = 48;
+		messageAllert.Text = "Certificările: IR și UV au eșuat. ";
 		messageAllert.TextAlignment = System.Drawing.ContentAlignment.MiddleCenter;
 		Anulare.AutoRoundedCorners = true;
-		((Control)Anulare).BackColor = System.Drawing.Color.Transparent;
+		Anulare.BackColor = System.Drawing.Color.Transparent;
 		Anulare.BorderRadius = 29;
 		Anulare.CheckedState.Image = Resources.Anulare_O1;
-		((Control)Anulare).Cursor = System.Windows.Forms.Cursors.Hand;
+		Anulare.Cursor = System.Windows.Forms.Cursors.Hand;
 		Anulare.CustomizableEdges = customizableEdges;
 		Anulare.DisabledState.BorderColor = System.Drawing.Color.DarkGray;
 		Anulare.DisabledState.CustomBorderColor = System.Drawing.Color.DarkGray;
 		Anulare.DisabledState.FillColor = System.Drawing.Color.FromArgb(169, 169, 169);
 		Anulare.DisabledState.ForeColor = System.Drawing.Color.FromArgb(141, 141, 141);
 		Anulare.FillColor = System.Drawing.Color.Transparent;
-		((Control)Anulare).Font = new System.Drawing.Font("Segoe UI", 9f);
-		((Control)Anulare).ForeColor = System.Drawing.Color.White;
+		Anulare.Font = new System.Drawing.Font("Segoe UI", 9f);
+		Anulare.ForeColor = System.Drawing.Color.White;
 		Anulare.HoverState.Image = Resources.Anulare_O2;
 		Anulare.Image = Resources.Anulare_N1;
 		Anulare.ImageSize = new System.Drawing.Size(146, 60);
-		((Control)Anulare).Location = new System.Drawing.Point(127, 139);
-		((Control)Anulare).Name = "Anulare";
+		Anulare.Location = new System.Drawing.Point(127, 139);
+		Anulare.Name = "Anulare";
 		Anulare.ShadowDecoration.CustomizableEdges = customizableEdges2;
-		((Control)Anulare).Size = new System.Drawing.Size(146, 60);
-		((Control)Anulare).TabIndex = 49;
-		((Control)Anulare).Click += new System.EventHandler(Anulare_Click);
+		Anulare.Size = new System.Drawing.Size(146, 60);
+		Anulare.TabIndex = 49;
+		Anulare.Click += new System.EventHandler(Anulare_Click);
 		base.AutoScaleDimensions = new System.Drawing.SizeF(96f, 96f);
 		base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
 		BackColor = System.Drawing.Color.White;

@@ -350,7 +350,7 @@ namespace DALVALIX
 					tbs.Items.Add(collectionName);
 				}
 
-				if (collections.Count > 0) ((ListControl)tbs).SelectedIndex = 0;
+				if (collections.Count > 0) tbs.SelectedIndex = 0;
 			}
 			catch (Exception ex)
 			{
@@ -738,22 +738,22 @@ namespace DALVALIX
 		{
 			dbs.Items.Clear();
 			dbs.Items.Add(Program.nS.Database);
-			((ListControl)dbs).SelectedIndex = 0;
+			dbs.SelectedIndex = 0;
 			if (Program.nS.ServerType == "PostgreSQL")
 			{
 				string[] words = Program.nS.Table.Split('.');
 				tbs.Items.Clear();
 				tbs.Items.Add(words[0]);
-				((ListControl)tbs).SelectedIndex = 0;
+				tbs.SelectedIndex = 0;
 				tablesSchema.Items.Clear();
 				tablesSchema.Items.Add(words[1]);
-				((ListControl)tablesSchema).SelectedIndex = 0;
+				tablesSchema.SelectedIndex = 0;
 			}
 			else
 			{
 				tbs.Items.Clear();
 				tbs.Items.Add(Program.nS.Table);
-				((ListControl)tbs).SelectedIndex = 0;
+				tbs.SelectedIndex = 0;
 			}
 		}
 
@@ -785,9 +785,9 @@ namespace DALVALIX
 		{
 			try
 			{
-				if (((ListControl)dbs).SelectedIndex == -1) // nimic selectat
+				if (dbs.SelectedIndex == -1) // nimic selectat
 				{
-					((ListControl)dbs).SelectedIndex = 0; // revin la primul element
+					dbs.SelectedIndex = 0; // revin la primul element
 				}
 			}
 			catch { }
@@ -797,9 +797,9 @@ namespace DALVALIX
 		{
 			try
 			{
-				if (((ListControl)tbs).SelectedIndex == -1)
+				if (tbs.SelectedIndex == -1)
 				{
-					((ListControl)tbs).SelectedIndex = 0;
+					tbs.SelectedIndex = 0;
 				}
 			}
 			catch { }
