@@ -67,9 +67,9 @@ public class ID_image : Form
 
 	private readonly bool _allowUv;
 
-	private Image temp;
+	private Image documentImage;
 
-	private PictureBoxSizeMode tempPMS;
+	private PictureBoxSizeMode documentSizeMode;
 
 	private bool _uvToggleGuard;
 
@@ -128,7 +128,7 @@ public class ID_image : Form
 
 	private void guna2CircleButton2_Click(object sender, EventArgs e)
 	{
-		OPENFILENAME lpLibFileName = new OPENFILENAME
+		OPENFILENAME saveFileName = new OPENFILENAME
 		{
 			lpstrFilter = "Images (*.png;*.jpg;*.jpeg)\0*.png;*.jpg;*.jpeg\0",
 			lpstrFile = new string('\0', 260),
@@ -140,11 +140,11 @@ public class ID_image : Form
 			lpstrDefExt = "png",
 			flags = 2050
 		};
-		if (GetSaveFileName(lpLibFileName))
+		if (GetSaveFileName(saveFileName))
 		{
-			string text = lpLibFileName.lpstrFile;
-			string extension = Path.GetExtension(text).ToLowerInvariant();
-			ID_Img.Image.Save(text, extension == ".jpg" || extension == ".jpeg" ? System.Drawing.Imaging.ImageFormat.Jpeg : System.Drawing.Imaging.ImageFormat.Png);
+			string path = saveFileName.lpstrFile;
+			string extension = Path.GetExtension(path).ToLowerInvariant();
+			ID_Img.Image.Save(path, extension == ".jpg" || extension == ".jpeg" ? System.Drawing.Imaging.ImageFormat.Jpeg : System.Drawing.Imaging.ImageFormat.Png);
 		}
 	}
 
@@ -160,15 +160,15 @@ public class ID_image : Form
 				_uvToggleGuard = false;
 				return;
 			}
-			temp = ID_Img.Image;
-			tempPMS = ID_Img.SizeMode;
+			documentImage = ID_Img.Image;
+			documentSizeMode = ID_Img.SizeMode;
 			ID_Img.SizeMode = PictureBoxSizeMode.Zoom;
 			ID_Img.Image = MainForm.UVImage;
 		}
 		if (!UVImageToggle.Checked)
 		{
-			ID_Img.SizeMode = tempPMS;
-			ID_Img.Image = temp;
+			ID_Img.SizeMode = documentSizeMode;
+			ID_Img.Image = documentImage;
 		}
 	}
 
