@@ -277,7 +277,7 @@ namespace DALVALIX
             xlsxctrl.Checked = Program.cfgScan.Format == "XLSX";
             netexport.Checked = Program.cfgScan.Format == "NET";
 
-            Method.Checked = (Program.cfgScan.Method == "SINGLE" ? false : true);
+            Method.Checked = Program.cfgScan.Method != "SINGLE";
             fotoid.Checked = Program.cfgScan.SaveImage;
             VisibleWindows.Checked = Program.cfgScan.VisibleWindows;
             ShowInTray.Checked = Program.cfgScan.ShowInTray;
@@ -312,7 +312,7 @@ namespace DALVALIX
                     EnableRF.Checked = true;
                 }
 
-                if (Program.cfgScan.ScanModel == 7)
+                if (Program.cfgScan.ScanModel == TorvinixScanner.ScanModel)
                 {
                     bool detectedUV = TorvinixScanner.Info.SdkUv;
                     bool detectedRFID = TorvinixScanner.Info.SdkRfid;
@@ -476,11 +476,11 @@ namespace DALVALIX
         {
             Hide();
             using networksettings newsettings = new networksettings(this, mainform);
-            newsettings.FormClosed += settng;
+            newsettings.FormClosed += networksettings_FormClosed;
             newsettings.ShowDialog();
         }
 
-        void settng(object s, FormClosedEventArgs args) => Show();
+        void networksettings_FormClosed(object sender, FormClosedEventArgs e) => Show();
         private void DataPath_Click(object sender, EventArgs e)
         {
             string selectedFolder = null;
@@ -584,9 +584,8 @@ namespace DALVALIX
 
         private void vatechExport_CheckedChanged(object sender, EventArgs e)
         {
-            vatechExport.Checked = vatechExport.Checked == true ? true : false;
-            Program.cfgScan.Vatech = vatechExport.Checked ? true : false;
-            SAVEDATA.Checked = vatechExport.Checked ? false : true;
+            Program.cfgScan.Vatech = vatechExport.Checked;
+            SAVEDATA.Checked = !vatechExport.Checked;
         }
 
         private void dspir_CheckedChanged(object sender, EventArgs e)
@@ -824,15 +823,14 @@ namespace DALVALIX
         {
             pacientiValues.Clear();
             kermaValues.Clear();
-            string queryFilePath = "count.sql";
-            string queryFilePath2 = "dose.sql";
+            string countQueryFile = "count.sql";
+            string doseQueryFile = "dose.sql";
             string outputFilePath = $@"{Raportare.Path}\Based\Raportare-{Trim}.txt";
 
             Console.WriteLine($"Running DSP Report...{dateRange}");
 
             // Citirea fișierului și a interogării
-            (string connectionString, string query) = ReadSqlQueryFromFile(queryFilePath);
-            string sqlQuery1 = query;
+            (string connectionString, string countQuery) = ReadSqlQueryFromFile(countQueryFile);
 
             // Creare conexiune PostgreSQL
             using (var connection = new NpgsqlConnection(connectionString))
@@ -849,12 +847,12 @@ namespace DALVALIX
 
                     using (var writer = new StreamWriter(outputFilePath, false))
                     {
-                        using (var command1 = new NpgsqlCommand(sqlQuery1, connection))
+                        using (var countCommand = new NpgsqlCommand(countQuery, connection))
                         {
-                            command1.Parameters.AddWithValue("startDate", startDate);
-                            command1.Parameters.AddWithValue("endDate", endDate);
+                            countCommand.Parameters.AddWithValue("startDate", startDate);
+                            countCommand.Parameters.AddWithValue("endDate", endDate);
 
-                            using (var reader = command1.ExecuteReader())
+                            using (var reader = countCommand.ExecuteReader())
                             {
                                 var results = new List<Dictionary<string, object>>();
 
@@ -894,14 +892,13 @@ namespace DALVALIX
                         writer.WriteLine("=== DOZE RADIATII ===");
                         writer.WriteLine();
 
-                        (connectionString, string query2) = ReadSqlQueryFromFile(queryFilePath2);
-                        string sqlQuery2 = query2;
-                        using (var command2 = new NpgsqlCommand(sqlQuery2, connection))
+                        (connectionString, string doseQuery) = ReadSqlQueryFromFile(doseQueryFile);
+                        using (var doseCommand = new NpgsqlCommand(doseQuery, connection))
                         {
-                            command2.Parameters.AddWithValue("startDate", startDate);
-                            command2.Parameters.AddWithValue("endDate", endDate);
+                            doseCommand.Parameters.AddWithValue("startDate", startDate);
+                            doseCommand.Parameters.AddWithValue("endDate", endDate);
 
-                            using (var reader = command2.ExecuteReader())
+                            using (var reader = doseCommand.ExecuteReader())
                             {
                                 var results = new List<Dictionary<string, object>>();
 
