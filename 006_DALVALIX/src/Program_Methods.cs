@@ -81,7 +81,7 @@ namespace DALVALIX
                         return 5;
                     }
 
-                    bool isRegLen =
+                    bool isRegula =
                         name.Contains("Regula", StringComparison.OrdinalIgnoreCase) ||
                         description.Contains("Regula", StringComparison.OrdinalIgnoreCase) ||
                         manufacturer.Contains("Regula", StringComparison.OrdinalIgnoreCase);
@@ -90,7 +90,7 @@ namespace DALVALIX
                         description.Contains("Reader", StringComparison.OrdinalIgnoreCase) ||
                         name.Contains("7027", StringComparison.OrdinalIgnoreCase) ||
                         description.Contains("7027", StringComparison.OrdinalIgnoreCase);
-                    if (isRegLen && isRegulaProduct)
+                    if (isRegula && isRegulaProduct)
                     {
                         cfgScan.ScanModel = 6;
                         cfgScan.ComPort = "N/A";
@@ -100,11 +100,11 @@ namespace DALVALIX
 
                     if (TorvinixScanner.IsRealPassDevice(deviceId, name))
                     {
-                        cfgScan.ScanModel = 7;
+                        cfgScan.ScanModel = TorvinixScanner.ScanModel;
                         cfgScan.ComPort = "N/A";
                         Console.WriteLine($"TORVINIX PnP: {name} | {deviceId}");
                         TorvinixScanner.TryDetect();
-                        return 7;
+                        return TorvinixScanner.ScanModel;
                     }
                 }
             }
@@ -117,9 +117,9 @@ namespace DALVALIX
 
             if (TorvinixScanner.TryDetect())
             {
-                cfgScan.ScanModel = 7;
+                cfgScan.ScanModel = TorvinixScanner.ScanModel;
                 cfgScan.ComPort = "N/A";
-                return 7;
+                return TorvinixScanner.ScanModel;
             }
 
             return -69;
@@ -160,10 +160,10 @@ namespace DALVALIX
         {
             try
             {
-                string rr = DecodeNetworkFile(netFile);
+                string iniText = DecodeNetworkFile(netFile);
 
                 var parser = new FileIniDataParser();
-                IniData data = parser.Parser.Parse(rr);
+                IniData data = parser.Parser.Parse(iniText);
 
                 nS.StatusDB = bool.Parse(data["SERVER"]["Status"]);
                 nS.ServerType = data["SERVER"]["ServerType"];
@@ -226,12 +226,12 @@ namespace DALVALIX
                         }
                     }
 
-                    if (cfgScan.ScanModel == 7)
+                    if (cfgScan.ScanModel == TorvinixScanner.ScanModel)
                         TorvinixScanner.TryDetect();
 
                     cfgScan.RFIDScann = IniBool(data, "OPTIONS", "RFID");
                     cfgScan.UVScann = IniBool(data, "OPTIONS", "UV");
-                    if (cfgScan.ScanModel == 7)
+                    if (cfgScan.ScanModel == TorvinixScanner.ScanModel)
                     {
                         if (TorvinixScanner.Info.SdkUv) cfgScan.UVScann = true;
                         if (TorvinixScanner.Info.SdkRfid) cfgScan.RFIDScann = true;
