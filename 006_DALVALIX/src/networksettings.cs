@@ -452,9 +452,9 @@ namespace DALVALIX
 						{
 							while (reader.Read())
 							{
-								string tableName = reader.GetString(0);
+								string databaseName = reader.GetString(0);
 
-								dbs.Items.Add(tableName);
+								dbs.Items.Add(databaseName);
 							}
 						}
 					}
@@ -469,7 +469,6 @@ namespace DALVALIX
 		private void ListORACLEDB()
 		{
 			dbs.Items.Clear();
-			string cdb = "XE";
 
 			string connectionString = $"User Id={username.Text};Password={passConnection.Text};Data Source={host.Text}:{hostPort.Text}/FREE;DBA Privilege=SYSDBA";
 			try
@@ -487,9 +486,9 @@ namespace DALVALIX
 						{
 							while (reader.Read())
 							{
-								string tableName = reader.GetString(0);
+								string userName = reader.GetString(0);
 
-								dbs.Items.Add(tableName);
+								dbs.Items.Add(userName);
 							}
 						}
 					}
