@@ -45,15 +45,15 @@ internal static class TorvinixMrzTd3
 
     internal static char CheckDigit(string data)
     {
-        int[] w = { 7, 3, 1 };
-        int s = 0;
+        int[] weights = { 7, 3, 1 };
+        int sum = 0;
         for (int i = 0; i < data.Length; i++)
         {
             char c = data[i];
-            int v = c == '<' ? 0 : (c >= '0' && c <= '9') ? c - '0' : (c >= 'A' && c <= 'Z') ? c - 'A' + 10 : 0;
-            s += v * w[i % 3];
+            int value = c == '<' ? 0 : (c >= '0' && c <= '9') ? c - '0' : (c >= 'A' && c <= 'Z') ? c - 'A' + 10 : 0;
+            sum += value * weights[i % 3];
         }
-        return (char)('0' + s % 10);
+        return (char)('0' + sum % 10);
     }
 
     private static char AsDigit(char c) => c is >= '0' and <= '9' ? c : ToDigit.TryGetValue(c, out var d) ? d : c;
@@ -154,8 +154,8 @@ internal static class TorvinixMrzTd3
     {
         // Personal number, its check digit and the composite check digit.
         string personal = sb.ToString(28, 14);
-        char composite = sb[42];
-        char finalCd = sb[43];
+        char personalCd = sb[42];
+        char compositeCd = sb[43];
 
         var docFixes = FieldCandidates(sb.ToString(0, 9), sb[9], digitsOnly: false);
         var bDateFixes = FieldCandidates(sb.ToString(13, 6), sb[19], digitsOnly: true);
@@ -173,8 +173,8 @@ internal static class TorvinixMrzTd3
                     int cost = d.Cost + b.Cost + e.Cost;
                     if (cost >= best) continue;
                     string direct = d.Value + d.CheckDigitChar + b.Value + b.CheckDigitChar
-                        + e.Value + e.CheckDigitChar + personal + composite;
-                    if (CheckDigit(direct) != finalCd) continue;
+                        + e.Value + e.CheckDigitChar + personal + personalCd;
+                    if (CheckDigit(direct) != compositeCd) continue;
                     doc = d; bDate = b; eDate = e; best = cost;
                 }
             }
