@@ -87,18 +87,18 @@ internal static class TorvinixEDoc
     private static void ReadStatus(RealPassSDK sdk, TorvinixEDocResult result)
     {
         int[] dgStatus = new int[16];
-        int bac = -1, pa = -1, eventData = -1, dgx = -1, pagx = -1;
+        int bac = -1, pa = -1, aa = -1, ca = -1, ta = -1;
 
         try
         {
-            int code = RealPassSDK.RP_eDoc_GetResult(dgStatus, ref bac, ref eventData,
-                ref dgx, ref pa, ref pagx);
-            if (code == 0)
+            int code = RealPassSDK.RP_eDoc_GetResult(dgStatus, ref bac, ref aa,
+                ref ca, ref pa, ref ta);
+            if (code == RealPassSDK.RP_SUCCESS)
             {
-                result.BacOk = bac == 0;
-                result.PassiveAuthOk = pa == 0;
-                result.Dg1Ok = dgStatus[0] == 0;
-                result.Dg2Ok = dgStatus[1] == 0;
+                result.BacOk = bac == RealPassSDK.RP_E_PASS_SUCCESS;
+                result.PassiveAuthOk = pa == RealPassSDK.RP_E_PASS_SUCCESS;
+                result.Dg1Ok = dgStatus[RealPassSDK.RP_DG1] == RealPassSDK.RP_E_PASS_SUCCESS;
+                result.Dg2Ok = dgStatus[RealPassSDK.RP_DG2] == RealPassSDK.RP_E_PASS_SUCCESS;
                 return;
             }
             result.Diagnostic = Append(result.Diagnostic, $"GET_RESULT=0x{code:X}");
@@ -134,7 +134,7 @@ internal static class TorvinixEDoc
         try
         {
             int code = RealPassSDK.RP_eDoc_GetMRZEx(line1, line2, line3);
-            if (code != 0)
+            if (code != RealPassSDK.RP_SUCCESS)
             {
                 result.Diagnostic = Append(result.Diagnostic, $"GET_MRZ=0x{code:X}");
                 return;
@@ -254,8 +254,8 @@ internal static class TorvinixEDoc
         int length = buffer.Length;
         try
         {
-            int code = RealPassSDK.RP_eDoc_GetData(1, buffer, ref length);
-            if (code == 0 && length > 0 && length <= buffer.Length)
+            int code = RealPassSDK.RP_eDoc_GetData(RealPassSDK.RP_DG2, buffer, ref length);
+            if (code == RealPassSDK.RP_SUCCESS && length > 0 && length <= buffer.Length)
             {
                 byte[] raw = new byte[length];
                 Buffer.BlockCopy(buffer, 0, raw, 0, length);
@@ -283,8 +283,8 @@ internal static class TorvinixEDoc
         int length = buffer.Length;
         try
         {
-            int code = RealPassSDK.RP_GetImage(6, 1, buffer, ref length, JpegQuality);
-            if (code == 0 && length > 0 && length <= buffer.Length)
+            int code = RealPassSDK.RP_GetImage(RealPassSDK.RP_IMG_E_PHOTO, RealPassSDK.RP_IMG_FORMAT_JPEG, buffer, ref length, JpegQuality);
+            if (code == RealPassSDK.RP_SUCCESS && length > 0 && length <= buffer.Length)
             {
                 byte[] raw = new byte[length];
                 Buffer.BlockCopy(buffer, 0, raw, 0, length);
@@ -369,7 +369,7 @@ internal static class TorvinixEDoc
             using MagickImage image = new MagickImage(encoded);
             image.ColorSpace = ColorSpace.sRGB;
             image.Format = MagickFormat.Jpeg;
-            image.Quality = (uint)JpegQuality;
+            image.Quality = JpegQuality;
             return image.ToByteArray();
         }
         catch (Exception ex) when (ex is MagickException or ArgumentException
