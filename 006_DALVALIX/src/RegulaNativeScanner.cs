@@ -215,7 +215,7 @@ public sealed class RegulaNativeScanner : IDisposable
         try
         {
             int code = ExecuteNative(DevicePlaySoundCommand, nint.Zero, nint.Zero);
-            return code is 0 or 1;
+            return code is Success or AlreadyDone;
         }
         catch (Exception ex) { Console.WriteLine("REGULA: Device_PlaySound: " + ex.Message); return false; }
     }
@@ -594,9 +594,9 @@ public sealed class RegulaNativeScanner : IDisposable
                 IntPtr container = CheckResultNative(RawImage, i, 0, nint.Zero);
                 if (container == nint.Zero || container.ToInt64() < 0) continue;
                 uint light = unchecked((uint)Marshal.ReadInt32(container, 4));
-                if (light is 6 or 2 or 4 or 0x00400000) report.Vis ??= CopyDibToBitmap(container);
-                else if (light is 24 or 8 or 16) report.Ir ??= CopyDibToBitmap(container);
-                else if (light == 128) report.Uv ??= CopyDibToBitmap(container);
+                if (light is VisLight or 2 or 4 or 0x00400000) report.Vis ??= CopyDibToBitmap(container);
+                else if (light is IrFull or 8 or 16) report.Ir ??= CopyDibToBitmap(container);
+                else if (light == Uv) report.Uv ??= CopyDibToBitmap(container);
             }
             if (report.Vis == null) throw new InvalidOperationException("Regula nu a returnat imagine VIS in memorie.");
             if (status is Success or AlreadyDone)
