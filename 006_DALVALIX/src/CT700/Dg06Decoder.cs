@@ -30,10 +30,10 @@ internal static class Dg06Decoder {
             int tagStart = offset, first = bytes[offset++];
             if ((first & 0x1f) == 0x1f) { int tagByte = 0; while (true) { if (offset >= end || ++tagByte > 4) return false; if ((bytes[offset++] & 0x80) == 0) break; } }
             if (offset >= end) return false;
-            int lengthName = bytes[offset++]; long length;
-            if (lengthName < 0x80) length = lengthName;
+            int lengthByte = bytes[offset++]; long length;
+            if (lengthByte < 0x80) length = lengthByte;
             else {
-                int bytesCount = lengthName & 0x7f; if (bytesCount == 0 || bytesCount > 4 || offset + bytesCount > end) return false;
+                int bytesCount = lengthByte & 0x7f; if (bytesCount == 0 || bytesCount > 4 || offset + bytesCount > end) return false;
                 length = 0; for (int i = 0; i < bytesCount; i++) length = (length << 8) | bytes[offset++];
             }
             if (length < 0 || length > end - offset) return false;

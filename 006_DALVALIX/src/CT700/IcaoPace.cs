@@ -94,11 +94,11 @@ internal sealed partial class IcaoPace : IDisposable
         var shared = ToFixed(peerEph.Multiply(ephemeral).Normalize().AffineXCoord.ToBigInteger(), (ec.Curve.FieldSize + 7) / 8);
         kEnc = Kdf(shared, 1, paceInfo.KeySize); kMac = Kdf(shared, 2, paceInfo.KeySize);
         CryptographicOperations.ZeroMemory(shared);
-        var piccTok = Cmac8(kMac, AuthTokenInput(paceInfo.OidDer, peerEphEnc));
-        var terminalTokenResponse = GeneralAuth(0x85, piccTok, 0x86, false);
+        var pcdToken = Cmac8(kMac, AuthTokenInput(paceInfo.OidDer, peerEphEnc));
+        var piccToken = GeneralAuth(0x85, pcdToken, 0x86, false);
         var expectedPiccToken = Cmac8(kMac, AuthTokenInput(paceInfo.OidDer, ephPub));
-        if (!CryptographicOperations.FixedTimeEquals(terminalTokenResponse, expectedPiccToken)) throw new InvalidOperationException("PACE mutual authentication token mismatch; CAN or PACE variant incorrect. No retry.");
-        Array.Clear(terminalTokenResponse); Array.Clear(expectedPiccToken); Array.Clear(piccTok);
+        if (!CryptographicOperations.FixedTimeEquals(piccToken, expectedPiccToken)) throw new InvalidOperationException("PACE mutual authentication token mismatch; CAN or PACE variant incorrect. No retry.");
+        Array.Clear(piccToken); Array.Clear(expectedPiccToken); Array.Clear(pcdToken);
         Console.WriteLine("PACE.AUTHENTICATION=SUCCESS");
     }
 
@@ -238,8 +238,8 @@ internal sealed partial class IcaoPace : IDisposable
         if (data is not null && data.Length > 0) { var iv = AesEcbBlock(kEnc, ssc); var encrypted = AesCbc(kEnc, iv, Pad(data), true); do87 = Tlv(0x87, Join([1], encrypted)); }
         if (le is not null) do97 = Tlv(0x97, [(byte)le.Value]);
         var m = Pad(Join(ssc, Pad(header), do87, do97)); var do8e = Tlv(0x8E, Cmac8(kMac, m));
-        var maybe = Join(do87, do97, do8e); if (maybe.Length > 255) throw new InvalidOperationException("SM command too large");
-        outer = Join(header, [(byte)maybe.Length], maybe, [0]);
+        var body = Join(do87, do97, do8e); if (body.Length > 255) throw new InvalidOperationException("SM command too large");
+        outer = Join(header, [(byte)body.Length], body, [0]);
         var response = transmit(outer);
         CryptographicOperations.ZeroMemory(outer);
         if (response.Sw != "9000" && throwOnOuter) throw new InvalidOperationException($"Secure APDU INS={ins:X2} outer SW={response.Sw}");
