@@ -115,7 +115,7 @@ namespace DALVALIX
             }
         }
 
-        internal static RegulaPassportRfidReader.Result Fail(string s, string d) =>
-            new(false, s, d, new Dictionary<int, string>());
+        internal static RegulaPassportRfidReader.Result Fail(string stage, string diagnostic) =>
+            new(false, stage, diagnostic, new Dictionary<int, string>());
     }
 }

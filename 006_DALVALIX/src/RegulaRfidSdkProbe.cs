@@ -52,8 +52,8 @@ namespace DALVALIX
                 try
                 {
                     Marshal.WriteInt64(result, 0);
-                    uint count_status = command(GetDeviceCount, 0, result);
-                    if (count_status != NoError) return new Result(true, false, 0, $"GetDeviceCount=0x{count_status:X8}; DLL={dll}");
+                    uint countStatus = command(GetDeviceCount, 0, result);
+                    if (countStatus != NoError) return new Result(true, false, 0, $"GetDeviceCount=0x{countStatus:X8}; DLL={dll}");
                     int count = Marshal.ReadInt32(result);
                     if (count < 0 || count > 128) return new Result(true, false, 0, "SDK a returnat un numar de cititoare invalid.");
                     if (count == 0) return new Result(true, false, 0, $"SDK incarcat, niciun cititor RFID enumerat; DLL={dll}");
