@@ -149,11 +149,11 @@ namespace Guna.UI2.WinForms
 		// 12 pt message in 17 px) where Guna draws it cut at the label's edges.
 		protected override void OnPaint(PaintEventArgs e)
 		{
-			int a = (int)TextAlign;
+			int align = (int)TextAlign;
 			using var format = new StringFormat
 			{
-				Alignment = (a & 0x222) != 0 ? StringAlignment.Center : (a & 0x444) != 0 ? StringAlignment.Far : StringAlignment.Near,
-				LineAlignment = a >= 0x100 ? StringAlignment.Far : a >= 0x10 ? StringAlignment.Center : StringAlignment.Near
+				Alignment = (align & 0x222) != 0 ? StringAlignment.Center : (align & 0x444) != 0 ? StringAlignment.Far : StringAlignment.Near,
+				LineAlignment = align >= 0x100 ? StringAlignment.Far : align >= 0x10 ? StringAlignment.Center : StringAlignment.Near
 			};
 			using var brush = new SolidBrush(ForeColor);
 			e.Graphics.DrawString(Text, Font, brush, ClientRectangle, format);
