@@ -15,19 +15,19 @@ public class InvalidAlert : Form
 
 	private Guna2Button Anulare;
 
-	private string mess = "";
+	private string message = "";
 
 	private IContainer components;
 
 	public InvalidAlert(string message)
 	{
 		InitializeComponent();
-		mess = message;
+		this.message = message;
 	}
 
 	private void InvalidAlert_Load(object sender, EventArgs e)
 	{
-		messageAllert.Text = mess;
+		messageAllert.Text = message;
 	}
 
 	private void Anulare_Click(object sender, EventArgs e)
