@@ -66,7 +66,7 @@ public sealed class TorvinixScannerInfo
 public static class TorvinixScanner
 {
 	/// <summary>
-	/// ScanModel value required by RP_InitSDK.
+	/// The ScanModel of settings.ini that selects the Torvinix reader.
 	/// </summary>
 	public const int ScanModel = 7;
 
