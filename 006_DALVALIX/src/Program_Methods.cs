@@ -312,9 +312,9 @@ namespace DALVALIX
                 {
                     var lines = File.ReadAllLines(filename);
 
-                    foreach (var l in lines)
+                    foreach (var line in lines)
                     {
-                        var parts = l.Split('=');
+                        var parts = line.Split('=');
                         if (parts.Length == 2)
                         {
                             var value = parts[1].TrimEnd();
