@@ -58,9 +58,9 @@ namespace DALVALIX
             }
             ownerThread = Environment.CurrentManagedThreadId;
 
-            int r = NativeInitialize(IntPtr.Zero, parentWindow);
-            if (r != 0 && r != 1)
-                Check(r, "_Initialize");
+            int result = NativeInitialize(IntPtr.Zero, parentWindow);
+            if (result != 0 && result != 1)
+                Check(result, "_Initialize");
             initialized = true;
         }
 
@@ -131,10 +131,10 @@ namespace DALVALIX
             if (!initialized)
                 throw new InvalidOperationException("SDK Regula nu este initializat.");
             if (connected) return;
-            int r = NativeExecuteCommand(DeviceConnect, new IntPtr(index), IntPtr.Zero);
-            if (r != 0 && r != 1)
+            int result = NativeExecuteCommand(DeviceConnect, new IntPtr(index), IntPtr.Zero);
+            if (result != 0 && result != 1)
                 throw new InvalidOperationException($"Regula Device_Connect({index}): " +
-                    $"0x{r:X8} ({r})");
+                    $"0x{result:X8} ({result})");
             connected = true;
         }
 
