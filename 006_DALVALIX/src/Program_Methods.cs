@@ -26,8 +26,8 @@ namespace DALVALIX
 
         public static void SaveDefaultNetworkIni()
         {
-            string fc = "[SERVER]\r\nStatus = False\r\nServerType = \r\nHost = \r\nPort = 3306\r\nUsername = \r\nPassword = \r\nDatabase = \r\nTable = \r\n\r\n[DATA]\r\nFIELDS = \r\nVALUES = \r\n\r\n[WS]\r\nStatus = False\r\nPort = ";
-            if (Program.EncodeNetworkFile(fc, Program.netFile))
+            string defaultIni = "[SERVER]\r\nStatus = False\r\nServerType = \r\nHost = \r\nPort = 3306\r\nUsername = \r\nPassword = \r\nDatabase = \r\nTable = \r\n\r\n[DATA]\r\nFIELDS = \r\nVALUES = \r\n\r\n[WS]\r\nStatus = False\r\nPort = ";
+            if (Program.EncodeNetworkFile(defaultIni, Program.netFile))
             {
                 MessageBox.Show("Eroare salvare date de conectare", "Eroare", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
