@@ -819,13 +819,13 @@ namespace DALVALIX
         }
 
 
-        private static void RunDSPCount(string dateRange, string Trim)
+        private static void RunDSPCount(string dateRange, string quarter)
         {
             pacientiValues.Clear();
             kermaValues.Clear();
             string countQueryFile = "count.sql";
             string doseQueryFile = "dose.sql";
-            string outputFilePath = $@"{Raportare.Path}\Based\Raportare-{Trim}.txt";
+            string outputFilePath = $@"{Raportare.Path}\Based\Raportare-{quarter}.txt";
 
             Console.WriteLine($"Running DSP Report...{dateRange}");
 
@@ -872,7 +872,7 @@ namespace DALVALIX
 
                                 writer.WriteLine("=== PERIOADA DE RAPORTARE ===");
                                 writer.WriteLine();
-                                writer.WriteLine(Trim);
+                                writer.WriteLine(quarter);
                                 writer.WriteLine($"De la: {startDate:dd.MM.yyyy} - Pana la: {endDate:dd.MM.yyyy}");
                                 writer.WriteLine();
                                 writer.WriteLine("=== NUMAR EXPUNERI ===");
