@@ -214,9 +214,9 @@ namespace DALVALIX
                 ApplicationConfiguration.Initialize();
                 DalviViaLicenseStartup.PiracyReporter = ReportUnlicensedPiracyAttemptAsync;
 
-                string ProcessName = Process.GetCurrentProcess().ProcessName;
+                string processName = Process.GetCurrentProcess().ProcessName;
 
-                Process[] processes = Process.GetProcessesByName(ProcessName);
+                Process[] processes = Process.GetProcessesByName(processName);
                 foreach (Process p in processes)
                 {
                     if (p.Id != Process.GetCurrentProcess().Id)
