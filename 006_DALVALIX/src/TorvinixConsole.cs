@@ -14,10 +14,10 @@ internal static class TorvinixConsole
     internal static string ToAsciiLog(string text)
     {
         if (string.IsNullOrEmpty(text)) return text;
-        StringBuilder semantic = new StringBuilder(text.Length);
+        StringBuilder transliterated = new StringBuilder(text.Length);
         foreach (char ch in text)
         {
-            semantic.Append(ch switch
+            transliterated.Append(ch switch
             {
                 'Ă' or 'Â' => 'A', 'ă' or 'â' => 'a', 'Î' => 'I', 'î' => 'i',
                 'Ș' => 'S', 'ș' => 's', 'Ț' => 'T', 'ț' => 't',
@@ -25,7 +25,7 @@ internal static class TorvinixConsole
                 '…' => '.', '°' => ' ', '’' => '\'', _ => ch
             });
         }
-        string normalized = semantic.ToString().Normalize(NormalizationForm.FormD);
+        string normalized = transliterated.ToString().Normalize(NormalizationForm.FormD);
         StringBuilder sb = new StringBuilder(normalized.Length);
         foreach (char ch in normalized)
         {
