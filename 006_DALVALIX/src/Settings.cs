@@ -354,11 +354,13 @@ namespace DALVALIX
         private void ActivateWindow_SelectedIndexChanged(object sender, EventArgs e)
         {
             data["APPLICATION"]["ActivateWindow"] = ActivateWindow.Text;
+            Program.reloadApp = true;
         }
 
         private void QuitShortcut_SelectedIndexChanged(object sender, EventArgs e)
         {
             data["APPLICATION"]["QuitShortcut"] = QuitShortcut.Text;
+            Program.reloadApp = true;
         }
 
 

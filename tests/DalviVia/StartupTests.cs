@@ -85,7 +85,7 @@ public class StartupTests
     }
 
     [Fact]
-    public void Settings_opened_unchanged_asks_no_restart_a_new_scanner_does()
+    public void Settings_opened_unchanged_asks_no_restart_a_new_scanner_or_quit_key_does()
     {
         string cwd = Directory.GetCurrentDirectory();
         string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
@@ -100,6 +100,9 @@ public class StartupTests
             settings.Show();
             Assert.False(Program.reloadApp);
             ((ComboBox)settings.Controls.Find("tipScanner", false)[0]).SelectedIndex = 6;
+            Assert.True(Program.reloadApp);
+            Program.reloadApp = false;
+            ((ComboBox)settings.Controls.Find("QuitShortcut", false)[0]).SelectedIndex = 4;
             Assert.True(Program.reloadApp);
         }
         finally
