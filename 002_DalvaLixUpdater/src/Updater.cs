@@ -319,6 +319,7 @@ public static class Updater
             if(!SamePath(location,folder)||!uninstall.StartsWith("\""+dedicated+"\" --uninstall",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Inregistrarea instalarii nu corespunde dezinstalatorului.");
             matched.Add((hive,view));
         }
+        matched=matched.DistinctBy(m=>(m.Hive,m.Hive==RegistryHive.CurrentUser?RegistryView.Default:m.View)).ToList();
         if(matched.Count!=1) throw new InvalidOperationException("Identificarea instalarii este ambigua sau lipseste. Stergerea a fost blocata."); if(!Directory.Exists(folder))throw new DirectoryNotFoundException("Directorul aplicatiei nu exista.");
         if(IsRunning(ResolveMainExecutable(folder, new InstalledApp(matched[0].Hive,matched[0].View,NewEntry,"DalvaLix",ReleasePackage.DisplayVersion,folder)))) throw new InvalidOperationException("Inchideti DalvaLix si reluati dezinstalarea.");
         if(File.GetAttributes(folder).HasFlag(FileAttributes.ReparsePoint))throw new InvalidOperationException("Directorul este un reparse point; stergerea a fost blocata.");
